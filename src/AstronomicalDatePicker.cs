@@ -97,7 +97,7 @@ internal sealed class AstronomicalDatePicker : UserControl
         // Clock-only fields get a narrower arrow; width is scaled from 96 DPI, so at 144 DPI 25
         // becomes 38.
         if (open is not null)
-            open.Width = (int)Math.Round((customFormat.Contains("HH", StringComparison.Ordinal) && !customFormat.Contains("yyyy", StringComparison.Ordinal) ? 20 : 25) * DeviceDpi / 96.0);
+            open.Width = (int)Math.Round((customFormat.Contains("HH", StringComparison.Ordinal) && !customFormat.Contains("yyyy", StringComparison.Ordinal) ? 20 : 25) * DisplayDpi.Of(this) / 96.0);
     }
     protected override void OnDpiChangedAfterParent(EventArgs e)
     {

@@ -99,7 +99,7 @@ internal sealed class AstronomyDataDialog : Form
             if (!IsDisposed)
             {
                 FailureNotice notice = UserFailures.Record(failure, "Checking astronomy data",
-                    "Installed provider files are retained. Retry the availability check after correcting the storage problem.", rethrow: false);
+                    "Installed provider files are retained. Retry the availability check after correcting the storage problem.");
                 message.Text = notice.Inline;
             }
         }
@@ -170,15 +170,13 @@ internal sealed class AstronomyDataDialog : Form
             catch (OperationCanceledException failure)
             {
                 FailureNotice notice = UserFailures.Record(failure, "Astronomy data installation",
-                    "Verified installed files are kept; the incomplete download is not installed.",
-                    rethrow: false);
+                    "Verified installed files are kept; the incomplete download is not installed.");
                 UiMessage.Show(this, notice.Detail, "OrbitWorkbench", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             catch (Exception failure) {
                 AppLog.Error("DATA-INSTALL chat=my_find_orbit", failure);
             UiMessage.Show(this, UserFailures.Record(failure, "Astronomy data installation",
-                    "Verified installed files are kept; the failed download is not installed.",
-                    rethrow: false).Detail, "OrbitWorkbench", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    "Verified installed files are kept; the failed download is not installed.").Detail, "OrbitWorkbench", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 Array.Fill(verified, null); await VerifyStatusAsync();
             }
         }

@@ -83,9 +83,9 @@ internal static class AstronomyDataInstaller {
             if(selected.Contains(Items[1].FileName)) {
                 // The managed directory copy wins; otherwise the file in the general data
                 // directory is used, matching the fallback in IsInstalled.
-                options=options with{Environment=new(options.Environment){["GUI_BC405_BINARY"]=await Bc405BinaryCache.PrepareAsync(File.Exists(Target(Items[1]))?Target(Items[1]):Path.Combine(CoreService.DataDirectory,Items[1].FileName),Items[1].Sha256,preparation.Token)}};
+                options=options with{Environment=new Dictionary<string,string>(options.Environment.ToDictionary(p => p.Key, p => p.Value)){["GUI_BC405_BINARY"]=await Bc405BinaryCache.PrepareAsync(File.Exists(Target(Items[1]))?Target(Items[1]):Path.Combine(CoreService.DataDirectory,Items[1].FileName),Items[1].Sha256,preparation.Token)}};
             }
-            if(selected.Contains(Items[4].FileName))options=options with{Environment=new(options.Environment){["GUI_SB441_FILE"]=Target(Items[4])}};
+            if(selected.Contains(Items[4].FileName))options=options with{Environment=new Dictionary<string,string>(options.Environment.ToDictionary(p => p.Key, p => p.Value)){["GUI_SB441_FILE"]=Target(Items[4])}};
             var message=AstronomyDataStatus.Format("Required files: {0}\nVerified cache entries: {1}\nFiles downloaded or repaired: {2}\nRepeated checks belong to new calculation/propagation passes. Unchanged files are reused; downloads occur only for missing or invalid required files.",requiredNames,checks.Count(c => c.check.Cached),missing.Length);
             CalculationWorkers.ReportDataProgress(UiText.T("Astronomy data ready.")+" "+requiredNames,message);
             AppLog.Write("DATA-CHECK-DONE",$"check={check}; job={CalculationJobs.CurrentId}; required={requiredNames}; cached={checks.Count(c=>c.check.Cached)}; repaired={missing.Length}");
@@ -156,7 +156,7 @@ internal static class AstronomyDataInstaller {
                     // confirmation page instead of the data file, so it is rejected before any
                     // bytes are written.
                     if(response.Content.Headers.ContentLength is{}length&&length!=item.DownloadBytes||response.Content.Headers.ContentType?.MediaType=="text/html")throw new InvalidDataException(item.Name+" returned an unexpected file. The provider may have changed its download.");
-                    await using var input=await response.Content.ReadAsStreamAsync(transferToken);await using var output=new FileStream(downloaded,FileMode.CreateNew,FileAccess.Write,FileShare.None,bufferSize,true);
+                    using var input=await response.Content.ReadAsStreamAsync(transferToken);using var output=new FileStream(downloaded,FileMode.CreateNew,FileAccess.Write,FileShare.None,bufferSize,true);
                     byte[] buffer=new byte[bufferSize];long received=0;int count;
                     while((count=await input.ReadAsync(buffer,transferToken))>0){
                         await output.WriteAsync(buffer.AsMemory(0,count),transferToken);
@@ -209,7 +209,7 @@ internal static class AstronomyDataInstaller {
     }
     private static async Task ExtractBiasAsync(string archivePath,string outputPath,AstronomyDataItem item,CancellationToken cancellation) {
         // JPL distributes EFCC18 as a gzip TAR archive containing bias.dat.
-        await using var archive=File.OpenRead(archivePath);await using var gzip=new System.IO.Compression.GZipStream(archive,System.IO.Compression.CompressionMode.Decompress);
+        using var archive=File.OpenRead(archivePath);using var gzip=new System.IO.Compression.GZipStream(archive,System.IO.Compression.CompressionMode.Decompress);
         using var tar=new System.Formats.Tar.TarReader(gzip);bool found=false;System.Formats.Tar.TarEntry? entry;
         // Entries are read without copying data, so each DataStream is valid only until the next
         // GetNextEntry call.
@@ -219,7 +219,7 @@ internal static class AstronomyDataInstaller {
                 // A second bias.dat entry or a size mismatch is rejected so an unexpected archive
                 // layout can never yield a partial or ambiguous file.
                 if(found||entry.Length!=item.InstalledBytes)throw new InvalidDataException("The EFCC18 archive has an unexpected bias.dat entry.");
-                await using var output=new FileStream(outputPath,FileMode.CreateNew,FileAccess.Write,FileShare.None,131_072,true);await entry.DataStream.CopyToAsync(output,cancellation);found=true;
+                using var output=new FileStream(outputPath,FileMode.CreateNew,FileAccess.Write,FileShare.None,131_072,true);await entry.DataStream.CopyToAsync(output,cancellation);found=true;
             }
         }
         if(!found)throw new InvalidDataException("The EFCC18 archive contains no bias.dat.");

@@ -16,12 +16,12 @@ internal sealed class DiagnosticSeries {
 	/// Each row holds one leading value then 13 columns per body, so body 3 covers indices 27..39.
 	/// Bodies outside 1..10 or unknown epochs give null.
 	/// </summary>
-	internal double[]? Body(double jd, int body){ return body is < 1 or > 10 || !Dynamics.TryGetValue(jd,out double[]? row)? null : row[(1+(body-1)*13)..(1+body*13)]; }
+	internal double[]? Body(double jd, int body){ return body is < 1 or > 10 || !Dynamics.TryGetValue(jd,out double[]? row)? null : row.AsSpan(1+(body-1)*13,13).ToArray(); }
 	/// <summary>
 	/// Within a body slice, index 0 is taken as the mass and 7..13 as the state; the covariance is
 	/// null when that epoch has none.
 	/// </summary>
-	internal (double[] State, double Mass, double[,]? Covariance)? Encounter(double jd,int body){ double[]? row=Body(jd,body); if(row is null)return null; Covariances.TryGetValue(jd,out double[,]? matrix); return (row[7..13],row[0],matrix); }
+	internal (double[] State, double Mass, double[,]? Covariance)? Encounter(double jd,int body){ double[]? row=Body(jd,body); if(row is null)return null; Covariances.TryGetValue(jd,out double[,]? matrix); return (row.AsSpan(7,6).ToArray(),row[0],matrix); }
 	/// <summary>
 	/// Copies the upper-left 3×3 block; the input must be at least 3×3.
 	/// </summary>

@@ -381,7 +381,7 @@ internal sealed class ElementsView : Control
         {
             // All pixel sizes are given at 96 DPI and scaled by D. Example: at 144 DPI, D(72) is
             // 108.
-            double scale = DeviceDpi / 96d;
+            double scale = DisplayDpi.Of(this) / 96d;
             int D(int v) => (int)Math.Round(v * scale);
             elementTabs.SetBounds(D(7), Math.Max(0, Height - D(29)), Math.Max(0, Width - D(14)), Math.Max(D(28), Font.Height + D(10)));
             // Bottom-anchors the tab strip after SetBounds, because its height may have grown with
@@ -1155,7 +1155,7 @@ foreach (var label in diagnosticTools.Controls.OfType<Label>())
     private void PaintDiagnostics(Graphics g)
     {
 		diagnosticPanels.Clear(); scatterHighlights.Clear(); scatterLegendBounds = RectangleF.Empty; scatterLegendEpochs = Array.Empty<double>();
-        diagnosticTools.SetBounds(7, stopNotice.Bottom + 2, Math.Max(1, Width - 14), Math.Max((int)(27 * DeviceDpi / 96f), Font.Height + 8));
+        diagnosticTools.SetBounds(7, stopNotice.Bottom + 2, Math.Max(1, Width - 14), Math.Max((int)(27 * DisplayDpi.Of(this) / 96f), Font.Height + 8));
         bool resonance = CurrentElement == 13;
         resonanceP.Visible = resonanceQ.Visible = resonanceK.Visible = nearestResonance.Visible = allResonancePlanets.Visible = resonance;
         foreach (var label in diagnosticTools.Controls.OfType<Label>()) label.Visible = label == diagnosticStereoLabel ? CurrentElement is >= 14 and <= 16 : resonance;
@@ -1491,8 +1491,8 @@ foreach (var label in diagnosticTools.Controls.OfType<Label>())
             float left = cell.Left + 8; g.DrawString(Names[pair.y], Font, Brushes.Black, left, cell.Top); g.DrawString(Names[pair.x], Font, Brushes.Black, left, plot.Bottom + (Font.Height * 2.4f));
             // The combo boxes sit beside the axis names of the fourth, editable panel and are
             // sized to the remaining cell width.
-            int boxWidth = Math.Max(24, Math.Min((int)(cell.Width - Math.Max(nameX.Width, nameY.Width) - 24), (int)(110 * DeviceDpi / 96f)));
-            int dropWidth = Math.Max(160, (int)(160 * DeviceDpi / 96f));
+            int boxWidth = Math.Max(24, Math.Min((int)(cell.Width - Math.Max(nameX.Width, nameY.Width) - 24), (int)(110 * DisplayDpi.Of(this) / 96f)));
+            int dropWidth = Math.Max(160, (int)(160 * DisplayDpi.Of(this) / 96f));
         scatterY.DropDownWidth = scatterX.DropDownWidth = dropWidth;
             if (!drawingPreview) scatterY.SetBounds((int)(left + nameY.Width + 6), (int)cell.Top - 3, boxWidth, Font.Height + 9);
         if (!drawingPreview) scatterX.SetBounds((int)(left + nameX.Width + 6), (int)(plot.Bottom + (Font.Height * 2.4f)) - 3, boxWidth, Font.Height + 9);

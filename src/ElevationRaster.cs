@@ -243,7 +243,7 @@ internal sealed class ElevationRaster
                 + (gapDirections > 0 ? $" · WARNING: incomplete terrain in {gapDirections}/360 directions" : ""),
                 points, digest, true);
             // The cache is written only after all 360 directions succeed.
-            AtomicSessionFile.Write(cacheFile, JsonSerializer.Serialize(profile), preserveBackup: false);
+            AtomicSessionFile.Write(cacheFile, JsonSerializer.Serialize(profile), backup: false);
             return profile;
         }, token);
     }

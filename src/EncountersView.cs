@@ -70,7 +70,7 @@ sealed class EncountersView : UserControl
     protected override void OnDpiChangedAfterParent(EventArgs e)
     {
         base.OnDpiChangedAfterParent(e);
-        int dpi = Math.Max(96, DeviceDpi);
+        int dpi = Math.Max(96, DisplayDpi.Of(this));
         // Widths are rescaled from the DPI they were last set at; going from 96 to 144 turns a 140
         // px column into 210 px. The 20 px floor stops columns from vanishing when rounding down.
         foreach (DataGridViewColumn c in Table.Columns) c.Width = Math.Max(20, (int)Math.Round((double)c.Width * dpi / columnDpi));
@@ -84,7 +84,7 @@ sealed class EncountersView : UserControl
     {
         // Leaves about 82 logical pixels free at the right of the toolbar, scaled to the current
         // DPI.
-        tools.Width = Math.Max(20, Width - (int)Math.Round(82 * DeviceDpi / 96d));
+        tools.Width = Math.Max(20, Width - (int)Math.Round(82 * DisplayDpi.Of(this) / 96d));
         tableHost.SetBounds(0, tools.Bottom + 3, Width, Math.Max(1, Height - tools.Bottom - 3));
         // The grid is made at least as wide as its visible columns plus a scrollbar, so the host
         // panel scrolls horizontally instead of squeezing columns.
@@ -322,7 +322,7 @@ sealed class EncountersView : UserControl
         tableHost.Resize += new(HostResized);
         // Records the DPI the initial 140 px widths belong to, as the base for the first
         // DPI-change rescale.
-        columnDpi = DeviceDpi;
+        columnDpi = DisplayDpi.Of(this);
         LayoutParts();
     }
 

@@ -4,6 +4,7 @@ sealed partial record FailureNotice(DateTimeOffset First, DateTimeOffset Last, s
 {
     public DateTimeOffset? CheckedAt { get; init; }
     public DateTimeOffset? ResolvedAt { get; init; }
+    public bool Verified => ResolvedAt is not null;
     public string Evidence { get; init; } = "";
     public string Summary => UiText.T($"{Feature}: {Reason} {Impact}");
     /// <summary>

@@ -3,6 +3,8 @@ namespace FindOrbGui;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 
+internal sealed record StorageRecoveryNotice(string Feature, string Original, string Reason, string Replacement);
+
 /// <summary>Keeps the storage warning open until it is confirmed three times or the app is aborted.</summary>
 internal sealed class StorageRecoveryDialog : Form
 {

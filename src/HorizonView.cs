@@ -324,7 +324,7 @@ internal sealed class HorizonView:Control {
             // the terrain height at the azimuth those edges represent. For a northern site that
             // azimuth is 0°, and for a southern site it is 180°. This makes the dashed line start
             // and end at the same height with no gap at the seam.
-            List<(double Az,double Alt)> wrapped=terrain.Select(p => (CenteredAzimuth(p.Azimuth,latitude),p.Altitude)).Where(p => p.Az>-180 && p.Az<180).OrderBy(p => p.Az).ToList();
+            List<(double Az,double Alt)> wrapped=terrain.Select(p => (Az: CenteredAzimuth(p.Azimuth,latitude),Alt: p.Altitude)).Where(p => p.Az>-180 && p.Az<180).OrderBy(p => p.Az).ToList();
             wrapped.Insert(0,(-180,ground)); wrapped.Add((180,ground));
             PointF[] edge=wrapped.Select(p => new PointF(plot.Left+(float)((p.Az+180)/360)*plot.Width,plot.Bottom-(float)(p.Alt/90)*plot.Height)).ToArray();
             using Pen groundPen=new(Color.Olive,1.5f) { DashStyle=System.Drawing.Drawing2D.DashStyle.Dash };

@@ -13,18 +13,18 @@ internal sealed partial class MainForm
         using Form dialog = new();
         dialog.Text = UiText.T("Incidents to resolve · close when recovery is confirmed");
         dialog.StartPosition = FormStartPosition.CenterParent;
-        dialog.Width = (int)(980 * DeviceDpi / 96d);
-        dialog.Height = (int)(590 * DeviceDpi / 96d);
+        dialog.Width = (int)(980 * DisplayDpi.Of(this) / 96d);
+        dialog.Height = (int)(590 * DisplayDpi.Of(this) / 96d);
         dialog.MinimumSize = new Size(720, 460);
         TextBox text = new();
         text.Multiline = true; text.ReadOnly = true; text.WordWrap = true; text.ScrollBars = ScrollBars.Vertical;
         text.Dock = DockStyle.Fill;
-        text.Margin = new Padding((int)Math.Round(8d * DeviceDpi / 96d));
-        Label recovery = new() { Dock = DockStyle.Bottom, Height = (int)Math.Round(58d * DeviceDpi / 96d), Padding = new Padding((int)Math.Round(8d * DeviceDpi / 96d)) };
-        Panel actions = new() { Dock = DockStyle.Bottom, Height = (int)Math.Round(50d * DeviceDpi / 96d) };
-        Button copy = new() { Text = UiText.T("Copy all incidents"), Left = (int)Math.Round(8d * DeviceDpi / 96d), Top = (int)Math.Round(10d * DeviceDpi / 96d), Width = (int)Math.Round(150d * DeviceDpi / 96d) };
+        text.Margin = new Padding((int)Math.Round(8d * DisplayDpi.Of(this) / 96d));
+        Label recovery = new() { Dock = DockStyle.Bottom, Height = (int)Math.Round(58d * DisplayDpi.Of(this) / 96d), Padding = new Padding((int)Math.Round(8d * DisplayDpi.Of(this) / 96d)) };
+        Panel actions = new() { Dock = DockStyle.Bottom, Height = (int)Math.Round(50d * DisplayDpi.Of(this) / 96d) };
+        Button copy = new() { Text = UiText.T("Copy all incidents"), Left = (int)Math.Round(8d * DisplayDpi.Of(this) / 96d), Top = (int)Math.Round(10d * DisplayDpi.Of(this) / 96d), Width = (int)Math.Round(150d * DisplayDpi.Of(this) / 96d) };
         copy.Click += (_, _) => Clipboard.SetText(text.Text);
-        Button retry = new() { Text = UiText.T("Retry session save"), Left = copy.Right + (int)Math.Round(8d * DeviceDpi / 96d), Top = (int)Math.Round(10d * DeviceDpi / 96d), Width = (int)Math.Round(150d * DeviceDpi / 96d) };
+        Button retry = new() { Text = UiText.T("Retry session save"), Left = copy.Right + (int)Math.Round(8d * DisplayDpi.Of(this) / 96d), Top = (int)Math.Round(10d * DisplayDpi.Of(this) / 96d), Width = (int)Math.Round(150d * DisplayDpi.Of(this) / 96d) };
         retry.Click += async (_, _) =>
         {
             retry.Enabled = false;
@@ -95,9 +95,9 @@ internal sealed partial class MainForm
         using Form dialog = new();
         dialog.Text = "Sessions";
         dialog.StartPosition = FormStartPosition.CenterParent;
-        dialog.Width = (int)(920 * DeviceDpi / 96d); dialog.Height = (int)(590 * DeviceDpi / 96d);
+        dialog.Width = (int)(920 * DisplayDpi.Of(this) / 96d); dialog.Height = (int)(590 * DisplayDpi.Of(this) / 96d);
         ListBox list = new() { Dock = DockStyle.Fill };
-        Panel side = new() { Dock = DockStyle.Right, Width = (int)Math.Round(195d * DeviceDpi / 96d), Padding = new Padding((int)Math.Round(10d * DeviceDpi / 96d)) };
+        Panel side = new() { Dock = DockStyle.Right, Width = (int)Math.Round(195d * DisplayDpi.Of(this) / 96d), Padding = new Padding((int)Math.Round(10d * DisplayDpi.Of(this) / 96d)) };
         TextBox name = new() { Dock = DockStyle.Top };
         Label details = new() { Dock = DockStyle.Top, Height = Font.Height * 5, Text = "Eight most recent saved sessions" };
         void Reload() { list.Items.Clear(); list.Items.AddRange(NamedSessions.List()); }

@@ -1,3 +1,4 @@
+global using ConfirmationObject = FindOrbGui.MpcNamedObject;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Encodings.Web;

@@ -1,4 +1,3 @@
-using OrbFit.Core;
 using System;
 using System.Collections.Concurrent;
 using System.Drawing;

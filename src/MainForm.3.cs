@@ -1,6 +1,4 @@
 using FindOrbGui;
-using OrbitWorkbench.Chart;
-using OrbitWorkbench.Gaia;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 

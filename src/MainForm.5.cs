@@ -37,7 +37,7 @@ sealed partial class MainForm:Form{
    // The prior fit.bin is passed as a seed only if it still exists and its hash matches the stored
    // FitHash, so a file replaced or altered since the last fit is never reused. The hash travels
    // with the path so the core can check it as well.
-   if(reuse){var priorRun=Path.Combine(previous.Fit.RunDirectory,"fit.bin");if(File.Exists(priorRun)&&FitSolutionCache.Hash(priorRun)==previous.FitHash)options=options with{Environment=new Dictionary<string,string>(options.Environment){["GUI_FIT_SEED"]=priorRun,["GUI_FIT_SEED_SHA256"]=previous.FitHash}};}
+   if(reuse){var priorRun=Path.Combine(previous.Fit.RunDirectory,"fit.bin");if(File.Exists(priorRun)&&FitSolutionCache.Hash(priorRun)==previous.FitHash)options=options with{Environment=new Dictionary<string,string>(options.Environment.ToDictionary(p => p.Key, p => p.Value)){["GUI_FIT_SEED"]=priorRun,["GUI_FIT_SEED_SHA256"]=previous.FitHash}};}
    AppLog.Write("CALC-START",$"Input={currentFile}; action={action}; ephemeris={withEphemeris}; extraSteps={extraFullSteps}; settings={string.Join("; ",options.Environment.Select(pair=>pair.Key+"="+pair.Value))}");
    var calculated=CalculationOverride==null ? await CoreService.CalculateAsync(currentFile,options) : await CalculationOverride(currentFile,options);
    // The object may have been edited or switched while awaiting, which bumps objectRevision. A
@@ -101,7 +101,7 @@ sealed partial class MainForm:Form{
   foreach(var note in StationDataManager.ReadDescriptions())if(rowStations.Contains(note.Key))stationNotes[note.Key]=note.Value;
   // Notes written by the core in this run's residuals are applied after the shared descriptions,
   // so they replace those for the same station.
-  var notes=new Dictionary<string,string>(StationDetails.ReadRunNotes(residualText),StringComparer.OrdinalIgnoreCase);StationDetails.CompleteMissingTelescopes(notes);
+  var notes=StationDetails.ReadRunNotes(residualText).ToDictionary(p=>p.Key,p=>p.Value,StringComparer.OrdinalIgnoreCase);StationDetails.CompleteMissingTelescopes(notes);
   foreach(var note in notes)if(rowStations.Contains(note.Key))stationNotes[note.Key]=note.Value;
   // Every station that appears in the rows gets an entry, so selection, colouring and the station
   // list never miss a code.

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
-using StarCatalogNet;
 
 namespace FindOrbGui;
 
@@ -53,8 +52,8 @@ internal sealed partial class MainForm : Form
         CaptureDisplayBounds(this);
         // The handle may not exist yet; DeviceDpi is applied once it is created, or right away if
         // it already is.
-        HandleCreated += (_, _) => ApplyDisplayDpi(DeviceDpi);
-        if (IsHandleCreated) ApplyDisplayDpi(DeviceDpi);
+        HandleCreated += (_, _) => ApplyDisplayDpi(DisplayDpi.Of(this));
+        if (IsHandleCreated) ApplyDisplayDpi(DisplayDpi.Of(this));
     }
     private void CaptureDisplayBounds(Control parent)
     {

@@ -34,7 +34,7 @@ sealed partial class MainForm:Form{
                 // Each run gets its own folder under a new GUID, so overlapping or repeated runs
                 // never share an epoch file.
                 string dir=Path.Combine(AppPaths.Home,"work","orbit-time",Guid.NewGuid().ToString("N"));Directory.CreateDirectory(dir);string epochFile=Path.Combine(dir,"epoch.txt");File.WriteAllText(epochFile,date.ToString("R",CultureInfo.InvariantCulture));
-                var env=new Dictionary<string,string>(state.FitOptions.Environment){["GUI_ACTION"]="",["GUI_ELEMENT_CENTER"]="0",["GUI_ELEMENT_EPOCH_FILE"]=epochFile,["GUI_ELEMENT_TIMESCALE"]="UTC",["GUI_ORBIT_STATES"]="1",["GUI_INTERACTIVE_EPOCH"]="1",["GUI_ORBIT_MARKER_ONLY"]="1"};
+                var env=new Dictionary<string,string>(state.FitOptions.Environment.ToDictionary(p => p.Key, p => p.Value)){["GUI_ACTION"]="",["GUI_ELEMENT_CENTER"]="0",["GUI_ELEMENT_EPOCH_FILE"]=epochFile,["GUI_ELEMENT_TIMESCALE"]="UTC",["GUI_ORBIT_STATES"]="1",["GUI_INTERACTIVE_EPOCH"]="1",["GUI_ORBIT_MARKER_ONLY"]="1"};
                 // The run only propagates the fitted state: no extra full steps and no ephemeris
                 // station. Publishing the token lets RequestOrbitEpoch cancel exactly this run.
                 var epochOptions=UseAppliedFit(state.FitOptions with{Environment=env,ExtraFullSteps=0,EphemerisStation=null},state.Fit);using var token=new CancellationTokenSource();orbitEpochCancellation=token;CalculationResult result;

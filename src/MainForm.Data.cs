@@ -134,7 +134,7 @@ internal sealed partial class MainForm
                         CalculationOptions originalOptions = UseAppliedFit(Options(0, false, ""), state.Fit);
                         originalOptions = originalOptions with
                         {
-                            Environment = new(originalOptions.Environment)
+                            Environment = new Dictionary<string,string>(originalOptions.Environment.ToDictionary(p => p.Key, p => p.Value))
                             {
                                 ["GUI_FIT_DISABLE"] = "1"
                             }
@@ -223,7 +223,7 @@ internal sealed partial class MainForm
                         var elementOptions = UseAppliedFit(Options(0, false, ""), state.Fit);
                         elementOptions = elementOptions with
                         {
-                            Environment = new(elementOptions.Environment)
+                            Environment = new Dictionary<string,string>(elementOptions.Environment.ToDictionary(p => p.Key, p => p.Value))
                             {
                                 ["GUI_ELEMENT_EPOCH_FILE"] = epochFile,
                                 ["GUI_ELEMENT_TIMESCALE"] = plan.Scale,
@@ -392,7 +392,7 @@ internal sealed partial class MainForm
     {
         Excluded = null,
         SigmaOverrides = null,
-        Environment = new(options.Environment)
+        Environment = new Dictionary<string,string>(options.Environment.ToDictionary(p => p.Key, p => p.Value))
         {
             ["GUI_FIT_READ"] = Path.Combine(fitted.RunDirectory, "fit.bin")
         }

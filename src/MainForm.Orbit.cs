@@ -93,7 +93,7 @@ sealed partial class MainForm
         horizonView.LoadTerrainAsync(ActiveObject?.EphemerisOptions);
     }
 
-    private void RefreshHorizon(Orbit.Core.CalculationResult? result)
+    private void RefreshHorizon(CalculationResult? result)
     {
         if (horizonButton is not null)
         {
@@ -107,7 +107,7 @@ sealed partial class MainForm
     {
         Screen screen = Screen.FromControl(this);
         int reserveRight = objectWindow is { IsDisposed: false } && !objectWindow.IsPinned ? objectWindow.Width : 0;
-        Rectangle bounds = OrbitWorkbench.WindowGeometry.Maximized(screen.Bounds, screen.WorkingArea, reserveRight);
+        Rectangle bounds = WindowGeometry.Maximized(screen.Bounds, screen.WorkingArea, reserveRight);
         if (MaximizedBounds != bounds) MaximizedBounds = bounds;
     }
 
@@ -135,7 +135,7 @@ sealed partial class MainForm
     }
 
     internal bool EnableElementPrefetch { get; set; }
-    internal Func<string, Orbit.Core.CalculationOptions, Task<Orbit.Core.CalculationResult>>? CalculationOverride { get; set; }
+    internal Func<string, CalculationOptions, Task<CalculationResult>>? CalculationOverride { get; set; }
 
     private ObjectViewState? ActiveObject => activeObjectKey.Length > 0 ? objectViews.GetValueOrDefault(activeObjectKey) : null;
 
@@ -193,7 +193,7 @@ sealed partial class MainForm
                 if (savedSession.Window is { } window) {
                     // Restore clamps the saved rectangle onto the screens that are currently
                     // attached, so a window saved on a removed monitor still appears.
-                    Rectangle restored = OrbitWorkbench.WindowGeometry.Restore(
+                    Rectangle restored = WindowGeometry.Restore(
                         new Rectangle(window.X, window.Y, window.Width, window.Height),
                         Screen.AllScreens.Select(s => s.WorkingArea).ToArray());
                     StartPosition = FormStartPosition.Manual;

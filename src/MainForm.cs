@@ -233,7 +233,7 @@ sealed partial class MainForm : Form
                 var encounterOptions = UseAppliedFit(Options(), state.Fit);
                 encounterOptions = encounterOptions with
                 {
-                    Environment = new Dictionary<string, string>(encounterOptions.Environment)
+                    Environment = new Dictionary<string,string>(encounterOptions.Environment.ToDictionary(p => p.Key, p => p.Value))
                     {
                         ["GUI_ENCOUNTER_PREVIEW_PATH"] = preview,
                         ["GUI_ENCOUNTER_START"] = encounterStart.ToString("R", System.Globalization.CultureInfo.InvariantCulture),

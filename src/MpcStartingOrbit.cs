@@ -62,7 +62,7 @@ static class MpcStartingOrbit
             // A declared length is checked early, but the loop below enforces the same limit when
             // the header is absent or understated.
             if (response.Content.Headers.ContentLength > 2000000) throw new InvalidDataException("MPC starting-orbit response is unexpectedly large.");
-            await using var stream = await response.Content.ReadAsStreamAsync(deadline.Token);
+            using var stream = await response.Content.ReadAsStreamAsync(deadline.Token);
             using var memory = new MemoryStream();
             var buffer = new byte[16 * 1024]; int read;
             while ((read = await stream.ReadAsync(buffer, deadline.Token)) > 0)

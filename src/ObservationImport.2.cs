@@ -78,7 +78,7 @@ internal sealed class PasteObjectDialog : Form {
             MinimumSize = new Size(Math.Min(MinimumSize.Width, area.Width), Math.Min(MinimumSize.Height, area.Height));
             // Restore receives the work area so the dialog is placed against the screen it is
             // shown on.
-            Bounds = WindowGeometry.Restore(Bounds, area);
+            Bounds = WindowGeometry.Restore(Bounds, new[] { area });
             AdjustExplanationHeight();
             input.Focus(); input.SelectionStart = input.TextLength; input.SelectionLength = 0;
         };
@@ -125,7 +125,7 @@ internal sealed class PasteObjectDialog : Form {
 
     private void ShowFailure(Exception error, string operation) {
         AppLog.Error("PASTE-OBJECT", error);
-        UiFailure failure = UserFailures.Record(error, operation,
+        FailureNotice failure = UserFailures.Record(error, operation,
             "The current object is unchanged. Correct the text or retry the clipboard operation.");
         feedback.Text = failure.Inline;
         tips.SetToolTip(feedback, feedback.Text);

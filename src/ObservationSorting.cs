@@ -81,7 +81,7 @@ internal static class ObservationSorting
             {
                 // The PA column is 8 wide; the other residual columns are 11 wide in angular mode
                 // and 15 otherwise. Each column is followed by one separating space.
-                int width = i == 6 ? 8 : mode == UnitMode.Angular ? 11 : 15;
+                int width = i == 6 ? 8 : mode == UnitMode.Automatic ? 11 : 15;
                 // Each residual column's Sort index is its position i in labels, which matches
                 // fields 0–6 in Order, so the flags in visible must follow that same order.
                 columns.Add(new(position + 1, width, i, labels[i], "Click to sort ascending; click again for descending. Values keep their units and full internal precision."));

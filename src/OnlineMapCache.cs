@@ -44,7 +44,7 @@ internal static class OnlineMapCache
             // A declared length over the limit is rejected before any body is read. A missing or
             // zero length is left to ReadBoundedAsync.
             if (response.Content.Headers.ContentLength is > 0 and var announced && announced > maximumLength) throw new InvalidDataException("Online map response exceeds its size limit.");
-            await using var stream = await response.Content.ReadAsStreamAsync(deadline.Token);
+            using var stream = await response.Content.ReadAsStreamAsync(deadline.Token);
             var bytes = await ReadBoundedAsync(stream, maximumLength, deadline.Token, progress, response.Content.Headers.ContentLength);
             if (bytes.Length == 0 || bytes.Length > maximumLength) throw new InvalidDataException("Online map response has an invalid size.");
             ValidateContent(bytes, extension);

@@ -1,3 +1,4 @@
+global using OrbitPoint = FindOrbGui.DiagnosticVector;
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text.Json;

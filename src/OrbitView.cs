@@ -63,7 +63,7 @@ sealed class OrbitView : Control
     void LayoutOrbitAdditions()
     {
         // Layout sizes are in 96-DPI pixels scaled to the control's DPI; at 144 DPI D(44) is 66.
-        double scale = DeviceDpi / 96.0;
+        double scale = DisplayDpi.Of(this) / 96.0;
         int D(int value) => (int)Math.Round(value * scale);
         // Lay the compact view action buttons out from the right edge.
         int right = Width - D(81);

@@ -88,18 +88,18 @@ internal static class OriginalGui
             // files use the copy beside the executable when one exists, and otherwise the one in
             // the data directory.
             ReadOnlyInputSnapshot.Stage(name is "ObsCodes.htm" or "ObsCodesF.html" or "rovers.txt" or "details.txt" or "scopes.txt" or "progcode.txt"
-                ? StationDataManager.Resource(name) : File.Exists(sourceFile) ? sourceFile : file, Path.Combine(folder, name), verify: false);
+                ? StationDataManager.Resource(name) : File.Exists(sourceFile) ? sourceFile : file, Path.Combine(folder, name));
         }
-        ReadOnlyInputSnapshot.Stage(executable, Path.Combine(folder, Path.GetFileName(executable)), verify: false);
+        ReadOnlyInputSnapshot.Stage(executable, Path.Combine(folder, Path.GetFileName(executable)));
         foreach (string library in Directory.EnumerateFiles(source, "*.dll"))
-            ReadOnlyInputSnapshot.Stage(library, Path.Combine(folder, Path.GetFileName(library)), verify: false);
+            ReadOnlyInputSnapshot.Stage(library, Path.Combine(folder, Path.GetFileName(library)));
         // Adds reference resources that the data directory did not supply, without replacing any
         // already staged.
         foreach (string reference in new[] { "ObsCodes.htm", "ObsCodesF.html", "rovers.txt" })
         {
             string resource = StationDataManager.Resource(reference);
             if (File.Exists(resource) && !File.Exists(Path.Combine(folder, reference)))
-                ReadOnlyInputSnapshot.Stage(resource, Path.Combine(folder, reference), verify: false);
+                ReadOnlyInputSnapshot.Stage(resource, Path.Combine(folder, reference));
         }
         string dat = Path.Combine(source, "environ.dat"), def = Path.Combine(source, "environ.def");
         // environ.dat beside the executable wins, then environ.def beside it, then the staged
@@ -109,7 +109,7 @@ internal static class OriginalGui
         // The JPL entry is appended last, so the working copy always holds exactly one, pointing
         // at the given file.
         File.WriteAllLines(Path.Combine(folder, "environ.dat"), environment.Append("JPL_FILENAME=" + jpl), Encoding.Latin1);
-        ReadOnlyInputSnapshot.Stage(input, Path.Combine(folder, "observations.obs"), verify: false);
+        ReadOnlyInputSnapshot.Stage(input, Path.Combine(folder, "observations.obs"));
         File.WriteAllText(Path.Combine(folder, "launch.json"), JsonSerializer.Serialize(new { ExecutablePath = executable, InputPath = Path.Combine(folder, "observations.obs"), Snapshot = DateTimeOffset.Now, Release = "my_find_orbit" }));
         return folder;
     }

@@ -165,7 +165,7 @@ internal sealed class ObjectSelectionWindow : Form {
         AutoScaleMode = AutoScaleMode.None;
         Text = "Objects"; Width = 180; ShowInTaskbar = false; ControlBox = false; FormBorderStyle = FormBorderStyle.SizableToolWindow;
         Shown += (_, _) => { if (Owner is { } host) Follow(host); };
-        DpiChanged += (_, _) => BeginInvoke(() => { if (Owner is { } host) Follow(host); });
+        DisplayDpi.WhenChanged(this, () => BeginInvoke(() => { if (Owner is { } host) Follow(host); }));
         Controls.Add(objects);
         Controls.Add(heading);
         var listMenu = new UiContextMenu();
@@ -182,7 +182,7 @@ internal sealed class ObjectSelectionWindow : Form {
         var refresh = new Button { Dock = DockStyle.Bottom, Text = "Refresh NEOCP / PCCP", Height = 28 };
         Controls.Add(refresh);
         refresh.Click += (_, _) => RefreshRequested?.Invoke(this, EventArgs.Empty);
-        objects.SelectedIndexChanged += (_, _) => { if (!loading) { if (ConfirmationMode && SelectedConfirmation is { } c) heading.Text = $"{c.DisplayList} ({objects.Items.Count})\nClick: load observations"; SelectionChanged?.Invoke(this, EventArgs.Empty); } };
+        objects.SelectedIndexChanged += (_, _) => { if (!loading) { if (ConfirmationMode && SelectedConfirmation is { } c) heading.Text = $"{c.Category} ({objects.Items.Count})\nClick: load observations"; SelectionChanged?.Invoke(this, EventArgs.Empty); } };
         // A plain click on an item raises SelectionChanged even when the selection stays the same,
         // so the same object can be reloaded.
         objects.MouseClick += (_, e) => { if (!loading && !ConfirmationMode && e.Button == MouseButtons.Left && objects.IndexFromPoint(e.Location) >= 0) SelectionChanged?.Invoke(this, EventArgs.Empty); };
@@ -235,7 +235,7 @@ internal sealed class ObjectSelectionWindow : Form {
         } finally { objects.EndUpdate(); loading = false; }
     }
     static string ListTitle(IReadOnlyList<ConfirmationObject> entries) {
-        var lists = entries.Select(e => e.DisplayList).Distinct(StringComparer.Ordinal).ToArray();
+        var lists = entries.Select(e => e.Category).Distinct(StringComparer.Ordinal).ToArray();
         return lists.Length == 1 ? lists[0] : "NEOCP / PCCP";
     }
     public void SetSelection(IEnumerable<int> indexes) { if (ConfirmationMode) return; loading = true; objects.BeginUpdate(); try { objects.ClearSelected(); foreach (int index in indexes) if (index >= 0 && index < objects.Items.Count) objects.SetSelected(index, true); } finally { objects.EndUpdate(); loading = false; } }
@@ -244,7 +244,7 @@ internal sealed class ObjectSelectionWindow : Form {
         loading = true;
         try {
             objects.SelectedIndex = objects.Items.Cast<object>().ToList().FindIndex(item => item is ConfirmationObject o && o.Designation == designation);
-            if (SelectedConfirmation is { } selected) heading.Text = $"{selected.DisplayList} ({objects.Items.Count})\nClick: load observations";
+            if (SelectedConfirmation is { } selected) heading.Text = $"{selected.Category} ({objects.Items.Count})\nClick: load observations";
         } finally { loading = false; }
     }
     public void Follow(Form owner, bool makeRoom = false) {
@@ -255,7 +255,7 @@ internal sealed class ObjectSelectionWindow : Form {
         try {
             // A pinned window scales with the main form's layout DPI. A floating one scales with
             // the owner's device DPI. Example: 144 DPI gives a scale of 1.5 and a width of 270.
-            double scale = (IsPinned && owner is MainForm pinnedMain ? pinnedMain.LayoutDpi : owner.DeviceDpi) / 96.0;
+            double scale = (IsPinned && owner is MainForm pinnedMain ? pinnedMain.LayoutDpi : DisplayDpi.Of(owner)) / 96.0;
             Width = (int)Math.Round(180 * scale);
             heading.Height = Math.Max((int)Math.Round(44 * scale), (int)Math.Ceiling(heading.Font.Height * 2 + 8 * scale));
             foreach (Button button in Controls.OfType<Button>()) button.Height = (int)Math.Round(28 * scale);

@@ -42,9 +42,8 @@ internal static class PseudoMpec
         text.AppendLine().AppendLine("Observer details:");
         var residualPath =
             Path.Combine(result.RunDirectory, "residual.txt");
-        var runNotes = new Dictionary<string, string>(
-            StationDetails.ReadRunNotes(File.Exists(residualPath)
-                ? File.ReadAllText(residualPath) : ""),
+        var runNotes = StationDetails.ReadRunNotes(File.Exists(residualPath)
+                ? File.ReadAllText(residualPath) : "").ToDictionary(p => p.Key, p => p.Value,
             StringComparer.OrdinalIgnoreCase);
         StationDetails.CompleteMissingTelescopes(runNotes);
         // Station codes come from columns 78 to 80 and from the rows, without duplicates

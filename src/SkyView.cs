@@ -48,7 +48,7 @@ internal sealed class SkyView : Control
             return settings.TryGetValue(key, out string? text) && int.TryParse(text, out int value) ? value : fallback;
         }
 
-        restoredView = new Dictionary<string, string>(settings);
+        restoredView = settings.ToDictionary(p => p.Key, p => p.Value);
         // A non-numeric, infinite or missing value means automatic. Finite values are clamped to
         // −2…21, the same range ChangeMagnitude keeps.
         manualMagnitude = settings.TryGetValue("sky.limit", out string? limit)

@@ -30,7 +30,7 @@ internal static class UiText
     private static readonly List<(Regex Match, string Prefix, string[] Target, string[] Keys)> Templates =
         Catalog.Where(pair => pair.Key.Contains("{0}")).Select(pair =>
         {
-            var keys = Regex.Matches(pair.Key, "\\{\\d+\\}").Select(m => m.Value).Distinct().ToArray();
+            var keys = Regex.Matches(pair.Key, "\\{\\d+\\}").Cast<Match>().Select(m => m.Value).Distinct().ToArray();
             string pattern = Regex.Escape(pair.Key);
             foreach (string key in keys) pattern = pattern.Replace(Regex.Escape(key), "(?<p" + key[1..^1] + ">.*?)");
             // The literal text before the first brace is kept as a prefix so most templates are

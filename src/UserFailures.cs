@@ -317,7 +317,7 @@ internal static class UserFailures
         // Unlike the framework's EnsureSuccessStatusCode, this keeps the status code and attaches
         // the feature and a query-free address.
         if (response.IsSuccessStatusCode) return;
-        throw Context(new HttpRequestException(
+        throw Context(HttpRequestException.Create(
             $"HTTP {(int)response.StatusCode} ({HttpMeaning(response.StatusCode)}).", null, response.StatusCode),
             feature, address);
     }

@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace FindOrbGui;
+sealed record WindowPlacement(int X, int Y, int Width, int Height);
 sealed record DesktopSession
 {
 	readonly int schema = 1;
@@ -14,7 +15,7 @@ sealed record DesktopSession
 	readonly Dictionary<string,SavedControl> controls = new();
 	readonly Dictionary<string,string> layout = new(), viewSettings = new();
 	readonly ObjectViewState[] objects = [];
-	readonly WindowPlacement window;
+	readonly WindowPlacement? window;
 	readonly string observerZone = "";
 	readonly double?elevation, latitude, longitude;
 	public int Schema { get => schema; init => schema = value; }
@@ -27,7 +28,7 @@ sealed record DesktopSession
 	public Dictionary<string,string> Layout { get => layout; init => layout = value; }
 	public Dictionary<string,string> ViewSettings { get => viewSettings; init => viewSettings = value; }
 	public ObjectViewState[] Objects { get => objects; init => objects = value; }
-	public WindowPlacement Window { get => window; init => window = value; }
+	public WindowPlacement? Window { get => window; init => window = value; }
 	public string ObserverZone { get => observerZone; init => observerZone = value; }
 	public double?Elevation { get => elevation; init => elevation = value; }
 	public double?Latitude { get => latitude; init => latitude = value; }
