@@ -55,6 +55,7 @@ internal sealed class ActivityStatus : Label {
 			Invalidate();
 		};
 	}
+	public IDisposable Run(string description, bool showProgress = true) => Work(description);
 	public IDisposable Work(string description) {
 		Text = description;
 		// Only the first nested operation captures the idle font and colour and starts the clock;

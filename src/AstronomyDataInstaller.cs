@@ -10,12 +10,12 @@ using System.Threading.Tasks;
 
 namespace FindOrbGui {
 internal static class AstronomyDataInstaller {
-    public static readonly AstronomyDataItem[] Items = new[] {
+    public static readonly AstronomyDataItem[] Items = ServiceEndpoints.DataItems(new[] {
         new AstronomyDataItem("JPL DE430", "linux_p1550p2650.430", "Planet and Moon positions (required)", "https://ssd.jpl.nasa.gov/ftp/eph/planets/Linux/de430/linux_p1550p2650.430", 102_272_352,102_272_352,"0DEB23CA9269496FCBAB9F84BEC9F3F090E263BFB99C62428B212790721DE126"),
         new AstronomyDataItem("BC-405", "asteroid_ephemeris.txt", "300 asteroid perturbers (optional)", "https://drive.usercontent.google.com/download?id=BC405_FILE_ID_PLACEHOLDER&export=download&confirm=t", 130_938_464,130_938_464,"1C69403509E104C90F381830C0F828A2F7C034E0F055FA0798DE6BCA6221DD37"),
         new AstronomyDataItem("EFCC18", "bias.dat", "Catalogue debiasing (optional)", "https://ssd.jpl.nasa.gov/ftp/ssd/debias/debias_2018.tgz", 9_852_628,37_161_151,"EF6A50830BB83D8B1161E7ACB391EED988EA9708E9FBCCCC0C834DA6109476E3","288132CEFEA7F1BDF0989782DB1173948DD7DFEF7DA31910BE90B16B73CFEA6C"),
         new AstronomyDataItem("JPL DE441", "linux_m13000p17000.441", "Long-range planet and Moon positions (optional; about 2.6GiB)", "https://ssd.jpl.nasa.gov/ftp/eph/planets/Linux/de441/linux_m13000p17000.441", 2_788_676_624,2_788_676_624,"476096486DEF4E41BFCEB29AA27F50784DA0BCE318902BCF7B88CAAD058CD4DA"),
-        new AstronomyDataItem("JPL SB441-N16", "sb441-n16.bsp", "Long-range16-body asteroid model (optional; differs from300-body BC-405)", "https://ssd.jpl.nasa.gov/ftp/eph/small_bodies/asteroids_de441/sb441-n16.bsp", 645_727_232,645_727_232,"919D612CE3C72A78FC7158F9120156542D0F21E6B8B052E4C1339C759747FD90") };
+        new AstronomyDataItem("JPL SB441-N16", "sb441-n16.bsp", "Long-range16-body asteroid model (optional; differs from300-body BC-405)", "https://ssd.jpl.nasa.gov/ftp/eph/small_bodies/asteroids_de441/sb441-n16.bsp", 645_727_232,645_727_232,"919D612CE3C72A78FC7158F9120156542D0F21E6B8B052E4C1339C759747FD90") });
     private static readonly SemaphoreSlim InstallGate = new(1, 1);
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<CancellationTokenSource,byte> Preparations = new();
     private static long preparationSequence;
@@ -128,7 +128,7 @@ internal static class AstronomyDataInstaller {
         // Progress totals count download bytes, so an archive counts its compressed size, not the
         // extracted size.
         var total=items.Sum(item=>item.DownloadBytes); long completed=0;int installed=0;var watch=Stopwatch.StartNew();var lastProgress=TimeSpan.Zero;
-        using HttpClient client=new(new HttpClientHandler{AutomaticDecompression=DecompressionMethods.None}){Timeout=TimeSpan.FromMinutes(30)};
+        using HttpClient client=new(ServiceEndpoints.Handler(new HttpClientHandler{AutomaticDecompression=DecompressionMethods.None})){Timeout=TimeSpan.FromMinutes(30)};
         client.DefaultRequestHeaders.UserAgent.ParseAdd("OrbitWorkbench/0.1.10");
         foreach(var item in items) {
             const int bufferSize=131_072;

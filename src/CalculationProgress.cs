@@ -2,7 +2,10 @@ namespace FindOrbGui;
 
 /// <summary>Latest explicit calculation phase in the active route or job.</summary>
 internal sealed record CalculationProgressMessage(
-    Guid Route, long? Job, string Text, string Details);
+    Guid Route, long? Job, string Text, string Details, string Path = "", DateTime LastWriteUtc = default, int? ArgumentCount = null)
+{
+    public string Message => Text;
+}
 
 internal static class CalculationProgress
 {
@@ -28,8 +31,8 @@ internal static class CalculationProgress
     /// <summary>
     /// Details default to the text when none is given.
     /// </summary>
-    internal static void Report(string text, string? details = null) =>
-        Changed?.Invoke(new(Route, CalculationJobs.CurrentId, text, details ?? text));
+    internal static void Report(string text, string? details = null, string path = "", DateTime lastWriteUtc = default) =>
+        Changed?.Invoke(new(Route, CalculationJobs.CurrentId, text, details ?? text, path, lastWriteUtc));
 
     private sealed class Scope(Guid? previous) : IDisposable
     {

@@ -47,6 +47,7 @@ static class ControlHelp
         ["▾"] = "Expand this section and restore its controls or results. The neighbouring sections adjust to the available window space.",
         ["All astronomy data installed"] = "All selected astronomy data packages have been verified and are already installed. No download is necessary. Close returns to the workspace."
     };
+    internal static string Describe(string key) => Descriptions[key];
     internal static bool IsInteractive(Control c) =>
         c is ButtonBase or TextBoxBase or ComboBox or NumericUpDown or DateTimePicker
             or AstronomicalDatePicker or MonthCalendar or TrackBar or ListBox;

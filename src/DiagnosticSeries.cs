@@ -13,6 +13,19 @@ internal sealed class DiagnosticSeries {
 	/// </summary>
 	private static System.Collections.Generic.IEnumerable<double[]> Rows(string path) => !System.IO.File.Exists(path) ? System.Array.Empty<double[]>() : System.IO.File.ReadLines(path).Skip(1).Where(line=>line.Length>0).Select(line=>line.Split(',').Select(value=>double.TryParse(value,System.Globalization.NumberStyles.Float,System.Globalization.CultureInfo.InvariantCulture,out double parsed)?parsed:double.NaN).ToArray());
 	/// <summary>
+	/// Refills the tables from a run folder, keyed by the element-series epoch; orbit-states.csv is
+	/// keyed by its TT column when the series is in TT. Covariance rows hold the epoch and 36
+	/// row-major values.
+	/// </summary>
+	internal void Load(string dir,bool epochsAreTt){
+		Clear();
+		foreach(double[] row in Rows(System.IO.Path.Combine(dir,"element-dynamics.csv")))Dynamics[row[0]]=row;
+		foreach(double[] row in Rows(System.IO.Path.Combine(dir,"orbit-states.csv")))States[row[epochsAreTt?1:0]]=row.Skip(2).Take(6).ToArray();
+		foreach(double[] row in Rows(System.IO.Path.Combine(dir,"element-state-covariance.csv")).Where(row=>row.Length>=37))Covariances[row[0]]=Matrix(row);
+		foreach(double[] row in Rows(System.IO.Path.Combine(dir,"element-covariance.csv")).Where(row=>row.Length>=37))ElementCovariances[row[0]]=Matrix(row);
+	}
+	private static double[,] Matrix(double[] row){double[,] result=new double[6,6]; for(int index=0;index<36;index++)result[index/6,index%6]=row[1+index]; return result;}
+	/// <summary>
 	/// Each row holds one leading value then 13 columns per body, so body 3 covers indices 27..39.
 	/// Bodies outside 1..10 or unknown epochs give null.
 	/// </summary>

@@ -59,6 +59,13 @@ internal static class ElementPropagationCache
    return manifest?.Key==key&&Files.All(name=>manifest.Hashes.TryGetValue(name,out string? hash)&&File.Exists(Path.Combine(run,name))&&FitSolutionCache.Hash(Path.Combine(run,name))==hash)?run:null;
   }catch(Exception ex)when(ex is IOException||ex is UnauthorizedAccessException||ex is JsonException){AppLog.Error("ELEMENT-CACHE chat=my_find_orbit",ex);return null;}
  }
+ internal static string? FindCompatible(string key)
+ {
+  // Run folders are named yyyyMMdd-HHmmss-fff-xxxxxx, so descending names walk the newest run first.
+  string runs=Path.Combine(AppPaths.Home,"work","runs");
+  if(!Directory.Exists(runs))return null;
+  return Directory.EnumerateDirectories(runs).OrderByDescending(run=>Path.GetFileName(run),StringComparer.Ordinal).Select(run=>ValidDirectory(Path.Combine(run,Tables[0]),key)).FirstOrDefault(run=>run!=null);
+ }
  internal static double[] Missing(string? directory,IEnumerable<double> epochs)
  {
   // A null directory means nothing is cached, so every requested epoch is returned.

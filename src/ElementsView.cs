@@ -371,6 +371,57 @@ internal sealed class ElementsView : Control
 
     internal PreciseAxis LastAxis { get; private set; }
 
+    public ElementsView()
+    {
+        DoubleBuffered = true;
+        ResizeRedraw = true;
+        BackColor = Color.White;
+        // The selectors exist before the Initialize methods, which attach tooltips to tabs 11–16.
+        for (int i = 0; i < selectors.Length; i++)
+        {
+            int index = i;
+            selectors[i] = new Button { Text = Names[i], Margin = new Padding(0, 0, 2, 0) };
+            selectors[i].Click += (_, _) => { distanceMode = false; CurrentElement = index; };
+            if (i < 11) tips.SetToolTip(selectors[i], ElementExplanation(i));
+        }
+        elementTabs.Controls.AddRange(selectors);
+        CurrentElement = 0;
+        errors.Location = new Point(7, Font.Height + 10);
+        errorRange.Location = new Point(errors.Right + 6, errors.Top);
+        // LayoutTools sizes the tool row to the view's width and its wrapped height, so it does not
+        // size itself to one unwrapped row.
+        rangeTools.Left = 7; rangeTools.AutoSize = false;
+        var applyRange = new Button { Text = "Apply", Width = 60, Height = 24 };
+        rangeTools.Controls.AddRange(new Control[] { rangeStart, rangeEnd, applyRange, autoRange, sigmaLimit, propagateLimit });
+        InitializeCenterChoice();
+        InitializeAdditionalCurves();
+        Controls.AddRange(new Control[] { elementTabs, errors, errorRange, rangeTools, stopNotice });
+        InitializeDiagnostics();
+        InitializeScatter();
+        InitializeComputationPulse();
+        UpdateCenterCaption();
+        UpdateInfluentialBodies();
+        errors.Click += ToggleErrors;
+        errorRange.CheckedChanged += ErrorRangeChanged;
+        applyRange.Click += ApplyRangeClick;
+        // AutoCheck is off, so the click toggles the box; CheckedChanged then requests the range.
+        autoRange.Click += (_, _) => autoRange.Checked = !autoRange.Checked;
+        autoRange.CheckedChanged += AutoRangeChanged;
+        sigmaLimit.Validated += SigmaLimitChanged;
+        propagateLimit.Click += PropagateLimitClick;
+        Click += FocusOnClick;
+        DoubleClick += ResetViewportRequested;
+        MouseDown += StartDrag;
+        MouseUp += EndDrag;
+        MouseMove += DragTime;
+        MouseMove += ShowHoverTip;
+        MouseLeave += HideHoverTip;
+        MouseWheel += ZoomTime;
+        Resize += ToolsResized;
+        FontChanged += ToolsChanged;
+        Layout += ToolsLayout;
+    }
+
     private void LayoutTools()
     {
         // Re-entrancy guard. Setting bounds here raises the layout and resize events that call

@@ -295,7 +295,7 @@ sealed class EncountersView : UserControl
         widthButton.Text = UiText.F("{0} widths", UiText.T("Reset") + "/" + UiText.T("Optimize")); columnsButton.Text = UiText.T("Columns"); allWithinInfluence.Text = UiText.T("Force all influences");
         widthButton.AccessibleName = HoverText.EncReset; widthButton.AccessibleDescription = HoverText.EncReset; columnsButton.AccessibleName = HoverText.EncYears; columnsButton.AccessibleDescription = HoverText.EncYears; allWithinInfluence.AccessibleName = HoverText.EncForce; allWithinInfluence.AccessibleDescription = HoverText.EncForce; influence.AccessibleName = HoverText.EncOutput; influence.AccessibleDescription = HoverText.EncOutput;
         Label startLabel = ControlMetrics.Label($"{UiText.T("Start UTC")}:"), endLabel = ControlMetrics.Label($"{UiText.T("End UTC")}:");
-        RunButton.FlatStyle = FlatStyle.Flat; EphemerisRangeButton.Text = "Ephemeris range";
+        RunButton.FlatStyle = FlatStyle.Flat; RunButton.Text = "Calculate"; EphemerisRangeButton.Text = "Ephemeris range";
         RunButton.Width = ControlMetrics.Dpi(130, this); EphemerisRangeButton.Width = ControlMetrics.Dpi(94, this);
         RunButton.Click += new(RunClick);
         EphemerisRangeButton.Click += new(EphemerisRangeClick);

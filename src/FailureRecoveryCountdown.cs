@@ -11,6 +11,9 @@ internal sealed class FailureRecoveryCountdown
     private readonly Func<double> seconds;
     private double since;
     private string identity = "";
+    /// <summary>The session save and saved-file identity this countdown started from.</summary>
+    internal long Revision { get; init; }
+    internal string Fingerprint { get; init; } = "";
 
     internal FailureRecoveryCountdown(Func<double>? clock = null)
     {

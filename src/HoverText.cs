@@ -4,6 +4,24 @@ namespace FindOrbGui;
 
 static class HoverText{
 	internal const int MaximumColumns=80;
+	internal const string Selection="Body of each closest approach. Click a row to select it; Ctrl and Shift select several rows for copying or export. Click a header to sort.";
+	internal const string EncountersStart="UTC time of the minimum distance to the body within the search interval.";
+	internal static string EncounterColumn(string name)=>name switch{
+		"Distance"=>"Minimum distance between the object and the body. The unit button switches between AU, km, miles and light-seconds.",
+		"Relative speed (km/s)"=>"Speed of the object relative to the body at the minimum, in km/s.",
+		"Interval boundary"=>"Yes when the minimum lies at the start or end of the search interval; extend the interval to find the true minimum.",
+		"1σ time (hh:mm:ss)"=>"Formal linear 1σ uncertainty of the minimum time. No time uncertainty is assigned to an interval boundary.",
+		"1σ distance"=>"Formal linear 1σ uncertainty of the minimum distance. Large formal errors may be nonlinear and are not guaranteed confidence bounds.",
+		"1σ speed (km/s)"=>"Formal linear 1σ uncertainty of the relative speed, in km/s.",
+		"Influence (%)"=>"Differential gravitational acceleration of the body as a percentage of the Sun's acceleration at the minimum. Not shown for the Sun.",
+		_=>name};
+	internal static string EncounterInput(string field)=>ControlHelp.Describe(char.ToUpperInvariant(field[0])+field[1..]);
+	internal static string EncReset=>ControlHelp.Describe("Optimal width / Reset");
+	internal static string EncYears=>ControlHelp.Describe("Columns…");
+	internal static string EncRange=>ControlHelp.Describe("Ephemeris interval");
+	internal const string EncForce="List every minimum of a body whose gravitational influence reaches the threshold, instead of one closest approach per body. Changing it recalculates the encounters.";
+	internal const string EncOutput="Gravitational influence threshold in percent of the Sun's acceleration (default 1). While all influences are forced, a new value recalculates the encounters.";
+	internal const string EncCalculate="Calculate the closest approaches to the Sun, planets, Pluto and Moon between the start and end UTC.";
 	internal static string Format(string? text){
 		if(string.IsNullOrEmpty(text))return"";var lines=new List<string>();
 		foreach(string paragraph in text.Replace("\r\n","\n").Replace('\r','\n').Split('\n')){var current=new StringBuilder() ;int currentColumns=0;

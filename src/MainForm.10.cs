@@ -31,7 +31,7 @@ internal sealed partial class MainForm : Form
         if(orbitView.ObservationFirstUtc is { } first) add("First observation", ElementEpochPlan.Julian(first));
         if(orbitView.ObservationLastUtc is { } last) add("Last observation", ElementEpochPlan.Julian(last));
         var calendar = new ToolStripMenuItem(FindOrbGui.UiText.T("Calendar / clock…"));
-        calendar.Click += (_,_) => { if(AstronomicalDatePicker.Choose(this, new(current()), showTime: true, out var selected)) choose(selected.Julian); };
+        calendar.Click += (_,_) => { if(AstronomicalDatePicker.Choose(this, new(current()), clock: true, out var selected)) choose(selected.Julian); };
         menu.Items.Add(calendar);
         ToolStripItem pending = menu.Items.Add(FindOrbGui.UiText.T("Computing solar events…"));
         pending.Enabled = false;
@@ -55,7 +55,7 @@ internal sealed partial class MainForm : Form
                 var prepared = await PrepareCalculationDataAsync(new CalculationOptions(provider, new Dictionary<string, string>()), CancellationToken.None);
                 // The cached PVGIS elevation is reused only when it was fetched for exactly this
                 // latitude and longitude; otherwise the terrain service is queried.
-                double height = await (pvgisElevation is double h && pvgisLatitude == lat && pvgisLongitude == lon ? Task.FromResult(h) : TerrainHorizon.GetElevationAsync(lat, lon));
+                double height = await (pvgisElevation is double h && pvgisLatitude == lat && pvgisLongitude == lon ? Task.FromResult(h) : TerrainHorizon.GetElevationAsync(lat, lon, CancellationToken.None));
                 // The solar calculation runs off the UI thread; the menu is updated only after
                 // returning to it.
                 var events = await Task.Run(() => SolarTimeEvents.CalculateJulian(startUtc, endUtc, lat, lon, height, prepared.JplFile));

@@ -92,9 +92,8 @@ internal sealed partial class MainForm : Form
             // is merged with the current source.
             var combined = objectDocument is null
                 ? snapshot
-                : await Task.Run(() =>MpcObservations
-                    .CombineIndependentSources(objectDocument.Source, snapshot));
-            var loaded = await Task.Run(() => ObservationObjects.Load(combined));
+                : await Task.Run(() => objectDocument.Append(snapshot));
+            var loaded = await Task.Run(() => ObservationObjects.Read(combined));
             var selected = loaded.Objects.Select((o, i) => (o, i))
                 .Where(p => previouslySelected.Contains(p.o.Key)).Select(p => p.i).ToArray();
             // Falls back to the first object when none of the previously selected keys survive the

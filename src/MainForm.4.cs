@@ -308,7 +308,7 @@ internal sealed partial class MainForm
             string hash = await Task.Run(() => FitSolutionCache.Hash(snapshot));
             // The first object is selected before the workspace switches, so the activation below
             // has a defined object to show.
-            document.Select(0);
+            document.Select([0]);
             CaptureWorkspace();
             // The revision bump and the cleared delay and timer let pending work from the previous
             // object detect that it is stale.
@@ -429,7 +429,7 @@ internal sealed partial class MainForm
     /// Index 1 means the clock value is already UTC, index 2 uses the chosen observer zone, and any
     /// other index uses the machine's local zone.
     /// </summary>
-    private double SelectedEphemerisJulian(bool end) => EphemerisTiming.ToUtcJulian(
+    private double SelectedEphemerisJulian(bool end = false) => EphemerisTiming.ToUtcJulian(
         end ? ephemEndCalendar : ephemCalendar, end ? ephemEndClock : ephemClock,
         ephemTimeZone.SelectedIndex == 1,
         ephemTimeZone.SelectedIndex == 2 ? observerTimeZone : TimeZoneInfo.Local);

@@ -20,7 +20,7 @@ sealed partial class MainForm:Form{
   // Progress messages are shared, so only those carrying this run's route are applied.
   // acceptProgress is cleared in the finally block, before the handler is detached, so a late
   // message cannot touch the status after the run ends.
-  using var route=CalculationProgress.Begin(out var progressRoute);using var operation=status.Work($"Calculating… core capacity {CalculationWorkers.MaximumWorkers}/{Environment.ProcessorCount} workers");var acceptProgress=true;Action<CalculationProgressMessage> onProgress=message=>{if(acceptProgress&&ReferenceEquals(message.Route,progressRoute))CalculationProgress.Apply(status,message);};CalculationProgress.Changed+=onProgress;try{
+  using var route=CalculationProgress.Begin(out var progressRoute);using var operation=status.Work($"Calculating… core capacity {CalculationWorkers.MaximumWorkers}/{Environment.ProcessorCount} workers");var acceptProgress=true;Action<CalculationProgressMessage> onProgress=message=>HandleBusyCalculationProgress(progressRoute,acceptProgress,message);;CalculationProgress.Changed+=onProgress;try{
    // The snapshot takes current exclusions and sigma overrides, so the core sees edits made since
    // the file was loaded.
    if(objectDocument!=null)currentFile=objectDocument.Snapshot(excluded,sigmaOverrides);
@@ -108,6 +108,7 @@ sealed partial class MainForm:Form{
   foreach(var code in rows.Select(row=>row.Station).Where(code=>code.Length>0).Distinct())stationNotes.TryAdd(code,$"({code}) No station notes were supplied by the source core.");
   MergeSelectedStationHeaders();
   MpecStationHistory.Enrich(stationNotes);
+  allStations.Clear();allStations.AddRange(stationNotes.Keys.Select(code=>new StationEntry(code)));
   scatterView.SetStationNames(stationNotes.ToDictionary(pair=>pair.Key,pair=>pair.Value.Split(new[]{'\r','\n'},StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()??"Station "+pair.Key));
   // Colours are assigned only for stations that have notes, and after notes are complete. Each
   // colour depends only on its code.
@@ -124,7 +125,7 @@ sealed partial class MainForm:Form{
  /// channels by 0.94 until relative luminance (sRGB linearised) is at most 0.18. For example, pure
  /// sector 0 at hue 0 gives (171,7,7), luminance about 0.09, so it is kept unchanged.
  /// </summary>
- static Color StationColor(string code){uint hash=2166136261;foreach(var character in code){hash^=character;hash*=16777619;}double hue=(hash%360)/60.0,chroma=.64,second=chroma*(1-Math.Abs(hue%2-1));var(red,green,blue)=(int)hue%6 switch{0 =>(chroma,second,0.0),1 =>(second,chroma,0.0),2 =>(0.0,chroma,second),3 =>(0.0,second,chroma),4 =>(second,0.0,chroma),_ =>(chroma,0.0,second)};int r=(int)((red+.03)*255),g=(int)((green+.03)*255),b=(int)((blue+.03)*255);double Linear(int component){double value=component/255.0;return value<=.04045 ? value/12.92 : Math.Pow((value+.055)/1.055,2.4);}while(.2126*Linear(r)+.7152*Linear(g)+.0722*Linear(b)>.18){r=(int)(r*.94);g=(int)(g*.94);b=(int)(b*.94);}return Color.FromArgb(r,g,b);}
+ static Color StationColor(string code){uint hash=2166136261;foreach(var character in code){hash^=character;hash*=16777619;}double hue=(hash%360)/60.0,chroma=.64,second=chroma*(1-Math.Abs(hue%2-1));var(red,green,blue)=((int)hue%6) switch{0 =>(chroma,second,0.0),1 =>(second,chroma,0.0),2 =>(0.0,chroma,second),3 =>(0.0,second,chroma),4 =>(second,0.0,chroma),_ =>(chroma,0.0,second)};int r=(int)((red+.03)*255),g=(int)((green+.03)*255),b=(int)((blue+.03)*255);double Linear(int component){double value=component/255.0;return value<=.04045 ? value/12.92 : Math.Pow((value+.055)/1.055,2.4);}while(.2126*Linear(r)+.7152*Linear(g)+.0722*Linear(b)>.18){r=(int)(r*.94);g=(int)(g*.94);b=(int)(b*.94);}return Color.FromArgb(r,g,b);}
  void SelectStationFromObservation(){var index=observations.SelectedIndex;if(index>=0&&index<displayRows.Count)SelectStation(displayRows[index].Station);}
  void SelectStation(string code){if(!stationNotes.ContainsKey(code))return;selectedStation=code;RefreshSelectedStation();AppLog.Write("STATION",code);}
  void RefreshSelectedStation(){if(ShowCombinedStationNotes())return;

@@ -113,7 +113,7 @@ internal sealed partial class MainForm : Form
         // new bounds.
         ResizeLayout();
         UpdateMaximizedBounds();
-        objectWindow?.Follow(this, activate: false);
+        objectWindow?.Follow(this);
         foreach (var view in new Control[] { orbitView, scatterView, skyView, elementsView, horizonView })
             view.Invalidate();
         AppLog.Write("DISPLAY-DPI",$"dpi={displayDpi}; bounds={Bounds}; client={ClientSize}; monitor={Screen.FromControl(this).DeviceName}");

@@ -25,7 +25,7 @@ namespace FindOrbGui
         {
             left.Controls.Add(messagesLink);
             messagesLink.Font = new Font(Font, FontStyle.Bold);
-            messagesLink.LinkClicked += (_, _) => ShowErrorMessages();
+            messagesLink.LinkClicked += (_, _) => ShowFailureDialog();
             UserFailures.Changed += RefreshMessages;
             // UserFailures.Changed is a shared event. Unsubscribing on close keeps it from calling
             // into a closed form and from holding the form alive.
@@ -319,10 +319,9 @@ namespace FindOrbGui
             string title = objectDocument.SelectedNames + " (" + objectDocument.SelectedMeasurements.Count + ")";
             // The arrays and dictionary are copied so later edits to the live object view cannot
             // change the remembered snapshot.
-            DesktopSession copy = snapshot with { };
-            copy.Objects = ActiveObject is { } state
+            DesktopSession copy = snapshot with { Objects = ActiveObject is { } state
                 ? new[] { state with { Excluded = state.Excluded.ToArray(), Sigmas = new Dictionary<string, double>(state.Sigmas), SelectedRows = state.SelectedRows.ToArray() } }
-                : Array.Empty<ObjectViewState>();
+                : Array.Empty<ObjectViewState>() };
             objectHistory[activeObjectKey] = new(activeObjectKey, title, copy);
             // This works like browser history. A visit to a different object drops every forward
             // entry and becomes the newest. Revisiting the current object adds nothing.

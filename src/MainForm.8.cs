@@ -193,11 +193,11 @@ sealed partial class MainForm:Form{
     }
     TimeZoneInfo EphemerisDisplayZone=>ephemTimeZone.SelectedIndex==1?TimeZoneInfo.Utc:ephemTimeZone.SelectedIndex==0?TimeZoneInfo.Local:observerTimeZone;
     void InitializeTimeMenus(){
-        foreach(Control picker in orbitView.TimeInputs)AttachAstronomicalTimeMenu(picker,()=>orbitView.TargetJulian,date=>orbitView.ChooseTargetJulian(date),()=>TimeZoneInfo.Utc);
-        AttachAstronomicalTimeMenu(ephemClock,()=>EphemerisTiming.Combine(ephemCalendar,ephemClock).Julian,date=>ephemCalendar.JulianValue=ephemClock.JulianValue=date,()=>EphemerisDisplayZone);
-        AttachAstronomicalTimeMenu(ephemEndClock,()=>EphemerisTiming.Combine(ephemEndCalendar,ephemEndClock).Julian,date=>ephemEndCalendar.JulianValue=ephemEndClock.JulianValue=date,()=>EphemerisDisplayZone);
-        AttachAstronomicalTimeMenu(encountersView.StartUtc,()=>encountersView.StartUtc.JulianValue,date=>encountersView.StartUtc.JulianValue=date,()=>TimeZoneInfo.Utc);
-        AttachAstronomicalTimeMenu(encountersView.EndUtc,()=>encountersView.EndUtc.JulianValue,date=>encountersView.EndUtc.JulianValue=date,()=>TimeZoneInfo.Utc);
+        foreach(Control picker in orbitView.TimeInputs)AttachObservationMenu(picker,()=>orbitView.TargetJulian,date=>orbitView.ChooseTargetJulian(date),()=>TimeZoneInfo.Utc);
+        AttachObservationMenu(ephemClock,()=>EphemerisTiming.Combine(ephemCalendar,ephemClock).Julian,date=>ephemCalendar.JulianValue=ephemClock.JulianValue=date,()=>EphemerisDisplayZone);
+        AttachObservationMenu(ephemEndClock,()=>EphemerisTiming.Combine(ephemEndCalendar,ephemEndClock).Julian,date=>ephemEndCalendar.JulianValue=ephemEndClock.JulianValue=date,()=>EphemerisDisplayZone);
+        AttachObservationMenu(encountersView.StartUtc,()=>encountersView.StartUtc.JulianValue,date=>encountersView.StartUtc.JulianValue=date,()=>TimeZoneInfo.Utc);
+        AttachObservationMenu(encountersView.EndUtc,()=>encountersView.EndUtc.JulianValue,date=>encountersView.EndUtc.JulianValue=date,()=>TimeZoneInfo.Utc);
     }
     void AttachTimeMenu(Control control,Func<DateTime> current,Action<DateTime> choose,Func<TimeZoneInfo> zone){
         long request=0;var menu=new UiContextMenu{};

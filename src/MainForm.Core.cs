@@ -362,7 +362,7 @@ internal sealed partial class MainForm
         foreach (var format in new[] { "CSV", "TXT", "JSON", "XML", "ODS", "XLS" })
             export.DropDownItems.Add(format, null, (_, _) => Export(format));
         file.DropDownItems.Add(export);
-        file.DropDownItems.Add("Sessions…", null, (_, _) => ShowSessionManager());
+        file.DropDownItems.Add("Sessions…", null, (_, _) => ManageNamedSessions());
         file.DropDownItems.Add("Exit", null, (_, _) => Close());
 
         var view = new ToolStripMenuItem("View");
@@ -393,7 +393,7 @@ internal sealed partial class MainForm
         var help = new ToolStripMenuItem("Help");
         help.DropDownItems.Add("Help", null, (_, _) => ShowHelp());
         help.DropDownItems.Add("About", null, (_, _) => ShowAbout());
-        help.DropDownItems.Add("Messages…", null, (_, _) => ShowErrorMessages());
+        help.DropDownItems.Add("Messages…", null, (_, _) => ShowFailureDialog());
 
         menu.Items.AddRange(new ToolStripItem[] { file, view, help });
         Controls.Add(menu);

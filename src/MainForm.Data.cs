@@ -245,7 +245,7 @@ internal sealed partial class MainForm
                         if (File.ReadLines(csv).Skip(1).Count() != missing.Length)
                             throw new InvalidDataException("Element propagation did not complete every requested epoch.");
                         WorkspacePhase("Merging and verifying completed Elements and covariance…");
-                        await Task.Run(() => ElementPropagationCache.Complete(cacheKey, previousSeries, series.RunDirectory, plan));
+                        await Task.Run(() => ElementPropagationCache.Complete(previousSeries, series.RunDirectory, cacheKey));
                         state.SeriesUncertaintyHash = FitSolutionCache.Hash(Path.Combine(series.RunDirectory, "element-position-uncertainty.csv"));
                         state.SeriesPath = csv;
                         state.SeriesKey = seriesKey;

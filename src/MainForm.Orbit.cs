@@ -429,13 +429,13 @@ sealed partial class MainForm
         };
         // While maximized, the normal bounds are saved, so restoring does not produce a
         // non-maximized window that fills the screen.
-        session.Window = WindowState == FormWindowState.Maximized ? new(RestoreBounds.X, RestoreBounds.Y, RestoreBounds.Width, RestoreBounds.Height) :
-            new(Left, Top, Width, Height);
-        session.ObserverZone = observerTimeZone.Id;
-        session.Elevation = pvgisElevation;
-        session.Latitude = pvgisLatitude;
-        session.Longitude = pvgisLongitude;
-        RememberHistory(session, push: false);
+        session = session with { Window = WindowState == FormWindowState.Maximized ? new(RestoreBounds.X, RestoreBounds.Y, RestoreBounds.Width, RestoreBounds.Height) :
+            new(Left, Top, Width, Height),
+        ObserverZone = observerTimeZone.Id,
+        Elevation = pvgisElevation,
+        Latitude = pvgisLatitude,
+        Longitude = pvgisLongitude };
+        RememberHistory(session, visit: false);
         return session;
     }
 

@@ -311,7 +311,7 @@ sealed partial class MainForm : Form
         {
             DateTime now = DateTime.UtcNow;
             menu.Items.Clear();
-            menu.Items.Add(Tx("time.now_utc"), null, (_, _) => choose(new AstronomicalDate(now).Julian));
+            menu.Items.Add(Tx("time.now_utc"), null, (_, _) => choose(AstronomicalDate.FromDateTime(now).Julian));
             var selected = getZone();
             string zoneLabel = selected.Id == TimeZoneInfo.Local.Id
                 ? Tx("time.computer")
@@ -345,7 +345,7 @@ sealed partial class MainForm : Form
                         // The value is copied into a local so each click handler keeps its own
                         // time.
                         DateTime value = planetTime.Value;
-                        child.Click += (_, _) => choose(new AstronomicalDate(value).Julian);
+                        child.Click += (_, _) => choose(AstronomicalDate.FromDateTime(value).Julian);
                     }
                 }, TaskScheduler.FromCurrentSynchronizationContext()),
                 CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion,
@@ -363,7 +363,7 @@ sealed partial class MainForm : Form
         // messages from reaching a route that is already closed, and the handler is unsubscribed
         // in the same finally block.
         bool acceptProgress = true;
-        void ProgressSink(CalculationProgressMessage value) { if (acceptProgress) route.Publish(value); }
+        void ProgressSink(CalculationProgressMessage value) { HandleCalculationProgress(route, acceptProgress, value); }
         CalculationProgress.Changed += ProgressSink;
         try { return await AstronomyDataInstaller.PrepareAsync(options, cancellation); }
         finally { acceptProgress = false; CalculationProgress.Changed -= ProgressSink; }

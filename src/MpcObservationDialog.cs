@@ -25,6 +25,11 @@ internal sealed class MpcObservationDialog : Form
         ClientSize = new Size(460, 400);
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MinimizeBox = MaximizeBox = false;
+        designation = new TextBox { Left = 12, Top = 35, Width = 323 };
+        nameMatches = new ListBox { Left = 12, Top = 117, Width = 436, Height = 87, IntegralHeight = false };
+        current = new ComboBox { Left = 12, Top = 230, Width = 315, DropDownStyle = ComboBoxStyle.DropDownList };
+        status = new ActivityStatus { Left = 12, Top = 264, Width = 436, AutoSize = false };
+        help = new UiToolTip { AutoPopDelay = 30000 };
 
         Controls.Add(new Label { Text = "Object number, normal/packed designation or name:", Left = 12, Top = 12, Width = 436 });
         Controls.Add(designation);

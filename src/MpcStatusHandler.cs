@@ -11,7 +11,7 @@ namespace FindOrbGui;
 /// </summary>
 internal sealed class MpcStatusHandler : DelegatingHandler
 {
-    internal MpcStatusHandler() : base(new HttpClientHandler()) { }
+    internal MpcStatusHandler() : base(ServiceEndpoints.Handler()) { }
     internal MpcStatusHandler(HttpMessageHandler inner) : base(inner) { }
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)

@@ -7,7 +7,7 @@ namespace FindOrbGui;
 
 internal static class OnlineMapCache
 {
-    private static readonly HttpClient Client = new() { Timeout = TimeSpan.FromSeconds(30) };
+    private static readonly HttpClient Client = new(ServiceEndpoints.Handler()) { Timeout = TimeSpan.FromSeconds(30) };
     private static readonly SemaphoreSlim Gate = new(1, 1);
     private const long MaximumBytes = 512L * 1024 * 1024;
     // null uses the network

@@ -220,6 +220,20 @@ internal sealed class OriginalObservationsView : ObservationList
         // too.
         double average = TextRenderer.MeasureText("ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz", font, Size.Empty, TextFormatFlags.NoPadding).Width / 52.0;
         int[] scaled = [.. Stops.Select(s => (int)Math.Round(s * average / 4.0))];
+        // user32 and gdi32 exist only on Windows; elsewhere each tab column is drawn managed, at
+        // the first stop past the text before it, as TabbedTextOut places it.
+        if (!OperatingSystem.IsWindows())
+        {
+            int x = 0;
+            foreach (string part in entry.Text.Split('\t'))
+            {
+                TextRenderer.DrawText(e.Graphics, part, font, Rectangle.FromLTRB(e.Bounds.X + x, e.Bounds.Y, e.Bounds.Right, e.Bounds.Bottom), textColor, TextFormatFlags.NoPadding);
+                x += TextRenderer.MeasureText(part, font, Size.Empty, TextFormatFlags.NoPadding).Width;
+                x = scaled.Where(s => s > x).DefaultIfEmpty(x).First();
+            }
+            e.DrawFocusRectangle();
+            return;
+        }
         nint dc = e.Graphics.GetHdc();
         nint antialiased = font.ToHfont();
         nint previous = SelectObject(dc, antialiased);

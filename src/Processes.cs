@@ -280,8 +280,9 @@ internal sealed class ObjectSelectionWindow : Form {
             }
             SetBounds(owner.Left - Width, owner.Top, Width, owner.Height);
             // Corrects the placement using DWM's visible frame bounds, so the invisible borders of
-            // the two windows do not leave a gap or overlap between them.
-            if (Visible && IsHandleCreated && owner.IsHandleCreated && DwmGetWindowAttribute(owner.Handle, DwmExtendedFrameBounds, out Frame ownerFrame, Marshal.SizeOf<Frame>()) == 0 &&
+            // the two windows do not leave a gap or overlap between them. Without DWM (outside
+            // Windows) Bounds are the visible bounds, and the placement above already stands.
+            if (OperatingSystem.IsWindows() && Visible && IsHandleCreated && owner.IsHandleCreated && DwmGetWindowAttribute(owner.Handle, DwmExtendedFrameBounds, out Frame ownerFrame, Marshal.SizeOf<Frame>()) == 0 &&
                 DwmGetWindowAttribute(Handle, DwmExtendedFrameBounds, out Frame objectsFrame, Marshal.SizeOf<Frame>()) == 0)
                 SetBounds(Left + ownerFrame.Left - objectsFrame.Right, Top + ownerFrame.Top - objectsFrame.Top,
                     Width, Height + (ownerFrame.Bottom - ownerFrame.Top) - (objectsFrame.Bottom - objectsFrame.Top));

@@ -28,7 +28,7 @@ internal static class StarCatalogDownload
         // and keeps the final move on the same volume.
         string staging = target + ".installing-" + Guid.NewGuid().ToString("N");
         Directory.CreateDirectory(staging);
-        string archive = Path.Combine(staging, "ucac4.zip"); using var client = new HttpClient { Timeout = TimeSpan.FromHours(6) };
+        string archive = Path.Combine(staging, "ucac4.zip"); using var client = new HttpClient(ServiceEndpoints.Handler()) { Timeout = TimeSpan.FromHours(6) };
         var watch = System.Diagnostics.Stopwatch.StartNew(); long received = 0;
         using (var response = await client.GetAsync(UcacUrl, HttpCompletionOption.ResponseHeadersRead, token))
         {

@@ -132,6 +132,7 @@ internal static class UiText
         return text;
     }
 
+    internal static string F(string text, params object[] values) => AstronomyDataStatus.Format(text, values);
     internal static bool IsVariant(string text, string key) =>
         text == key || Catalog.TryGetValue(key, out string[]? values) && values.Contains(text);
     internal static string English(Control control) => Controls.TryGetValue(control, out Binding? binding) ? binding.Key : control.Text;

@@ -27,7 +27,7 @@ static class UpdatePolicy
             state = state with { Checked = today };
             try
             {
-                using HttpClient client = new() { Timeout = TimeSpan.FromSeconds(6) };
+                using HttpClient client = new(ServiceEndpoints.Handler()) { Timeout = TimeSpan.FromSeconds(6) };
                 var url = InstallationIdentity.UpdateUri(new(ProductUrl + "versions.json"), InstallationIdentity.Id);
                 using var response = await client.GetAsync(url);
                 UserFailures.EnsureSuccess(response, "Published version check", ProductUrl + "versions.json");

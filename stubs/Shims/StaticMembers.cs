@@ -1,7 +1,7 @@
-// Stand-ins for static members that .NET Framework 4.8 and the Polyfill package lack
-// (double/float.IsFinite, double.BitIncrement, Math.Log2/Asinh, Environment.TickCount64,
-// DateTime.UnixEpoch, nint.Zero, Array.Fill, HMACSHA256.HashData) and string.Replace with a
-// StringComparison, as C# 14 extensions.
+// Stand-ins for members that .NET Framework 4.8 and the Polyfill package lack (double/float.IsFinite,
+// double.BitIncrement, Math.Log2/Asinh, Environment.TickCount64, DateTime.UnixEpoch, nint.Zero,
+// Array.Fill, HMACSHA256.HashData, Task.IsCompletedSuccessfully, string.Replace with a
+// StringComparison), as C# 14 extensions.
 #if NETFRAMEWORK
 using System.Diagnostics;
 using System.Security.Cryptography;
@@ -75,6 +75,11 @@ internal static class StaticMemberShims
                 result.Append(text, start, found - start).Append(newValue);
             return result.Append(text, start, text.Length - start).ToString();
         }
+    }
+
+    extension(Task task)
+    {
+        public bool IsCompletedSuccessfully => task.Status == TaskStatus.RanToCompletion;
     }
 
     extension(HMACSHA256)

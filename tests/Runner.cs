@@ -1,0 +1,37 @@
+using System.Runtime.InteropServices;
+using System.Xml.Linq;
+
+namespace Tests;
+
+/// <summary>
+/// Own entry point: runs xunit in-process, prints "N passed, N failed, N skipped" from the result
+/// XML and leaves with _exit under Mono, whose shutdown can abort after xunit's watchdog.
+/// </summary>
+static class Runner
+{
+    [STAThread]
+    static int Main(string[] args)
+    {
+        string xml = Path.Combine(Path.GetTempPath(), $"tests-{Guid.NewGuid():N}.xml");
+        int rc = Xunit.Runner.InProc.SystemConsole.ConsoleRunner.Run([.. args, "-result-xml", xml]).GetAwaiter().GetResult();
+        int passed = 0, failed = 0, skipped = 0;
+        if (File.Exists(xml))
+        {
+            foreach (var assembly in XDocument.Load(xml).Descendants("assembly"))
+            {
+                int Count(string name) => int.TryParse((string?)assembly.Attribute(name), out int n) ? n : 0;
+                failed += Count("failed") + Count("errors");
+                skipped += Count("skipped");
+                passed += Count("passed");
+            }
+            File.Delete(xml);
+        }
+        Console.WriteLine($"{passed} passed, {failed} failed, {skipped} skipped");
+        Console.Out.Flush();
+        if (failed > 0 && rc == 0) rc = 1;
+        if (Type.GetType("Mono.Runtime") is not null) Exit(rc);
+        return rc;
+    }
+
+    [DllImport("libc", EntryPoint = "_exit")] static extern void Exit(int status);
+}
