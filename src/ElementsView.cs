@@ -388,9 +388,9 @@ internal sealed class ElementsView : Control
         CurrentElement = 0;
         errors.Location = new Point(7, Font.Height + 10);
         errorRange.Location = new Point(errors.Right + 6, errors.Top);
-        // LayoutTools sizes the tool row to the view's width and its wrapped height, so it does not
-        // size itself to one unwrapped row.
-        rangeTools.Left = 7; rangeTools.AutoSize = false;
+        // LayoutTools and PaintDiagnostics size the tool rows to the view's width and their wrapped
+        // height; sizing themselves to one unwrapped row would undo that on every layout.
+        rangeTools.Left = 7; rangeTools.AutoSize = diagnosticTools.AutoSize = false;
         var applyRange = new Button { Text = "Apply", Width = 60, Height = 24 };
         rangeTools.Controls.AddRange(new Control[] { rangeStart, rangeEnd, applyRange, autoRange, sigmaLimit, propagateLimit });
         InitializeCenterChoice();
@@ -419,7 +419,7 @@ internal sealed class ElementsView : Control
         MouseWheel += ZoomTime;
         Resize += ToolsResized;
         FontChanged += ToolsChanged;
-        Layout += ToolsLayout;
+        rangeTools.Layout += ToolsLayout;
     }
 
     private void LayoutTools()

@@ -12,6 +12,9 @@ static class Runner
     [STAThread]
     static int Main(string[] args)
     {
+        // Settings, runs and caches of the program under test go to a fresh folder.
+        if (Environment.GetEnvironmentVariable("ORBITWORKBENCH_HOME") is null)
+            Environment.SetEnvironmentVariable("ORBITWORKBENCH_HOME", Path.Combine(Path.GetTempPath(), "owb-tests-" + Guid.NewGuid().ToString("N")));
         string xml = Path.Combine(Path.GetTempPath(), $"tests-{Guid.NewGuid():N}.xml");
         int rc = Xunit.Runner.InProc.SystemConsole.ConsoleRunner.Run([.. args, "-result-xml", xml]).GetAwaiter().GetResult();
         int passed = 0, failed = 0, skipped = 0;
