@@ -68,7 +68,7 @@ internal static class ElementPresentation
 					// Parameters whose ratio is not numeric or is below the threshold stay plain.
 					if(parameter.Value.GetProperty("ratio").ValueKind!=JsonValueKind.Number || parameter.Value.GetProperty("ratio").GetDouble()<threshold)continue;
 					foreach(Match match in Regex.Matches(text.Text,ParameterPattern(parameter.Name))){
-						text.Select(match.Index,match.Length);using Font bold=new(text.Font,FontStyle.Bold);text.SelectionFont=bold;}
+						text.Select(match.Index,match.Length);text.SelectionFont=new(text.Font,FontStyle.Bold);}
 				}
 				// When the significance file exists it decides alone; element sigmas are not
 				// consulted.
@@ -83,7 +83,7 @@ internal static class ElementPresentation
 				// 0.1 passes threshold 3.
 				if(element.Value.TryGetDouble(out double base_) && sigma.TryGetDouble(out double sd) && sd>0 && Math.Abs(base_)>=threshold*sd)
 					foreach(Match match in Regex.Matches(text.Text,ParameterPattern(element.Name))){
-						text.Select(match.Index,match.Length);using Font bold=new(text.Font,FontStyle.Bold);text.SelectionFont=bold;}
+						text.Select(match.Index,match.Length);text.SelectionFont=new(text.Font,FontStyle.Bold);}
 			}
 			text.Select(0,0);
 		}
