@@ -1206,14 +1206,16 @@ foreach (var label in diagnosticTools.Controls.OfType<Label>())
     private void PaintDiagnostics(Graphics g)
     {
 		diagnosticPanels.Clear(); scatterHighlights.Clear(); scatterLegendBounds = RectangleF.Empty; scatterLegendEpochs = Array.Empty<double>();
-        diagnosticTools.SetBounds(7, stopNotice.Bottom + 2, Math.Max(1, Width - 14), Math.Max((int)(27 * DisplayDpi.Of(this) / 96f), Font.Height + 8));
         bool resonance = CurrentElement == 13;
         resonanceP.Visible = resonanceQ.Visible = resonanceK.Visible = nearestResonance.Visible = allResonancePlanets.Visible = resonance;
         foreach (var label in diagnosticTools.Controls.OfType<Label>()) label.Visible = label == diagnosticStereoLabel ? CurrentElement is >= 14 and <= 16 : resonance;
         diagnosticStereo.Visible = CurrentElement is >= 14 and <= 16; diagnosticBody.Visible = resonance || CurrentElement == 15;
 		diagnosticTools.Visible = resonance || CurrentElement is >= 14 and <= 16;
-        if (diagnosticTools.Visible) diagnosticTools.Height = Math.Max(diagnosticTools.Height,
-            diagnosticTools.GetPreferredSize(new Size(diagnosticTools.Width, 0)).Height);
+        // The final height is worked out before SetBounds: resizing twice per paint would start
+        // the next paint.
+        int toolsHeight = Math.Max((int)(27 * DisplayDpi.Of(this) / 96f), Font.Height + 8);
+        if (diagnosticTools.Visible) toolsHeight = Math.Max(toolsHeight, diagnosticTools.GetPreferredSize(new Size(Math.Max(1, Width - 14), 0)).Height);
+        diagnosticTools.SetBounds(7, stopNotice.Bottom + 2, Math.Max(1, Width - 14), toolsHeight);
         int top = diagnosticTools.Visible ? diagnosticTools.Bottom + Font.Height*2 : stopNotice.Bottom + Font.Height*2; int bottom = elementTabs.Top - Font.Height*2;
         RectangleF area = new(4, top, Math.Max(1, Width - 8), Math.Max(1, bottom - top));
         double[][] shown = ShownDiagnostics();
