@@ -96,6 +96,17 @@ internal sealed class CachesDialog : Form
                 e.Handled = true;
             }
         };
+        // Programmatic columns sort only when asked: a header click sorts by that column and a
+        // second click reverses it. The rows are compared here because Mono's grid never raises
+        // SortCompare; Bytes uses the exact byte count as above.
+        list.ColumnHeaderMouseClick += (_, e) =>
+        {
+            var header = list.Columns[e.ColumnIndex].HeaderCell;
+            int sign = header.SortGlyphDirection == SortOrder.Ascending ? -1 : 1;
+            list.Sort(Comparer<DataGridViewRow>.Create((a, b) => sign * (e.ColumnIndex == 3 ? ((CacheGroup)a.Tag!).Bytes.CompareTo(((CacheGroup)b.Tag!).Bytes) : Comparer<object>.Default.Compare(a.Cells[e.ColumnIndex].Value, b.Cells[e.ColumnIndex].Value))));
+            foreach (DataGridViewColumn column in list.Columns) column.HeaderCell.SortGlyphDirection = SortOrder.None;
+            header.SortGlyphDirection = sign > 0 ? SortOrder.Ascending : SortOrder.Descending;
+        };
         list.CellToolTipTextNeeded += (_, e) =>
         {
             if (e.RowIndex >= 0 && list.Rows[e.RowIndex].Tag is CacheGroup group)
