@@ -6,6 +6,7 @@ using Xunit;
 namespace Tests;
 
 /// <summary>Views reading what the core wrote: a fit, then an element series and encounter runs started as MainForm starts them.</summary>
+[Collection("Windows")]
 public class ViewTests
 {
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
@@ -95,7 +96,7 @@ public class ViewTests
         // The preview the core leaves at GUI_ENCOUNTER_PREVIEW_PATH reaches the view through the pump's timer.
         view.Clear();
         using (new EncounterPreviewPump(view, preview, () => true))
-            for (int wait = 0; wait < 40 && view.CurrentSourcePath != preview; wait++) { Application.DoEvents(); Thread.Sleep(50); }
+            for (int wait = 0; wait < 200 && view.CurrentSourcePath != preview; wait++) { Application.DoEvents(); Thread.Sleep(50); }
         Assert.Equal(preview, view.CurrentSourcePath);
         Assert.Empty(RefinedBPlane.Read(all));
         Assert.Empty(RefinedBPlane.Read(""));
