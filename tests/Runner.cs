@@ -15,8 +15,11 @@ static class Runner
         // Settings, runs and caches of the program under test go to a fresh folder.
         if (Environment.GetEnvironmentVariable("ORBITWORKBENCH_HOME") is null)
             Environment.SetEnvironmentVariable("ORBITWORKBENCH_HOME", Path.Combine(Path.GetTempPath(), "owb-tests-" + Guid.NewGuid().ToString("N")));
+        // Online services go to the stand-in on 127.0.0.1, set before any program class reads them.
         string xml = Path.Combine(Path.GetTempPath(), $"tests-{Guid.NewGuid():N}.xml");
-        int rc = Xunit.Runner.InProc.SystemConsole.ConsoleRunner.Run([.. args, "-result-xml", xml]).GetAwaiter().GetResult();
+        int rc;
+        try { StandIn.Start(); rc = Xunit.Runner.InProc.SystemConsole.ConsoleRunner.Run([.. args, "-result-xml", xml]).GetAwaiter().GetResult(); }
+        finally { StandIn.Stop(); }
         int passed = 0, failed = 0, skipped = 0;
         if (File.Exists(xml))
         {
