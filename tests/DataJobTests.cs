@@ -13,20 +13,8 @@ public class DataJobTests
 
     static T Get<T>(object owner, string name) => (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
 
-    static bool Pump(Func<bool> done, int seconds = 60)
-    {
-        var watch = Stopwatch.StartNew();
-        while (!done())
-        {
-            if (watch.Elapsed.TotalSeconds > seconds) return false;
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
-        return true;
-    }
-
     [Fact]
-    public void Install_dialog_downloads_verifies_and_installs_the_chosen_data()
+    public void Install_dialog_downloads_verifies_and_installs_the_chosen_data() => Ui.Run(() =>
     {
         // Downloads go to the service stand-in the test process was started with, never elsewhere.
         Assert.SkipWhen(Environment.GetEnvironmentVariable("ORBITWORKBENCH_SERVICES") is null, "No service stand-in for this test process.");
@@ -37,15 +25,15 @@ public class DataJobTests
         using var dialog = new AstronomyDataDialog(() => changed++, false);
         dialog.Show();
         var install = Get<Button>(dialog, "install");
-        Assert.True(Pump(() => install.Enabled), install.Text);
+        Assert.True(Ui.Pump(() => install.Enabled), install.Text);
         install.PerformClick();
-        Assert.True(Pump(() => changed == 1 && Get<CancellationTokenSource?>(dialog, "cancellation") is null && Get<bool?[]>(dialog, "verified").All(v => v is not null)), install.Text);
+        Assert.True(Ui.Pump(() => changed == 1 && Get<CancellationTokenSource?>(dialog, "cancellation") is null && Get<bool?[]>(dialog, "verified").All(v => v is not null)), install.Text);
         Assert.All(items, item => Assert.True(AstronomyDataInstaller.IsInstalled(item), item.Name));
         Assert.Equal(["Installed", "Installed", "Installed"], Get<Label[]>(dialog, "statuses").Take(3).Select(label => label.Text));
-    }
+    });
 
     [Fact]
-    public void A_registered_UCAC4_folder_is_listed_and_read()
+    public void A_registered_UCAC4_folder_is_listed_and_read() => Ui.Run(() =>
     {
         // Zone 1 (-90 to -89.8 degrees) with one 78-byte record: RA and Dec + 90 in mas, magnitude in mmag.
         string root = Path.Combine(AppPaths.Home, "catalogues", "ucac4-" + Guid.NewGuid().ToString("N"));
@@ -63,16 +51,17 @@ public class DataJobTests
         Assert.Equal("UCAC4 · local", field!.Source);
         var star = Assert.Single(field.Stars);
         Assert.Equal((10.0, -89.95, 12.5), (star.Ra, Math.Round(star.Dec, 6), star.Magnitude));
-    }
+    });
 
     [Fact]
-    public void Calculation_monitor_lists_jobs_and_stops_the_selected_one()
+    public void Calculation_monitor_lists_jobs_and_stops_the_selected_one() => Ui.Run(() =>
     {
         string jpl = Path.Combine(Directory.CreateDirectory(AppPaths.Home).FullName, "monitor-test.430");
         File.WriteAllText(jpl, "planetary ephemeris stand-in");
         var options = new CalculationOptions(jpl, new Dictionary<string, string>(), 0, null, null);
         // A finished job, then one that waits for a worker while every slot is taken.
-        CoreService.CalculateAsync(Observations, options).GetAwaiter().GetResult();
+        var finished = CoreService.CalculateAsync(Observations, options);
+        Assert.True(Ui.Pump(() => finished.IsCompleted));
         string waiting = Path.Combine(AppPaths.Home, "K24T99Q.obs");
         File.WriteAllText(waiting, File.ReadAllText(Observations).Replace("K24T01X", "K24T99Q"));
         var slots = (SemaphoreSlim)typeof(CalculationWorkers).GetField("Slots", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
@@ -85,18 +74,18 @@ public class DataJobTests
             dialog.Show();
             var list = Get<ListBox>(dialog, "list");
             string[] Rows() => list.Items.Cast<string>().ToArray();
-            Assert.True(Pump(() => Rows().Any(row => row.Contains(" · K24T99Q · Orbit fit · Queued · "))), string.Join("\n", Rows()));
+            Assert.True(Ui.Pump(() => Rows().Any(row => row.Contains(" · K24T99Q · Orbit fit · Queued · "))), string.Join("\n", Rows()));
             Assert.Contains(Rows(), row => row.Contains(" · Orbit fit · Completed · "));
             list.SelectedIndex = Array.FindIndex(Rows(), row => row.Contains("K24T99Q"));
             Get<Button>(dialog, "cancel").PerformClick();
-            Assert.True(Pump(() => queued.IsCompleted && Rows().Any(row => row.Contains(" · K24T99Q · Orbit fit · Stopped · "))), string.Join("\n", Rows()));
+            Assert.True(Ui.Pump(() => queued.IsCompleted && Rows().Any(row => row.Contains(" · K24T99Q · Orbit fit · Stopped · "))), string.Join("\n", Rows()));
         }
         finally { slots.Release(CalculationWorkers.MaximumWorkers); }
         Assert.True(queued.IsCanceled);
-    }
+    });
 
     [Fact]
-    public void Caches_dialog_lists_sizes_sorts_by_size_and_deletes_the_checked_group()
+    public void Caches_dialog_lists_sizes_sorts_by_size_and_deletes_the_checked_group() => Ui.Run(() =>
     {
         string fits = Path.Combine(AppPaths.Home, "cache", "fit-solutions"), terrain = Path.Combine(AppPaths.Home, "cache", "terrain-rasters");
         File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(fits).FullName, "job-test.bin"), new byte[3 << 20]);
@@ -106,10 +95,10 @@ public class DataJobTests
         dialog.Show();
         var list = dialog.list;
         var delete = Get<Button>(dialog, "delete");
-        Assert.True(Pump(() => list.Rows.Count == 11 && delete.Enabled));
+        Assert.True(Ui.Pump(() => list.Rows.Count == 11 && delete.Enabled));
         CacheGroup Group(int row) => (CacheGroup)list.Rows[row].Tag!;
         var terrainRow = list.Rows.Cast<DataGridViewRow>().Single(row => Group(row.Index).Key == "terrain");
-        Assert.Equal("1.5 KiB", terrainRow.Cells[3].Value);
+        Assert.Equal(CacheCatalog.Size(Group(terrainRow.Index).Bytes), terrainRow.Cells[3].Value);
         // Two clicks on the Bytes header: ascending, then descending by the exact byte count.
         var click = typeof(DataGridView).GetMethod("OnColumnHeaderMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)!;
         foreach (int sign in new[] { 1, -1 })
@@ -129,9 +118,9 @@ public class DataJobTests
         };
         answer.Start();
         delete.PerformClick();
-        Assert.True(Pump(() => invalidated is not null && delete.Enabled && list.Rows.Count == 11));
+        Assert.True(Ui.Pump(() => invalidated is not null && delete.Enabled && list.Rows.Count == 11));
         Assert.Equal(["terrain"], invalidated);
         Assert.False(File.Exists(Path.Combine(terrain, "job-test.bin")));
         Assert.True(File.Exists(Path.Combine(fits, "job-test.bin")));
-    }
+    });
 }

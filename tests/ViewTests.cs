@@ -38,6 +38,8 @@ public class ViewTests
     public async Task Elements_view_loads_a_core_series_and_draws_every_tab()
     {
         var (_, series, closest, _, _) = await Runs.Value;
+        Ui.Run(() =>
+        {
         using var view = new ElementsView { Size = new Size(900, 600) };
         view.Clear();
         view.LoadSeries(series);
@@ -50,6 +52,7 @@ public class ViewTests
         }
         double a = Csv(series)[0][2];
         Assert.InRange(a, view.LastAxis.Offset + view.LastAxis.Minimum, view.LastAxis.Offset + view.LastAxis.Maximum);
+        });
     }
 
     [Fact]
@@ -79,6 +82,8 @@ public class ViewTests
     public async Task Encounters_view_and_bplanes_read_the_core_results()
     {
         var (_, _, closest, all, preview) = await Runs.Value;
+        Ui.Run(() =>
+        {
         using var view = new EncountersView { AllWithinInfluence = false };
         view.Load(closest);
         Assert.Equal(Enumerable.Range(0, 11), view.Results.Select(r => r.Body).OrderBy(b => b));
@@ -96,10 +101,10 @@ public class ViewTests
         // The preview the core leaves at GUI_ENCOUNTER_PREVIEW_PATH reaches the view through the pump's timer.
         view.Clear();
         using (new EncounterPreviewPump(view, preview, () => true))
-            for (int wait = 0; wait < 200 && view.CurrentSourcePath != preview; wait++) { Application.DoEvents(); Thread.Sleep(50); }
-        Assert.Equal(preview, view.CurrentSourcePath);
+            Assert.True(Ui.Pump(() => view.CurrentSourcePath == preview, 10));
         Assert.Empty(RefinedBPlane.Read(all));
         Assert.Empty(RefinedBPlane.Read(""));
+        });
     }
 
     [Fact]
