@@ -166,5 +166,5 @@ sealed partial class MainForm:Form{
  /// <summary>
  /// The index into the language list assumes the combo box holds these six languages in this order.
  /// </summary>
- void ShowHelp(){var code=new[]{"en","de","fr","it","ru","es"}[language.SelectedIndex];var page=Path.Combine(AppPaths.Website,code,"help.html");if(File.Exists(page)){Process.Start(new ProcessStartInfo(page){UseShellExecute=true});AppLog.Write("HELP",page);}else Notice("The local product guide is missing: "+page,MessageBoxIcon.Information);}
+ void ShowHelp(){var code=new[]{"en","de","fr","it","ru","es"}[language.SelectedIndex];var page=Path.Combine(AppPaths.Website,code,"help.html");if(File.Exists(page)){ShellOpen.Start(new ProcessStartInfo(page){UseShellExecute=true});AppLog.Write("HELP",page);}else Notice("The local product guide is missing: "+page,MessageBoxIcon.Information);}
 }

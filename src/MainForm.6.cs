@@ -18,7 +18,7 @@ internal sealed partial class MainForm : Form
         {
             LinkLabel link = new() { Text = title + "  " + address, Left = 18, Top = top, Width = 590, Height = 25 };
             // Shell execution lets the system open the address with its default handler.
-            link.LinkClicked += (_, _) => Process.Start(new ProcessStartInfo(address) { UseShellExecute = true });
+            link.LinkClicked += (_, _) => ShellOpen.Start(new ProcessStartInfo(address) { UseShellExecute = true });
             dialog.Controls.Add(link);
             return link;
         }

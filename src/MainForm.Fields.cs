@@ -27,7 +27,7 @@ sealed partial class MainForm
     readonly Dictionary<Button, (int Column, int Columns)> rightButtonCells = [];
     Button? horizonButton, originalGuiButton, starChartButton, realSkyButton;
     readonly ActivityStatus status = new();
-    readonly LinkLabel messagesLink = new() { Visible = false, TextAlign = ContentAlignment.MiddleRight };
+    readonly LinkLabel messagesLink = new() { Visible = false };
     readonly UiToolTip tooltips = new() { AutoPopDelay = 30000 };
     readonly ToolStripMenuItem widthMenu = new("Fit font to output");
 

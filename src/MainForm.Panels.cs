@@ -56,7 +56,7 @@ internal sealed partial class MainForm
             ("Stop", (_, _) => RequestStop(), "Request cancellation of a running iterative method."),
             ("Exit", (_, _) => Close(), "Close OrbitWorkbench."),
             ("Report", (_, _) => OpenReport(), "Prepare a mail with a comment, current screenshot and detailed session log."),
-            ("Open log", (_, _) => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(AppLog.Path) { UseShellExecute = true }), "Open the current session log."),
+            ("Open log", (_, _) => ShellOpen.Start(new System.Diagnostics.ProcessStartInfo(AppLog.Path) { UseShellExecute = true }), "Open the current session log."),
             ("Stations", (_, _) => ShowStationsView(), "Show only stations present in the loaded observations, including excluded observations."),
             ("Pseudo-MPEC", (_, _) => ShowPseudoMpec(), "Open a copyable, savable and printable pseudo-MPEC for the current orbit."),
             ("Install astronomy data…", (_, _) => ShowDataInstaller(), "Download missing astronomy data directly from JPL and Project Pluto, extract the archive, and install the files automatically."),

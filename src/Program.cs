@@ -76,7 +76,7 @@ internal static class Program
                 form.Shown += (_, _) =>
                 {
                     Directory.CreateDirectory(DataProvenance.DirectoryPath);
-                    Process.Start(new ProcessStartInfo(DataProvenance.DirectoryPath) { UseShellExecute = true });
+                    ShellOpen.Start(new ProcessStartInfo(DataProvenance.DirectoryPath) { UseShellExecute = true });
                 };
             if (commandArgs.Contains("--about"))
                 form.Shown += (_, _) => typeof(MainForm).GetMethod("ShowAbout", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, null);

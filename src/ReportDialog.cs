@@ -70,7 +70,7 @@ internal sealed class ReportDialog : Form
                 Directory.CreateDirectory(Folder);
                 string path = Path.Combine(Folder, "screenshot-" + stamp + ".png");
                 using var bitmap = new Bitmap(control.Width, control.Height);
-                control.DrawToBitmap(bitmap, new Rectangle(Point.Empty, control.Size));
+                using (var graphics = Graphics.FromImage(bitmap)) graphics.CopyFromScreen(control.Location, Point.Empty, control.Size);
                 bitmap.Save(path, ImageFormat.Png);
                 screenshot = path;
             }
@@ -113,8 +113,8 @@ internal sealed class ReportDialog : Form
             string mail = "mailto:" + Uri.EscapeDataString(recipient.Text.Trim()) +
                 "?subject=" + Uri.EscapeDataString("OrbitWorkbench problem report " + stamp) +
                 "&body=" + Uri.EscapeDataString(body);
-            Process.Start(new ProcessStartInfo(mail) { UseShellExecute = true });
-            Process.Start(new ProcessStartInfo(Folder) { UseShellExecute = true });
+            ShellOpen.Start(new ProcessStartInfo(mail) { UseShellExecute = true });
+            ShellOpen.Start(new ProcessStartInfo(Folder) { UseShellExecute = true });
             AppLog.Write("REPORT", "Mail draft to " + recipient.Text.Trim() + "; attachments=" + string.Join(" | ", files));
             message.Text = "";
         }
