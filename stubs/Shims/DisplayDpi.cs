@@ -13,7 +13,9 @@ internal static class DisplayDpi
     internal static int Of(Control control)
     {
         if (!Mono) return Device(control);
-        using var graphics = control.CreateGraphics();
+        // The screen's graphics: a control's CreateGraphics would create its handle before its
+        // parent's, and Mono then leaves that window outside its parent, never shown.
+        using var graphics = Graphics.FromHwnd(IntPtr.Zero);
         return (int)Math.Round(graphics.DpiX);
     }
 
