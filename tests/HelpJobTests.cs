@@ -397,7 +397,7 @@ public class HelpJobTests
     // A stand-in for xdg-open on PATH, recording each address it is given in the returned file.
     static string Opener()
     {
-        string folder = Path.Combine(Path.GetTempPath(), "owb-opener");
+        string folder = Path.Combine(AppPaths.Home, "opener");
         string script = Path.Combine(folder, "xdg-open");
         Directory.CreateDirectory(folder);
         File.WriteAllText(script, "#!/bin/sh\necho \"$1\" >> \"$0.calls\"\n");
