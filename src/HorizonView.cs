@@ -498,7 +498,7 @@ internal sealed class HorizonView:Control {
     private void Align() {
         // The local-horizon button sits left of the window button, and the source button sits left
         // of that. Each is kept at least 6 pixels from the left edge on narrow controls.
-        localHorizon.SetBounds(Math.Max(6,windowButton.Left-localHorizon.Width-5),Math.Max(0,Height-63),localHorizon.Width,24);
+        localHorizon.SetBounds(Math.Max(6,windowButton.Left-localHorizon.Width-5),Math.Max(0,Height-63),localHorizon.Width,Math.Max(24,localHorizon.Height));
         terrainSourceButton.SetBounds(Math.Max(6,localHorizon.Left-terrainSourceButton.Width-5),localHorizon.Top,terrainSourceButton.Width,24);
     }
 }
