@@ -15,6 +15,15 @@ static class Runner
         // Settings, runs and caches of the program under test go to a fresh folder.
         if (Environment.GetEnvironmentVariable("ORBITWORKBENCH_HOME") is null)
             Environment.SetEnvironmentVariable("ORBITWORKBENCH_HOME", Path.Combine(Path.GetTempPath(), "owb-tests-" + Guid.NewGuid().ToString("N")));
+        // Online services go to a free loopback port, so no test reaches the internet; a test that
+        // needs a service answers on that port.
+        if (Environment.GetEnvironmentVariable("ORBITWORKBENCH_SERVICES") is null)
+        {
+            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            Environment.SetEnvironmentVariable("ORBITWORKBENCH_SERVICES", "http://127.0.0.1:" + ((System.Net.IPEndPoint)free.LocalEndpoint).Port);
+            free.Stop();
+        }
         string xml = Path.Combine(Path.GetTempPath(), $"tests-{Guid.NewGuid():N}.xml");
         int rc = Xunit.Runner.InProc.SystemConsole.ConsoleRunner.Run([.. args, "-result-xml", xml]).GetAwaiter().GetResult();
         int passed = 0, failed = 0, skipped = 0;
