@@ -20,7 +20,7 @@ public class HelpJobTests
     static readonly string Observations = Path.Combine(AppContext.BaseDirectory, "data", "K24T01X.obs");
 
     [Fact]
-    public void Mpc_imports_an_object_by_packed_designation_and_explains_an_unknown_name()
+    public void Mpc_imports_an_object_by_packed_designation_and_explains_an_unknown_name() => Ui.Run(() =>
     {
         NeedsStandIn();
         var form = Open();
@@ -47,10 +47,10 @@ public class HelpJobTests
             Assert.Equal("2024 YR4", Field<Label>(form, "objectLabel").Text);
         }
         finally { Close(form); }
-    }
+    });
 
     [Fact]
-    public void Object_window_chooses_combines_and_selects_all_objects_of_a_file()
+    public void Object_window_chooses_combines_and_selects_all_objects_of_a_file() => Ui.Run(() =>
     {
         var form = Open();
         try
@@ -76,10 +76,10 @@ public class HelpJobTests
             Assert.Equal(60, document.SelectedMeasurements.Count);
         }
         finally { Close(form); }
-    }
+    });
 
     [Fact]
-    public void Current_NEOCP_and_PCCP_lists_load_refresh_and_import_a_chosen_object()
+    public void Current_NEOCP_and_PCCP_lists_load_refresh_and_import_a_chosen_object() => Ui.Run(() =>
     {
         NeedsStandIn();
         var form = Open();
@@ -98,10 +98,10 @@ public class HelpJobTests
             Assert.Equal("P22lmPc", Field<Label>(form, "objectLabel").Text);
         }
         finally { Close(form); }
-    }
+    });
 
     [Fact]
-    public void Messages_list_recorded_failures_copy_them_and_count_down_after_recovery()
+    public void Messages_list_recorded_failures_copy_them_and_count_down_after_recovery() => Ui.Run(() =>
     {
         var form = Open();
         try
@@ -128,10 +128,10 @@ public class HelpJobTests
             Assert.Contains("Closes in: 0", recovery);
         }
         finally { Close(form); }
-    }
+    });
 
     [Fact]
-    public void Report_gathers_the_session_log_and_a_screenshot_and_opens_the_mail_draft()
+    public void Report_gathers_the_session_log_and_a_screenshot_and_opens_the_mail_draft() => Ui.Run(() =>
     {
         var form = Open();
         try
@@ -156,10 +156,10 @@ public class HelpJobTests
             Assert.StartsWith("mailto:reports%40mail.example?subject=OrbitWorkbench%20problem%20report", File.ReadAllLines(opened)[0]);
         }
         finally { Close(form); }
-    }
+    });
 
     [Fact]
-    public void About_help_and_log_open_from_the_button_the_menu_and_the_command_line_switch()
+    public void About_help_and_log_open_from_the_button_the_menu_and_the_command_line_switch() => Ui.Run(() =>
     {
         var form = Open();
         try
@@ -180,10 +180,10 @@ public class HelpJobTests
             Assert.Contains("<h1>OrbitWorkbench help</h1>", File.ReadAllText(page));
         }
         finally { Close(form); }
-    }
+    });
 
     [Fact]
-    public void Language_setting_reaches_the_core_and_keeps_english_texts_without_translations()
+    public void Language_setting_reaches_the_core_and_keeps_english_texts_without_translations() => Ui.Run(() =>
     {
         var form = Open();
         var language = Field<ComboBox>(form, "language");
@@ -200,10 +200,10 @@ public class HelpJobTests
             Assert.Equal("Current observations are retained.", UiText.T("Current observations are retained."));
         }
         finally { language.SelectedIndex = 0; Close(form); }
-    }
+    });
 
     [Fact]
-    public void Update_check_keeps_a_recorded_newer_version_whose_90_days_have_passed_and_the_fit_is_refused()
+    public void Update_check_keeps_a_recorded_newer_version_whose_90_days_have_passed_and_the_fit_is_refused() => Ui.Run(() =>
     {
         string path = Path.Combine(AppPaths.Home, "settings", "update-policy.json");
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
@@ -232,10 +232,10 @@ public class HelpJobTests
             File.WriteAllText(path, JsonSerializer.Serialize(new { Checked = yesterday }));
             UpdatePolicy.CheckAsync().GetAwaiter().GetResult();
         }
-    }
+    });
 
     [Fact]
-    public void Share_MPC_availability_setting_switches_the_shared_report_for_all_apps()
+    public void Share_MPC_availability_setting_switches_the_shared_report_for_all_apps() => Ui.Run(() =>
     {
         string? previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         string shared = Path.Combine(Path.GetTempPath(), "owb-shared-" + Guid.NewGuid().ToString("N"));
@@ -255,10 +255,10 @@ public class HelpJobTests
             Assert.Contains("\"bytes\":3", File.ReadAllText(Path.Combine(folder, "reports.jsonl")));
         }
         finally { Close(form); Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous); }
-    }
+    });
 
     [Fact]
-    public void Station_tables_are_refreshed_from_the_services_before_a_fit()
+    public void Station_tables_are_refreshed_from_the_services_before_a_fit() => Ui.Run(() =>
     {
         NeedsStandIn();
         var form = Open();
@@ -272,10 +272,10 @@ public class HelpJobTests
             Assert.True(File.Exists(Path.Combine(stations, "refresh.json")));
         }
         finally { Close(form); }
-    }
+    });
 
     [Fact]
-    public void Command_line_help_worker_data_folder_file_and_data_installation()
+    public void Command_line_help_worker_data_folder_file_and_data_installation() => Ui.Run(() =>
     {
         string home = Path.Combine(Path.GetTempPath(), "owb-cli-" + Guid.NewGuid().ToString("N"));
         var help = Run(home, "--help");
@@ -300,7 +300,7 @@ public class HelpJobTests
         Assert.Contains("JPL DE430", installing);
         Assert.DoesNotContain("[UI-ERROR]", installing + log);
         Assert.DoesNotContain("[FATAL]", installing + log);
-    }
+    });
 
     // ---- the window as Program.Main makes it, and what a user does with it ----
 

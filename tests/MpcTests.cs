@@ -29,7 +29,7 @@ public class MpcTests
         find.PerformClick();
         Assert.True(Ui.Pump(() => dialog.DialogResult == DialogResult.OK), status.Text);
         // As the caller does (MainForm.DownloadMpcObservations): lines to a file, native import, objects.
-        string path = Path.Combine(AppPaths.Home, "433.obs");
+        string path = Path.Combine(Directory.CreateDirectory(AppPaths.Home).FullName, "433.obs");
         File.WriteAllLines(path, dialog.DownloadedObservations.Replace("\r", "").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries), Encoding.ASCII);
         var objects = ObservationObjects.Read(ObservationImport.Prepare(path)!).Objects;
         Assert.Equal(30, Assert.Single(objects).Count);

@@ -21,7 +21,10 @@ static class StandIn
     internal static void Start()
     {
         string exe = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/services/bin/Debug/net48/ServiceStandIn.exe"));
-        server = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" 0 \"{Data}\"") { UseShellExecute = false, RedirectStandardOutput = true })!;
+        // The first HiPS server has no tiles, so the sky views take the program's fallback server.
+        var start = new ProcessStartInfo("mono", $"\"{exe}\" 0 \"{Data}\"") { UseShellExecute = false, RedirectStandardOutput = true };
+        start.EnvironmentVariables["ORBITWORKBENCH_STANDIN_FAIL"] = "alasky.cds.unistra.fr=404";
+        server = Process.Start(start)!;
         for (int found = 0; found < 2;)
         {
             string line = server.StandardOutput.ReadLine() ?? throw new InvalidOperationException("The service stand-in did not start: " + exe);
