@@ -13,7 +13,9 @@ internal static class DisplayDpi
     internal static int Of(Control control)
     {
         if (!Mono) return Device(control);
-        using var graphics = control.CreateGraphics();
+        // CreateGraphics would create a handle for a control not yet in its window, and Mono then
+        // leaves the control's parent as an unmapped top-level window; the screen has the same DPI.
+        using var graphics = control.IsHandleCreated ? control.CreateGraphics() : Graphics.FromHwnd(IntPtr.Zero);
         return (int)Math.Round(graphics.DpiX);
     }
 
