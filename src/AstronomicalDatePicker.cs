@@ -109,7 +109,8 @@ internal sealed class AstronomicalDatePicker : UserControl
         base.OnContextMenuStripChanged(e);
         // The null checks cover the base constructor raising this before the child fields are
         // assigned.
-        if (entry is not null) entry.ContextMenuStrip = ContextMenuStrip;
+        // Mono gives every TextBox its own edit menu, which would be shown instead of the strip.
+        if (entry is not null) { entry.ContextMenuStrip = ContextMenuStrip; entry.ContextMenu = null; }
         if (open is not null) open.ContextMenuStrip = ContextMenuStrip;
     }
     private void RefreshText()

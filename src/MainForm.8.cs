@@ -196,6 +196,8 @@ sealed partial class MainForm:Form{
         foreach(Control picker in orbitView.TimeInputs)AttachObservationMenu(picker,()=>orbitView.TargetJulian,date=>orbitView.ChooseTargetJulian(date),()=>TimeZoneInfo.Utc);
         AttachObservationMenu(ephemClock,()=>EphemerisTiming.Combine(ephemCalendar,ephemClock).Julian,date=>ephemCalendar.JulianValue=ephemClock.JulianValue=date,()=>EphemerisDisplayZone);
         AttachObservationMenu(ephemEndClock,()=>EphemerisTiming.Combine(ephemEndCalendar,ephemEndClock).Julian,date=>ephemEndCalendar.JulianValue=ephemEndClock.JulianValue=date,()=>EphemerisDisplayZone);
+        AttachAstronomicalTimeMenu(ephemCalendar,()=>EphemerisTiming.Combine(ephemCalendar,ephemClock).Julian,date=>ephemCalendar.JulianValue=ephemClock.JulianValue=UtcToCivilZone(date,EphemerisDisplayZone),()=>EphemerisDisplayZone);
+        AttachAstronomicalTimeMenu(ephemEndCalendar,()=>EphemerisTiming.Combine(ephemEndCalendar,ephemEndClock).Julian,date=>ephemEndCalendar.JulianValue=ephemEndClock.JulianValue=UtcToCivilZone(date,EphemerisDisplayZone),()=>EphemerisDisplayZone);
         AttachObservationMenu(encountersView.StartUtc,()=>encountersView.StartUtc.JulianValue,date=>encountersView.StartUtc.JulianValue=date,()=>TimeZoneInfo.Utc);
         AttachObservationMenu(encountersView.EndUtc,()=>encountersView.EndUtc.JulianValue,date=>encountersView.EndUtc.JulianValue=date,()=>TimeZoneInfo.Utc);
     }

@@ -307,8 +307,10 @@ sealed partial class MainForm : Form
         var menu = new UiContextMenu();
         control.ContextMenuStrip = menu;
         long request = 0;
-        menu.Opening += (_, _) =>
+        menu.Opening += (_, e) =>
         {
+            // The menu is empty until it is filled here, and an empty menu would not open.
+            e.Cancel = false;
             DateTime now = DateTime.UtcNow;
             menu.Items.Clear();
             menu.Items.Add(Tx("time.now_utc"), null, (_, _) => choose(AstronomicalDate.FromDateTime(now).Julian));
@@ -347,7 +349,7 @@ sealed partial class MainForm : Form
                         DateTime value = planetTime.Value;
                         child.Click += (_, _) => choose(AstronomicalDate.FromDateTime(value).Julian);
                     }
-                }, TaskScheduler.FromCurrentSynchronizationContext()),
+                }),
                 CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion,
                 TaskScheduler.FromCurrentSynchronizationContext());
         };
