@@ -130,7 +130,7 @@ internal sealed partial class MainForm
         orbitBox.ContextMenuStrip = elements.ContextMenuStrip;
         AttachTextMenu(observations, "observations", () => string.Join(Environment.NewLine, displayRows.Select(row => ResidualLineFormat.Observation(row, visibleFields, showObs80, unitMode))), () => string.Join(Environment.NewLine, observations.SelectedItems.Cast<ObservationRow>().Select(row => ResidualLineFormat.Observation(row, visibleFields, showObs80, unitMode))));
         var obsMenu = observations.ContextMenuStrip!;
-        obsMenu.Items.Add("New object from clipboard…", null, async (_, _) => await ImportObservations(Clipboard.GetText()));
+        obsMenu.Items.Add("New object from clipboard…", null, async (_, _) => await NewObjectFromClipboard());
         // Items[3] is the clipboard import entry, because AttachTextMenu adds Open, Copy and Print
         // first. Reordering those items changes which entry this enables.
         obsMenu.Opening += (_, _) => obsMenu.Items[3].Enabled = !string.IsNullOrWhiteSpace(Clipboard.GetText());
