@@ -145,7 +145,7 @@ sealed partial class MainForm:Form{
     void InitializePropagationControls(){
         foreach(var host in new Control[]{elementsView,orbitView,encountersView}){
             // One pause/cancel pair per tab, all acting on the same shared calculation state.
-            var pause=new Button{Text="Ⅱ",Width=32,Height=23,UseVisualStyleBackColor=false};var cancel=new Button{Text="■",Width=32,Height=23};host.Controls.AddRange(new Control[]{pause,cancel});propagationButtons.Add((pause,cancel));
+            var pause=new Button{Text="Ⅱ",Width=32,Height=23,UseVisualStyleBackColor=false};var cancel=new Button{Text="■",Width=32,Height=23};host.Controls.AddRange(new Control[]{pause,cancel});pause.BringToFront();cancel.BringToFront();propagationButtons.Add((pause,cancel));
             void Place(){pause.Location=new Point(host.ClientSize.Width-Dpi(96),Dpi(4));cancel.Location=new Point(host.ClientSize.Width-Dpi(58),Dpi(4));}
             host.Resize+=(_,__)=>Place();host.FontChanged+=(_,__)=>Place();Place();
             tooltips.SetToolTip(pause,"Pause or resume the shared Elements, Orbit and Encounters calculation. Completed results and the exact numerical state are retained. Camera movement and the date slider remain usable. The same pause state appears in all three tabs.");

@@ -175,7 +175,10 @@ public class PanelJobTests
         Assert.True(Pump(() => !Get<bool>(form, "isBusy")));
         Assert.Contains(statuses, s => s.Contains("Calculation stopped."));
         Assert.Equal(before, Run(form));
-        Assert.All(Get<List<(Button Pause, Button Cancel)>>(form, "propagationButtons"), b => Assert.False(b.Pause.Enabled));
+        // Pause needs the isolated worker program, which is not shipped; the cancel buttons lie above
+        // each view's toolbar so that they can be clicked.
+        Assert.All(Get<List<(Button Pause, Button Cancel)>>(form, "propagationButtons"), b =>
+            Assert.True(!b.Pause.Enabled && b.Cancel.Parent!.Controls.GetChildIndex(b.Cancel) + b.Pause.Parent!.Controls.GetChildIndex(b.Pause) == 1));
     }
 
     [Fact]
