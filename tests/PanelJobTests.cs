@@ -421,4 +421,25 @@ public class PanelJobTests
         Assert.True(Pump(() => Get<List<ObservationRow>>(form, "rows").Count == 25));
         Assert.StartsWith("Pasted observations added", Get<ActivityStatus>(form, "status").Text);
     }
+
+    [Fact]
+    public void Progress_of_data_preparation_off_the_window_thread_is_raised_on_it()
+    {
+        using var form = Open();
+        int window = Environment.CurrentManagedThreadId, raised = 0;
+        void Sink(CalculationProgressMessage message) { if (message.Text == "pool report") raised = Environment.CurrentManagedThreadId; }
+        CalculationProgress.Changed += Sink;
+        try
+        {
+            using (CalculationProgress.Begin(out _))
+            {
+                var pool = new Thread(() => CalculationWorkers.ReportDataProgress("pool report"));
+                pool.Start();
+                pool.Join();
+            }
+            Assert.True(Pump(() => raised != 0, 5));
+            Assert.Equal(window, raised);
+        }
+        finally { CalculationProgress.Changed -= Sink; }
+    }
 }
