@@ -170,10 +170,10 @@ public class PanelJobTests
         Press(form, "Vaisala");
         Box(form, "noise").Text = "1";
         Press(Get<GroupBox>(form, "extrasPanel"), "Run Monte Carlo");
-        Assert.True(Pump(() => Get<bool>(form, "isBusy")));
+        Assert.True(Pump(() => CalculationJobs.Snapshot().Any(j => j.Kind == "monte" && j.State == "Running")));
         Press(form, "Stop");
         Assert.True(Pump(() => !Get<bool>(form, "isBusy")));
-        Assert.Contains(statuses, s => s.Contains("Calculation stopped."));
+        Assert.True(statuses.Any(s => s.Contains("Calculation stopped.")), string.Join("\n", statuses));
         Assert.Equal(before, Run(form));
         // Pause needs the isolated worker program, which is not shipped; the cancel buttons lie above
         // each view's toolbar so that they can be clicked.
