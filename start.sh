@@ -7,6 +7,11 @@ set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build OrbitWorkbench.csproj -nologo -v q -clp:ErrorsOnly >&2
 dotnet build stubs/services/ServiceStandIn.csproj -nologo -v q -clp:ErrorsOnly >&2
+# Stand-ins for the Windows programs the window starts: notepad.exe and mspaint.exe by name from
+# PATH (stubs/programs), and the original Windows GUI program for "Locate original…" (stubs/original).
+dotnet build stubs/viewer/Viewer.csproj -nologo -v q -clp:ErrorsOnly >&2
+dotnet build stubs/original/OriginalStandIn.csproj -nologo -v q -clp:ErrorsOnly >&2
+export PATH="$PWD/stubs/programs:$PATH"
 data=${ORBITWORKBENCH_STANDIN_DATA:-${XDG_CACHE_HOME:-$HOME/.cache}/orbitworkbench-standin}
 log=$(mktemp)
 mono stubs/services/bin/Debug/net48/ServiceStandIn.exe 0 "$data" > "$log" 2>&1 &

@@ -13,7 +13,9 @@ internal static class DisplayDpi
     internal static int Of(Control control)
     {
         if (!Mono) return Device(control);
-        using var graphics = control.CreateGraphics();
+        // The screen's graphics, not the control's: CreateGraphics would make the control's window
+        // before it has a parent, and Mono then keeps it outside the form, never shown.
+        using var graphics = Graphics.FromHwnd(IntPtr.Zero);
         return (int)Math.Round(graphics.DpiX);
     }
 
