@@ -183,6 +183,8 @@ internal sealed partial class MainForm
          });
         menu.Items.Add("Print", null, (_, _) => PrintText(name, allText()));
         pane.ContextMenuStrip = menu;
+        // Mono's TextBox shows its own edit menu instead of the strip until this is cleared.
+        pane.ContextMenu = null;
     }
 
     private void OpenPaneInEditor(string name, string content)

@@ -13,7 +13,8 @@ public class CoreTests
     {
         string jpl = Path.Combine(AppPaths.Home, "linux_p1550p2650.430");
         Directory.CreateDirectory(AppPaths.Home);
-        if (!File.Exists(jpl)) File.WriteAllText(jpl, "planetary ephemeris stand-in");
+        // Test classes run in parallel; one of them writes the file.
+        lock (typeof(CoreTests)) if (!File.Exists(jpl)) File.WriteAllText(jpl, "planetary ephemeris stand-in");
         return new CalculationOptions(jpl, environment ?? new Dictionary<string, string>(), 0, station, excluded);
     }
 

@@ -15,6 +15,9 @@ static class Runner
         // Settings, runs and caches of the program under test go to a fresh folder.
         if (Environment.GetEnvironmentVariable("ORBITWORKBENCH_HOME") is null)
             Environment.SetEnvironmentVariable("ORBITWORKBENCH_HOME", Path.Combine(Path.GetTempPath(), "owb-tests-" + Guid.NewGuid().ToString("N")));
+        // Online services go to a closed loopback port, so no test leaves the machine.
+        if (Environment.GetEnvironmentVariable("ORBITWORKBENCH_SERVICES") is null)
+            Environment.SetEnvironmentVariable("ORBITWORKBENCH_SERVICES", "http://127.0.0.1:9");
         string xml = Path.Combine(Path.GetTempPath(), $"tests-{Guid.NewGuid():N}.xml");
         int rc = Xunit.Runner.InProc.SystemConsole.ConsoleRunner.Run([.. args, "-result-xml", xml]).GetAwaiter().GetResult();
         int passed = 0, failed = 0, skipped = 0;

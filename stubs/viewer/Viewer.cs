@@ -3,6 +3,7 @@
 // views) and the original Windows GUI program ("Original", see ../original). It only shows the
 // file it is handed, text or image, read-only in a window, and prints its path on stdout.
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
@@ -19,7 +20,7 @@ static class Viewer
             ? new PictureBox { Image = Image.FromFile(path), SizeMode = PictureBoxSizeMode.Zoom }
             : new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Font = new Font(FontFamily.GenericMonospace, 9f), Text = File.ReadAllText(path) };
         view.Dock = DockStyle.Fill;
-        var form = new Form { Text = Path.GetFileName(path) + " - " + Application.ProductName, ClientSize = new Size(760, 520) };
+        var form = new Form { Text = Path.GetFileName(path) + " - " + FileVersionInfo.GetVersionInfo(Application.ExecutablePath).FileDescription, ClientSize = new Size(760, 520) };
         form.Controls.Add(view);
         Application.Run(form);
         return 0;
