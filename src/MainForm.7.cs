@@ -188,18 +188,15 @@ namespace FindOrbGui
             };
             action("Save named", 12, 105, async () =>
             {
-                string stored = SessionVault.Trim();
-                if (stored == "Untitled session" || stored == "Object session" || stored == "Last workbench state")
+                string stored = name.Text.Trim();
+                if (stored.Length == 0 || stored == "Untitled session" || stored == "Object session" || stored == "Last workbench state")
                 { Notice("This name cannot be used.", MessageBoxIcon.Warning); return; }
-                CaptureWorkspace();
                 using var op = status.Run("Saving verified named session…", showProgress: false);
-                // SessionVault is swapped to the stored value while the path is built and the
-                // archive exported, then set back to the original value.
-                string original = SessionVault; SessionVault = stored;
-                SessionArchive.Export(savedSession, selectedPath());
-                SessionVault = original; refresh();
+                // The typed name becomes the archive's file name in the vault.
+                SessionArchive.Export(CaptureWorkspace(), Path.Combine(SessionVault, stored + ".owb-session"));
+                refresh();
             });
-            action("Load", 122, 70, () => { if (list.SelectedItem is string text) { SessionVault = text; SaveSessionPreference(); return Task.CompletedTask; } return Task.CompletedTask; });
+            action("Load", 122, 70, async () => { if (list.SelectedItem is string) await LoadSessionArchive(selectedPath()); });
             action("Backup", 197, 80, async () =>
             {
                 if (list.SelectedItem is not string text) return;
@@ -239,7 +236,7 @@ namespace FindOrbGui
                 if (copied != guard) throw new InvalidDataException("Import file changed while it was being read.");
                 // The verified hash is written as a sidecar next to the copied archive. Delete
                 // removes both files together.
-                string destination = selectedPath(); File.Copy(dialog.FileName, destination, true); File.WriteAllText(destination + ".sha256", copied); refresh();
+                string destination = Path.Combine(SessionVault, Path.GetFileName(dialog.FileName)); File.Copy(dialog.FileName, destination, true); File.WriteAllText(destination + ".sha256", copied); refresh();
             });
             list.SelectedIndexChanged += (_, _) => details.Text = selectedPath();
             refresh();

@@ -362,7 +362,7 @@ internal sealed partial class MainForm
         foreach (var format in new[] { "CSV", "TXT", "JSON", "XML", "ODS", "XLS" })
             export.DropDownItems.Add(format, null, (_, _) => Export(format));
         file.DropDownItems.Add(export);
-        file.DropDownItems.Add("Sessions…", null, (_, _) => ManageNamedSessions());
+        file.DropDownItems.Add("Sessions…", null, (_, _) => ShowSessionManager());
         file.DropDownItems.Add("Exit", null, (_, _) => Close());
 
         var view = new ToolStripMenuItem("View");
