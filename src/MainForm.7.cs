@@ -196,7 +196,9 @@ namespace FindOrbGui
                 SessionArchive.Export(CaptureWorkspace(), Path.Combine(SessionVault, stored + ".owb-session"));
                 refresh();
             });
-            action("Load", 122, 70, async () => { if (list.SelectedItem is string) await LoadSessionArchive(selectedPath()); });
+            // The dialog closes before the workspace is replaced: while it is open, Mono disables the
+            // main window, whose disabled boxes and buttons would not restore the view or settings.
+            action("Load", 122, 70, async () => { if (list.SelectedItem is string) { string file = selectedPath(); dialog.Close(); await LoadSessionArchive(file); } });
             action("Backup", 197, 80, async () =>
             {
                 if (list.SelectedItem is not string text) return;

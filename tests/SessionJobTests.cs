@@ -112,7 +112,7 @@ public class SessionJobTests
     {
         string vault = Path.Combine(AppPaths.Home, "data", "named-sessions"), files = Path.Combine(AppPaths.Home, "job-data");
         if (Directory.Exists(vault)) Directory.Delete(vault, true);
-        Fresh(Workspace("named", "K24T01X"));
+        Fresh(Workspace("named", "K24T01X"), view: "Residuals");
         var form = Start();
         string? path = null;
         var steps = new Queue<(Func<Form, bool> Ready, Action<Form> Act)>();
@@ -129,7 +129,6 @@ public class SessionJobTests
         Step(d => { select(d, "beta"); Click(d, "Delete"); }, _ => File.Exists(path));
         Step(d => { path = Path.Combine(files, "beta.owb-session"); Click(d, "Import…"); }, d => listed(d).Length == 1 && !File.Exists(Path.Combine(vault, "beta.owb-session")));
         Step(d => { select(d, "alpha"); Click(d, "Load"); }, d => listed(d).Length == 2);
-        Step(d => d.Close(), _ => Moon(form).Checked);
         WhileModal(form, () => Menu(form, "File", "Sessions…").PerformClick(), window =>
         {
             if (window.GetType().Name == "MessageBoxForm") { Click(window, window.Controls.OfType<Button>().Any(b => b.Text == "Yes") ? "Yes" : "OK"); return true; }
@@ -140,12 +139,13 @@ public class SessionJobTests
                 return true;
             }
             if (steps.Count > 0 && steps.Peek().Ready(window)) steps.Dequeue().Act(window);
+            else if (steps.Count == 0 && Moon(form).Checked) window.Close();
             return false;
         });
         Assert.Empty(steps);
+        Assert.True(Pump(() => Moon(form).Checked && View(form) == "Residuals"), "load");
         Assert.Equal(2, Notices().Count(n => n.EndsWith("This name cannot be used.")));
         Assert.True(File.Exists(Path.Combine(files, "alpha-backup.owb-session")));
-        Assert.True(Moon(form).Checked);
         Close(form);
 
         form = Start();
