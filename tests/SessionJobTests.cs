@@ -51,20 +51,20 @@ public class SessionJobTests
         var form = Start();
         Moon(form).Checked = true;
         Assert.True(Pump(() => DesktopSessionStore.Load() is { } saved && saved.Controls.TryGetValue("perturber:Moon", out var moon) && moon.Value == "True"), "autosave");
+        Assert.True(Pump(() => Get<Task?>(form, "sessionWriteTask") is not { IsCompleted: false } && !Get<bool>(form, "sessionDirty")), "autosave done");
 
         Directory.Delete(SessionFolder, true);
         File.WriteAllText(SessionFolder, "");
-        StorageRecoveryNotice? notice = null;
+        bool warned = false;
         try
         {
-            WhileModal(form, () => { Moon(form).Checked = false; Pump(() => notice is not null); }, window =>
+            WhileModal(form, () => { Moon(form).Checked = false; Pump(() => warned); }, window =>
             {
                 var dialog = Assert.IsType<StorageRecoveryDialog>(window);
-                notice = new("", "", "", window.Text);
                 dialog.Confirm(); dialog.Confirm(); dialog.Confirm();
-                return true;
+                return warned = true;
             });
-            Assert.NotNull(notice);
+            Assert.True(warned, "recovery notice");
             Click(form, "Exit");
             Assert.True(Pump(() => form.IsDisposed), "exit");
             // The replacement folder holds the session now, and a restart reads it from there.
@@ -110,7 +110,7 @@ public class SessionJobTests
     [Fact]
     public void Named_sessions_are_saved_loaded_backed_up_deleted_exported_and_imported() => OnUiThread(() =>
     {
-        string vault = Path.Combine(AppPaths.Home, "data", "named-sessions"), files = Path.Combine(AppPaths.Home, "job-data");
+        string vault = Path.Combine(AppPaths.Home, "data", "named-sessions"), files = Path.Combine(AppPaths.Home, "job-data"), imports = Path.Combine(AppPaths.Home, "work", "session-imports");
         if (Directory.Exists(vault)) Directory.Delete(vault, true);
         Fresh(Workspace("named", "K24T01X"), view: "Residuals");
         var form = Start();
@@ -129,28 +129,31 @@ public class SessionJobTests
         Step(d => { select(d, "beta"); Click(d, "Delete"); }, _ => File.Exists(path));
         Step(d => { path = Path.Combine(files, "beta.owb-session"); Click(d, "Import…"); }, d => listed(d).Length == 1 && !File.Exists(Path.Combine(vault, "beta.owb-session")));
         Step(d => { select(d, "alpha"); Click(d, "Load"); }, d => listed(d).Length == 2);
-        WhileModal(form, () => Menu(form, "File", "Sessions…").PerformClick(), window =>
+        bool loaded = false;
+        WhileModal(form, () => { Menu(form, "File", "Sessions…").PerformClick(); loaded = Pump(() => Document(form).SourcePath.StartsWith(imports) && Moon(form).Checked && View(form) == "Residuals"); }, window =>
         {
-            if (window.GetType().Name == "MessageBoxForm") { Click(window, window.Controls.OfType<Button>().Any(b => b.Text == "Yes") ? "Yes" : "OK"); return true; }
+            // Message boxes and file dialogs are answered again on each tick until they are gone.
+            if (window.GetType().Name == "MessageBoxForm") { Click(window, window.Controls.OfType<Button>().Any(b => b.Text == "Yes") ? "Yes" : "OK"); return false; }
             if (window.Text != "Named sessions")
             {
                 All(window).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && !c.Text.StartsWith("OrbitWorkbench")).Text = path;
                 Click(window, window.Text.StartsWith("Import") ? "Open" : "Save");
-                return true;
+                return false;
             }
             if (steps.Count > 0 && steps.Peek().Ready(window)) steps.Dequeue().Act(window);
+            // A dialog still open after the loaded session applied is closed by hand.
             else if (steps.Count == 0 && Moon(form).Checked) window.Close();
             return false;
         });
         Assert.Empty(steps);
-        Assert.True(Pump(() => Moon(form).Checked && View(form) == "Residuals"), "load");
+        Assert.True(loaded, "load: " + string.Join("\n", Notices()));
         Assert.Equal(2, Notices().Count(n => n.EndsWith("This name cannot be used.")));
         Assert.True(File.Exists(Path.Combine(files, "alpha-backup.owb-session")));
         Close(form);
 
         form = Start();
         Assert.True(Moon(form).Checked);
-        Assert.StartsWith(Path.Combine(AppPaths.Home, "work", "session-imports"), Document(form).SourcePath);
+        Assert.StartsWith(imports, Document(form).SourcePath);
         Close(form);
         Assert.Equal(["alpha", "beta"], Directory.GetFiles(vault, "*.owb-session").Select(Path.GetFileNameWithoutExtension).OrderBy(n => n));
     });
