@@ -9,7 +9,7 @@ using Xunit;
 namespace Tests;
 
 /// <summary>
-/// The output jobs on a fit of the sample object: the original GUI program, the pseudo-MPEC, the
+/// The output jobs on a fit of the sample object: the pseudo-MPEC, the
 /// residual table export and "Open in editor" on the panes and views.
 /// </summary>
 [Collection("Window")]
@@ -106,14 +106,14 @@ public class OutputJobTests
     }
 
     /// <summary>
-    /// Runs the window on its own STA thread, as Program.Main does, and rethrows its failure; a
+    /// Runs the window on the tests' window thread and rethrows its failure; a
     /// message box or other modal dialog is closed and fails the test instead of waiting forever.
     /// </summary>
     static void OnWindowThread(Action action)
     {
         Exception? failure = null;
         int dialogs = 0;
-        var thread = new Thread(() =>
+        Ui.Run(() =>
         {
             using var watchdog = new System.Windows.Forms.Timer { Interval = 250, Enabled = true };
             watchdog.Tick += (_, _) =>
@@ -122,9 +122,6 @@ public class OutputJobTests
             };
             try { action(); } catch (Exception error) { failure = error; }
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
         if (failure is not null) throw new InvalidOperationException("The window failed.", failure);
         Assert.True(dialogs == 0, "The window showed a message: see the log in " + AppPaths.Home);
     }

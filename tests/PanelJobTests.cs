@@ -53,6 +53,8 @@ public class PanelJobTests
         Assert.NotNull(Environment.GetEnvironmentVariable("ORBITWORKBENCH_SERVICES"));
         Dialogs.Clear();
         Answer = null;
+        // Each window starts from an empty workspace of its own.
+        DesktopSessionStore.TestDirectory = Directory.CreateDirectory(Path.Combine(AppPaths.Home, "sessions", Guid.NewGuid().ToString("N"))).FullName;
         var form = new MainForm(Observations);
         var timer = new System.Windows.Forms.Timer { Interval = 100 };
         timer.Tick += (_, _) =>
@@ -89,7 +91,7 @@ public class PanelJobTests
     }
 
     [Fact]
-    public void Orbit_improvement_buttons_refit_and_show_the_new_solution()
+    public void Orbit_improvement_buttons_refit_and_show_the_new_solution() => Ui.Run(() =>
     {
         using var form = Open();
         foreach (var button in new[] { "Full step", "Auto-Solve", "Herget step", "Simplex", "Gauss" })
@@ -102,10 +104,10 @@ public class PanelJobTests
         Box(form, "r1").Text = "abc";
         Refused(form, "Herget step", "R1 must be a positive distance in AU.");
         Box(form, "r1").Text = "";
-    }
+    });
 
     [Fact]
-    public void Initial_orbit_and_statistical_panels_run_and_sigmas_apply_to_the_selection()
+    public void Initial_orbit_and_statistical_panels_run_and_sigmas_apply_to_the_selection() => Ui.Run(() =>
     {
         using var form = Open();
         Press(form, "Vaisala");
@@ -131,10 +133,10 @@ public class PanelJobTests
         Refused(form, "Run ranging", "The maximum inclination must be between 0 and 180 degrees.", ranging);
         Box(form, "srMaxInclination").Text = "";
         Get<CheckBox>(form, "statisticalRanging").Checked = false;
-    }
+    });
 
     [Fact]
-    public void Calculation_settings_reach_the_core_in_the_next_fit()
+    public void Calculation_settings_reach_the_core_in_the_next_fit() => Ui.Run(() =>
     {
         // A panel given a window before the main window has one stays an unmapped top-level window
         // under Mono: the Settings panel would open empty.
@@ -157,10 +159,10 @@ public class PanelJobTests
         Get<ComboBox>(form, "forceModel").SelectedIndex = 0;
         Fit(form, "Full step");
         Assert.Equal("1F8", Setting(form, "PERTURBERS"));
-    }
+    });
 
     [Fact]
-    public void Stop_cancels_a_running_calculation_and_keeps_the_previous_result()
+    public void Stop_cancels_a_running_calculation_and_keeps_the_previous_result() => Ui.Run(() =>
     {
         using var form = Open();
         string before = Run(form);
@@ -179,10 +181,10 @@ public class PanelJobTests
         // each view's toolbar so that they can be clicked.
         Assert.All(Get<List<(Button Pause, Button Cancel)>>(form, "propagationButtons"), b =>
             Assert.True(!b.Pause.Enabled && b.Cancel.Parent!.Controls.GetChildIndex(b.Cancel) + b.Pause.Parent!.Controls.GetChildIndex(b.Pause) == 1));
-    }
+    });
 
     [Fact]
-    public void Observation_selection_is_toggled_filtered_selected_and_copied()
+    public void Observation_selection_is_toggled_filtered_selected_and_copied() => Ui.Run(() =>
     {
         using var form = Open();
         var list = Get<ObservationList>(form, "observations");
@@ -209,10 +211,10 @@ public class PanelJobTests
         Assert.Equal(30, Clipboard.GetText().Split('\n').Length);
         Press(form, "Toggle obs");
         Assert.Empty(excluded);
-    }
+    });
 
     [Fact]
-    public void Display_options_change_columns_order_font_and_panes()
+    public void Display_options_change_columns_order_font_and_panes() => Ui.Run(() =>
     {
         using var form = Open();
         var header = Get<Control>(form, "observationHeader");
@@ -245,7 +247,7 @@ public class PanelJobTests
         Call(splitter, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 0, -40, 0));
         Call(splitter, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 0, -40, 0));
         Assert.True(Get<int>(form, "stationPaneHeight") > pane);
-    }
+    });
 
     /// <summary>Answers a file dialog with the given path.</summary>
     static Func<Form, bool> FileAnswer(string path) => dialog =>
@@ -258,7 +260,7 @@ public class PanelJobTests
     };
 
     [Fact]
-    public void Elements_box_switches_format_on_click_and_saves_the_shown_text()
+    public void Elements_box_switches_format_on_click_and_saves_the_shown_text() => Ui.Run(() =>
     {
         using var form = Open();
         var elements = Get<RichTextBox>(form, "elements");
@@ -272,10 +274,10 @@ public class PanelJobTests
         Assert.Equal(Get<CalculationResult>(form, "currentResult").AlternativeElements, File.ReadAllText(file).TrimStart('\uFEFF'));
         Call(elements, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
         Assert.False(Get<CheckBox>(form, "alternativeElements").Checked);
-    }
+    });
 
     [Fact]
-    public void Ephemeris_panel_runs_copies_saves_and_reports_an_unknown_station()
+    public void Ephemeris_panel_runs_copies_saves_and_reports_an_unknown_station() => Ui.Run(() =>
     {
         using var form = Open();
         Press(Get<Panel>(form, "right"), "Ephemeris");
@@ -306,10 +308,10 @@ public class PanelJobTests
         Assert.True(Pump(() => Get<ActivityStatus>(form, "status").Text.Contains("station coordinate data could not be prepared")), Get<ActivityStatus>(form, "status").Text);
         Box(form, "ephemStation").Text = "500";
         Get<Dictionary<int, CheckBox>>(form, "ephemFlags")[3].Checked = false;
-    }
+    });
 
     [Fact]
-    public void Ephemeris_setup_saves_and_loads_back_and_a_foreign_version_is_refused()
+    public void Ephemeris_setup_saves_and_loads_back_and_a_foreign_version_is_refused() => Ui.Run(() =>
     {
         using var form = Open();
         Press(Get<Panel>(form, "right"), "Ephemeris");
@@ -331,10 +333,10 @@ public class PanelJobTests
         Assert.True(Pump(() => Dialogs.Any(d => d.Contains("Unsupported ephemeris settings version."))));
         Assert.Equal("500", Box(form, "ephemStation").Text);
         Box(form, "ephemSteps").Text = "10";
-    }
+    });
 
     [Fact]
-    public void Observer_map_shows_stand_in_tiles_and_sets_the_clicked_location()
+    public void Observer_map_shows_stand_in_tiles_and_sets_the_clicked_location() => Ui.Run(() =>
     {
         using var form = Open();
         Box(form, "ephemLatitude").Text = "abc";
@@ -358,10 +360,10 @@ public class PanelJobTests
         Assert.Equal(1, Get<ComboBox>(form, "ephemLocationType").SelectedIndex);
         Get<ComboBox>(form, "ephemLocationType").SelectedIndex = 0;
         Box(form, "ephemLatitude").Text = Box(form, "ephemLongitude").Text = "";
-    }
+    });
 
     [Fact]
-    public void Date_field_menus_offer_now_planets_and_solar_events()
+    public void Date_field_menus_offer_now_planets_and_solar_events() => Ui.Run(() =>
     {
         using var form = Open();
         var calendar = Get<AstronomicalDatePicker>(form, "ephemCalendar");
@@ -386,13 +388,13 @@ public class PanelJobTests
         Assert.Equal(timeMenu.Items.Cast<ToolStripItem>().First(i => i.Text.StartsWith("Sunrise")).Text[^19..], new AstronomicalDate(EphemerisTiming.Combine(calendar, clock).Julian).ToString("yyyy-MM-dd HH:mm:ss"));
         Box(form, "ephemStation").Text = "500";
         Press(Get<GroupBox>(form, "ephemerisPanel"), "Now");
-    }
+    });
 
     static string Lines(string from, string to, int skip, int take) =>
         string.Join("\n", File.ReadLines(Observations).Where(l => l.Length == 80).Skip(skip).Take(take).Select(l => l.Replace(from, to)));
 
     [Fact]
-    public void Clipboard_text_becomes_a_new_object_and_pasted_lines_are_appended()
+    public void Clipboard_text_becomes_a_new_object_and_pasted_lines_are_appended() => Ui.Run(() =>
     {
         using var form = Open();
         var list = Get<ObservationList>(form, "observations");
@@ -420,10 +422,10 @@ public class PanelJobTests
         Key(list, Keys.Control | Keys.V);
         Assert.True(Pump(() => Get<List<ObservationRow>>(form, "rows").Count == 25));
         Assert.StartsWith("Pasted observations added", Get<ActivityStatus>(form, "status").Text);
-    }
+    });
 
     [Fact]
-    public void Progress_of_data_preparation_off_the_window_thread_is_raised_on_it()
+    public void Progress_of_data_preparation_off_the_window_thread_is_raised_on_it() => Ui.Run(() =>
     {
         using var form = Open();
         int window = Environment.CurrentManagedThreadId, raised = 0;
@@ -441,5 +443,5 @@ public class PanelJobTests
             Assert.Equal(window, raised);
         }
         finally { CalculationProgress.Changed -= Sink; }
-    }
+    });
 }

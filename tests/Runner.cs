@@ -16,9 +16,10 @@ static class Runner
         if (Environment.GetEnvironmentVariable("ORBITWORKBENCH_HOME") is null)
             Environment.SetEnvironmentVariable("ORBITWORKBENCH_HOME", Path.Combine(Path.GetTempPath(), "owb-tests-" + Guid.NewGuid().ToString("N")));
         // Online services go to the stand-in on 127.0.0.1, set before any program class reads them.
+        // Tests run one after another: window tests share one window thread, fits share one cache.
         string xml = Path.Combine(Path.GetTempPath(), $"tests-{Guid.NewGuid():N}.xml");
         int rc;
-        try { StandIn.Start(); rc = Xunit.Runner.InProc.SystemConsole.ConsoleRunner.Run([.. args, "-result-xml", xml]).GetAwaiter().GetResult(); }
+        try { StandIn.Start(); rc = Xunit.Runner.InProc.SystemConsole.ConsoleRunner.Run([.. args, "-parallel", "none", "-result-xml", xml]).GetAwaiter().GetResult(); }
         finally { StandIn.Stop(); }
         int passed = 0, failed = 0, skipped = 0;
         if (File.Exists(xml))

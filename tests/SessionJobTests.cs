@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 using FindOrbGui;
 using Xunit;
 
@@ -167,34 +166,19 @@ public class SessionJobTests
     /// </summary>
     static void OnUiThread(Action body)
     {
-        Exception? error = null;
-        using var done = new ManualResetEventSlim();
-        Ui.Value.Add(() =>
+        global::Tests.Ui.Run(() =>
         {
             var crashes = new List<Exception>();
             ThreadExceptionEventHandler record = (_, e) => crashes.Add(e.Exception);
             Application.ThreadException += record;
             try { body(); if (crashes.Count > 0) throw new AggregateException("Unhandled exception in the window", crashes); }
-            catch (Exception e) { error = e; }
             finally
             {
                 Application.ThreadException -= record;
                 foreach (Form open in Application.OpenForms.Cast<Form>().ToArray()) open.Dispose();
-                done.Set();
             }
         });
-        if (!done.Wait(TimeSpan.FromSeconds(120))) throw new TimeoutException("The window did not finish the job.");
-        if (error is not null) ExceptionDispatchInfo.Capture(error).Throw();
     }
-
-    static readonly Lazy<System.Collections.Concurrent.BlockingCollection<Action>> Ui = new(() =>
-    {
-        var work = new System.Collections.Concurrent.BlockingCollection<Action>();
-        var thread = new Thread(() => { foreach (var action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        return work;
-    });
 
     /// <summary>Observations of the given objects: the sample's lines under each designation.</summary>
     static string Workspace(string name, params string[] designations)
@@ -208,6 +192,8 @@ public class SessionJobTests
     /// <summary>The only saved workspace: these observations and settings, no history.</summary>
     static void Fresh(string source, string[]? selected = null, string view = "Observations", WindowPlacement? window = null, Dictionary<string, SavedControl>? controls = null)
     {
+        // The workspace lives in the program's own session folder, whatever an earlier test chose.
+        DesktopSessionStore.TestDirectory = null;
         if (Directory.Exists(SessionFolder)) Directory.Delete(SessionFolder, true);
         DesktopSessionStore.Save(new DesktopSession
         {
