@@ -8,8 +8,7 @@ namespace FindOrbGui;
 /// </summary>
 sealed partial class MainForm
 {
-    string SessionVault = Path.Combine(AppPaths.Home, "data", "named-sessions");
-    static string SessionPreferenceFile => Path.Combine(AppPaths.Home, "settings", "named-session.txt");
+    readonly string SessionVault = Path.Combine(AppPaths.Home, "data", "named-sessions");
 
     internal MainForm(string? startupObservationFile)
     {
@@ -128,13 +127,6 @@ sealed partial class MainForm
     private static string SavedSessionFingerprint() =>
         ViewWorkspace.Digest(string.Join("\n", new[] { DesktopSessionStore.FilePath, HistoryFile }
             .Select(path => File.Exists(path) ? FitSolutionCache.Hash(path) : "")));
-
-    /// <summary>Remembers the folder of named sessions chosen in the session manager.</summary>
-    private void SaveSessionPreference()
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(SessionPreferenceFile)!);
-        AtomicSessionFile.Write(SessionPreferenceFile, SessionVault, false);
-    }
 
     private string RenderElements(CalculationResult? result) =>
         result is null ? "" : alternativeElements.Checked ? result.AlternativeElements : result.ClassicElements;
