@@ -17,6 +17,11 @@ static class Runner
             Environment.SetEnvironmentVariable("ORBITWORKBENCH_HOME", Path.Combine(Path.GetTempPath(), "owb-tests-" + Guid.NewGuid().ToString("N")));
         // Online services go to the stand-in on 127.0.0.1, set before any program class reads them.
         // Tests run one after another: window tests share one window thread, fits share one cache.
+        // Fonts are set up once here: fontconfig and pango fail when threads first measure text at once.
+        using (var bitmap = new System.Drawing.Bitmap(8, 8))
+        using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
+            graphics.MeasureString("Fonts", System.Drawing.SystemFonts.DefaultFont);
+        System.Windows.Forms.TextRenderer.MeasureText("Fonts", System.Drawing.SystemFonts.DefaultFont);
         string xml = Path.Combine(Path.GetTempPath(), $"tests-{Guid.NewGuid():N}.xml");
         int rc;
         try { StandIn.Start(); rc = Xunit.Runner.InProc.SystemConsole.ConsoleRunner.Run([.. args, "-parallel", "none", "-result-xml", xml]).GetAwaiter().GetResult(); }
