@@ -35,17 +35,7 @@ public class PanelJobTests
     static string Text(Control c) => string.Join("\n", c.GetType().GetFields(Any).Where(f => f.FieldType == typeof(string)).Select(f => f.GetValue(c) as string)
         .Append(c.Text).Concat(c.Controls.Cast<Control>().Select(Text)).Where(t => !string.IsNullOrEmpty(t)));
 
-    static bool Pump(Func<bool> done, int seconds = 30)
-    {
-        var watch = Stopwatch.StartNew();
-        while (!done())
-        {
-            if (watch.Elapsed.TotalSeconds > seconds) return false;
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
-        return true;
-    }
+    static bool Pump(Func<bool> done, int seconds = 30) => Ui.Pump(done, seconds);
 
     /// <summary>Shows the window on the sample file as Program.Main does and waits for its fit.</summary>
     static MainForm Open(Action<MainForm>? beforeShow = null)

@@ -218,17 +218,7 @@ public class SessionJobTests
         Assert.True(Pump(() => form.IsDisposed), "close");
     }
 
-    static bool Pump(Func<bool> until, double seconds = 20)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!until())
-        {
-            if (clock.Elapsed.TotalSeconds > seconds) return false;
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-        return true;
-    }
+    static bool Pump(Func<bool> until, int seconds = 20) => Ui.Pump(until, seconds);
 
     /// <summary>Runs run while a timer hands the newest other open window to handle until handle returns true for it.</summary>
     static void WhileModal(Form owner, Action run, Func<Form, bool> handle)
