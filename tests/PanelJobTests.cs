@@ -336,7 +336,13 @@ public class PanelJobTests
         {
             if (dialog is not ObserverMapDialog) return false;
             map ??= All(dialog).OfType<OsmMapView>().Single();
-            if (Get<Dictionary<string, Bitmap>>(map, "tiles").Count == 0) return true;
+            if (Get<Dictionary<string, Bitmap>>(map, "tiles").Count == 0)
+            {
+                // Tiles are fetched when the map paints; failed ones again after Retry.
+                if (Get<HashSet<string>>(map, "failed").Count > 0) map.Retry();
+                map.Refresh();
+                return true;
+            }
             Call(map, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, map.Width / 2 + 50, map.Height / 2 - 30, 0));
             Call(map, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, map.Width / 2 + 50, map.Height / 2 - 30, 0));
             Press(dialog, "Use location");
