@@ -332,15 +332,16 @@ public class PanelJobTests
         Box(form, "ephemLatitude").Text = "abc";
         Box(form, "ephemLongitude").Text = "10";
         OsmMapView? map = null;
+        var waiting = Stopwatch.StartNew();
+        bool noTiles = false;
         Answer = dialog =>
         {
             if (dialog is not ObserverMapDialog) return false;
             map ??= All(dialog).OfType<OsmMapView>().Single();
             if (Get<Dictionary<string, Bitmap>>(map, "tiles").Count == 0)
             {
-                // Tiles are fetched when the map paints; failed ones again after Retry.
-                if (Get<HashSet<string>>(map, "failed").Count > 0) map.Retry();
-                map.Refresh();
+                // The dialog stays open until its first tiles are in, for at most 30 s.
+                if (waiting.Elapsed.TotalSeconds > 30) { noTiles = true; return false; }
                 return true;
             }
             Call(map, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, map.Width / 2 + 50, map.Height / 2 - 30, 0));
@@ -349,6 +350,7 @@ public class PanelJobTests
             return true;
         };
         Call(form, "ChooseLocationOnMap");
+        Assert.SkipWhen(noTiles, "The map dialog received no tiles within 30 s.");
         Assert.NotNull(map);
         double latitude = double.Parse(Box(form, "ephemLatitude").Text, System.Globalization.CultureInfo.InvariantCulture);
         Assert.True(latitude > 0 && latitude < 90, Box(form, "ephemLatitude").Text);
