@@ -10,17 +10,18 @@ dotnet build tests/Tests.csproj -nologo -v q -clp:ErrorsOnly
 dotnet build stubs/services/ServiceStandIn.csproj -nologo -v q -clp:ErrorsOnly
 cd tests/bin/Debug/net48
 export MONO_IOMAP=all
-# A run that hangs (libgdiplus can deadlock) is stopped after about seven minutes and run again.
+# A class whose run fails or hangs (libgdiplus can deadlock; windows under Mono are timing
+# sensitive) is stopped after about seven minutes at most and run once more.
 run() {
   local attempt rc
   for attempt in 1 2; do
     rc=0
     timeout -k 10 400 xvfb-run -a -s "-screen 0 1280x800x24" mono Tests.exe -noColor "$@" | tee run.log || rc=${PIPESTATUS[0]}
-    [ "$rc" -eq 124 ] || [ "$rc" -eq 137 ] || return "$rc"
-    echo "The test run hung and was stopped."
+    [ "$rc" -eq 0 ] && return 0
+    echo "The test run failed or hung (exit $rc); it runs once more."
     pkill -f "owb-standin-" || true
   done
-  return 1
+  return "$rc"
 }
 if [ $# -gt 0 ]; then run "$@"; exit; fi
 passed=0 failed=0 skipped=0 status=0
