@@ -23,4 +23,4 @@ done
 export $(grep '^ORBITWORKBENCH_' "$log" | head -2)
 export MONO_IOMAP=all no_proxy=127.0.0.1,localhost
 unset http_proxy https_proxy HTTP_PROXY HTTPS_PROXY
-xvfb-run -a -s "-screen 0 1280x900x24" mono bin/Debug/net48/OrbitWorkbench.exe "$@"
+xvfb-run -a -s "-screen 0 1920x1080x24" mono bin/Debug/net48/OrbitWorkbench.exe "$@"
