@@ -48,6 +48,8 @@ static class Program
 {
     internal static readonly JavaScriptSerializer Json = new() { MaxJsonLength = int.MaxValue };
     internal static string Data;
+    // Tiles are drawn one at a time: libgdiplus/pango abort when several threads draw text at once.
+    internal static readonly object Drawing = new();
     static Dictionary<string, int> failures;
 
     static void Main(string[] args)
@@ -104,11 +106,11 @@ static class Program
         {
             case "data.minorplanetcenter.net": return Mpc.Api(path, body);
             case "www.minorplanetcenter.net" when path is "/iau/NEO/neocp.txt" or "/iau/NEO/pccp.txt": return Mpc.Confirmation(path.Contains("neocp") ? "neocp" : "pccp");
-            case "alasky.cds.unistra.fr" or "alaskybis.cds.unistra.fr": return Sky.Tile(path);
+            case "alasky.cds.unistra.fr" or "alaskybis.cds.unistra.fr": lock (Drawing) return Sky.Tile(path);
             case "gaia.ari.uni-heidelberg.de": return path == "/tap/sync" ? Sky.Tap(Parameter(query, "QUERY")) : null;
             case "vizier.cfa.harvard.edu" or "vizier.idia.ac.za" or "vizier.cds.unistra.fr": return path == "/viz-bin/asu-tsv" ? Sky.Vizier(host, query) : null;
             case "re.jrc.ec.europa.eu": return path == "/api/v5_3/printhorizon" ? Maps.Horizon(query) : null;
-            case "tile.openstreetmap.org": return Maps.Street(path);
+            case "tile.openstreetmap.org": lock (Drawing) return Maps.Street(path);
         }
         // Everything else is a file under DATA/HOST/PATH (queries ignored); never labelled text/html.
         string file = Path.GetFullPath(Path.Combine(Data, host, path.TrimStart('/').Replace('/', Path.DirectorySeparatorChar)));
