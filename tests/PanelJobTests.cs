@@ -105,7 +105,13 @@ public class PanelJobTests
         Box(form, "vaisalaDistance").Text = "2.5";
         Fit(form, "Run Vaisala", extras);
         Assert.Equal("2.5", Setting(form, "GUI_VAISALA_DISTANCE"));
+        // Monte Carlo shows the uncertainties from the spread of its variant orbits.
+        var elements = Get<RichTextBox>(form, "elements");
+        string Sigmas() => string.Join(" ", System.Text.RegularExpressions.Regex.Matches(elements.Text, @"\+/- \S+").Cast<System.Text.RegularExpressions.Match>());
+        string nominal = Sigmas();
         Assert.True(File.Exists(Path.Combine(Fit(form, "Run Monte Carlo", extras), "monte.txt")));
+        Assert.Contains("Monte Carlo variant orbits", elements.Text);
+        Assert.NotEqual(nominal, Sigmas());
         var list = Get<ObservationList>(form, "observations");
         list.SetSelected(1, true);
         list.SetSelected(3, true);
@@ -210,6 +216,7 @@ public class PanelJobTests
         var header = Get<Control>(form, "observationHeader");
         Press(form, "Delta t");
         Assert.Contains("Δt RA", header.Text);
+        Assert.All(Get<List<ObservationRow>>(form, "displayRows"), r => Assert.NotNull(r.DeltaTimeTotal));
         foreach (var units in new[] { "Units: auto", "Units: \"/s", "Units: '/m", "Units: d/h" }) Press(form, units);
         Press(form, "Delta t");
         Press(form, "Colors");
@@ -254,8 +261,10 @@ public class PanelJobTests
     {
         using var form = Open();
         var elements = Get<RichTextBox>(form, "elements");
+        string classic = elements.Text;
         Call(elements, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
         Assert.True(Get<CheckBox>(form, "alternativeElements").Checked);
+        Assert.NotEqual(classic, elements.Text);
         Assert.StartsWith("Orbital elements – alternative view", Get<GroupBox>(form, "orbitBox").Text);
         string file = Path.Combine(AppPaths.Home, "saved-elements.txt");
         Answer = FileAnswer(file);

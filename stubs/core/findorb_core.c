@@ -903,8 +903,8 @@ typedef struct {
     Station *st;
     int nst;
     State orb;
-    double cov[36], H, G, rms, *f, *J;
-    int have_cov, nmag, used, comet, center, steps, reused, method;
+    double cov[36], H, G, rms, *f, *J, mc_sg[7];   /* mc_sg: element sigmas from the Monte Carlo variants */
+    int have_cov, nmag, used, comet, center, steps, reused, method, mc_ok, mc_trials;
     char packed[16], name[64], eph_code[16], eph_file[512], progress[1024];
 } Run;
 
@@ -1782,7 +1782,9 @@ static void residual_text(const Obs *o, int paren, char *out)
     sprintf(out, "%s%+.3f\t%+.3f%s", paren ? "(" : "", o->dra, o->ddec, paren ? ")" : "");
 }
 
-static void element_lines(Run *R, Buf *b, const Elem *E, const double *sg)
+/* b: the classic layout with sigmas; alt: the same orbit in the MPC 8-line layout, whose P and Q
+   are the equatorial J2000 unit vectors towards perihelion and 90 degrees past it */
+static void element_lines(Run *R, Buf *b, Buf *alt, const Elem *E, const double *sg)
 {
     char d1[64], d2[64], d3[64], ep[32];
     Obs *a = NULL, *z = NULL;
@@ -1802,21 +1804,35 @@ static void element_lines(Run *R, Buf *b, const Elem *E, const double *sg)
     if (isfinite(R->H)) bp(b, "%s %.2f  (%d magnitudes)\n", R->comet ? "M1" : "H", R->H, R->nmag);
     if (a) { fmt_day(a->jd_utc, 0, d1); fmt_day(z->jd_utc, 0, d3); }
     bp(b, "From %d observations %s to %s; RMS residual %.3f\"\n", R->used, a ? d1 : "-", a ? d3 : "-", R->rms);
+    if (R->mc_ok) bp(b, "Uncertainties from the spread of %d of %d Monte Carlo variant orbits\n", R->mc_ok, R->mc_trials);
     bp(b, "# State vector, heliocentric ecliptic J2000 (AU, AU/day), epoch JDT %.17g:\n", R->orb.t);
     bp(b, "#  %+.15e %+.15e %+.15e\n#  %+.15e %+.15e %+.15e\n", R->orb.r[0], R->orb.r[1], R->orb.r[2], R->orb.v[0], R->orb.v[1], R->orb.v[2]);
     bp(b, "# Model: two-body Keplerian about the Sun; perturbations and debiasing ignored.\n");
+    double w = E->peri * DEG, O = E->node * DEG, inc = E->i * DEG, P[3], Q[3];
+    double Pe[3] = {cos(w) * cos(O) - sin(w) * sin(O) * cos(inc), cos(w) * sin(O) + sin(w) * cos(O) * cos(inc), sin(w) * sin(inc)};
+    double Qe[3] = {-sin(w) * cos(O) - cos(w) * sin(O) * cos(inc), -sin(w) * sin(O) + cos(w) * cos(O) * cos(inc), cos(w) * sin(inc)};
+    ecl_to_eq(Pe, P); ecl_to_eq(Qe, Q);
+    bp(alt, "%s\nEpoch %s TT = JDT %.1f\n", R->name, d2, R->orb.t);
+    bp(alt, "M %12.7f              (2000.0)          P               Q\n", E->M);
+    bp(alt, "n %12.8f     Peri. %11.7f     %+.8f     %+.8f\n", E->n, E->peri, P[0], Q[0]);
+    bp(alt, "a %12.8f     Node  %11.7f     %+.8f     %+.8f\n", E->a, E->node, P[1], Q[1]);
+    bp(alt, "e %12.8f     Incl. %11.7f     %+.8f     %+.8f\n", E->e, E->i, P[2], Q[2]);
+    if (E->e < 1) bp(alt, "P %12.3f yr  ", 360 / E->n / 365.25); else bp(alt, "q %12.8f     ", E->q);
+    if (isfinite(R->H)) bp(alt, "%s %6.2f   G %.2f", R->comet ? "M1" : "H", R->H, R->G);
+    bp(alt, "\nFrom %d observations %s to %s, mean residual %.3f\".\n", R->used, a ? d1 : "-", a ? d3 : "-", R->rms);
 }
 
 static int write_presentation(Run *R)
 {
     char p[1024], line[128], iso[40];
-    Buf tj = {0}, ej = {0}, et = {0}, rt = {0}, mp = {0}, oi = {0}, oe = {0}, el = {0};
+    Buf tj = {0}, ej = {0}, et = {0}, ea = {0}, rt = {0}, mp = {0}, oi = {0}, oe = {0}, el = {0};
     double x[6] = {R->orb.r[0], R->orb.r[1], R->orb.r[2], R->orb.v[0], R->orb.v[1], R->orb.v[2]}, q[10], sg[10];
     ElCtx ctx = {R->orb.t, GMS, {0}};
     Elem E;
     elements(R->orb.r, R->orb.v, GMS, R->orb.t, &E);
     q_elements(x, &ctx, q);
     sigmas(q_elements, &ctx, x, R->have_cov ? R->cov : NULL, 10, sg, NULL);
+    if (R->mc_ok) memcpy(sg, R->mc_sg, sizeof R->mc_sg);
     /* elements object shared by total.json and elements.json */
     fmt_civil(R->orb.t, iso);
     bp(&el, "{\"central body\":\"Sun\",\"frame\":\"J2000 ecliptic\",\"epoch\":%.17g,\"epoch_iso\":\"%s\"", R->orb.t, iso);
@@ -1844,6 +1860,9 @@ static int write_presentation(Run *R)
         if (o->usable) { fmt_iso(o->jd_utc, iso); bp(&tj, ",\"iso date\":\"%s\"", iso); }
         if (o->pred) bp(&tj, ",\"dRA\":%.4f,\"dDec\":%.4f,\"RAMotion\":%.6g,\"decMotion\":%.6g,\"sigma\":%.4g", o->dra, o->ddec, o->mra, o->mdec, o->sigma);
         else bp(&tj, ",\"prediction_available\":false");
+        /* time residual along the track, seconds: the residual projected on the motion (arcsec/min) */
+        double m2 = o->pred ? o->mra * o->mra + o->mdec * o->mdec : 0;
+        if (m2 > 1e-20) bp(&tj, ",\"dTime\":%.4f", (o->dra * o->mra + o->ddec * o->mdec) * 60 / m2);
         bp(&tj, "}");
         if (o->usable) { jd_cal(o->jd_utc, 1e5, &Y, &M, &D, &u); sprintf(day, "%04d %02d %02d.%05lld", Y, M, D, u); }
         else strcpy(day, "---");
@@ -1873,17 +1892,18 @@ static int write_presentation(Run *R)
         if (s && s->valid) bp(&rt, "   longitude %.5f E, rho cos phi' %.6f, rho sin phi' %+.6f\n", s->site.lon, s->site.rc, s->site.rs);
         bp(&rt, "   %d observation%s\n", cnt, cnt == 1 ? "" : "s");
     }
-    element_lines(R, &et, &E, sg);
+    element_lines(R, &et, &ea, &E, sg);
     int ok = 1;
     path_of(R, "total.json", p); ok &= save(p, &tj);
     path_of(R, "elements.json", p); ok &= save(p, &ej);
     path_of(R, "elements.txt", p); ok &= save(p, &et);
+    path_of(R, "elements_alt.txt", p); ok &= save(p, &ea);
     path_of(R, "residual.txt", p); ok &= save(p, &rt);
     path_of(R, "mpec_residuals.txt", p); ok &= save(p, &mp);
     path_of(R, "original-included.txt", p); ok &= save(p, &oi);
     path_of(R, "original-excluded.txt", p); ok &= save(p, &oe);
-    Buf *all[] = {&tj, &ej, &et, &rt, &mp, &oi, &oe, &el};
-    for (int i = 0; i < 8; i++) free(all[i]->s);
+    Buf *all[] = {&tj, &ej, &et, &ea, &rt, &mp, &oi, &oe, &el};
+    for (int i = 0; i < 9; i++) free(all[i]->s);
     return ok ? 0 : -15;
 }
 
@@ -2359,8 +2379,10 @@ static int monte_carlo(Run *R)
 {
     uint64_t seed = obs_hash(R) | 1;
     int ok = 0, trials = 40;
-    double sum[4] = {0}, sq[4] = {0};
+    double sum[7] = {0}, sq[7] = {0}, q0[10], x[6] = {R->orb.r[0], R->orb.r[1], R->orb.r[2], R->orb.v[0], R->orb.v[1], R->orb.v[2]}, q[10];
+    ElCtx ctx = {R->orb.t, GMS, {0}};
     State nominal = R->orb;
+    q_elements(x, &ctx, q0);
     select_all(R);
     for (int t = 0; t < trials && !cancelled(); t++) {
         for (int i = 0; i < R->n; i++) {
@@ -2376,10 +2398,12 @@ static int monte_carlo(Run *R)
         }
         State s = nominal;
         if (!isfinite(diff_corr(R, &s, 8, 0))) continue;
-        Elem E;
-        elements(s.r, s.v, GMS, s.t, &E);
-        double q[4] = {E.a, E.e, E.i, E.q};
-        for (int k = 0; k < 4; k++) { sum[k] += q[k]; sq[k] += q[k] * q[k]; }
+        for (int k = 0; k < 3; k++) { x[k] = s.r[k]; x[k + 3] = s.v[k]; }
+        q_elements(x, &ctx, q);
+        for (int k = 0; k < 7; k++) {   /* deviations from the nominal elements, angles wrapped */
+            double d = k > 3 ? remainder(q[k] - q0[k], 360) : q[k] - q0[k];
+            sum[k] += d; sq[k] += d * d;
+        }
         ok++;
     }
     for (int i = 0; i < R->n; i++) R->o[i].nra = R->o[i].ndec = 0;
@@ -2387,9 +2411,14 @@ static int monte_carlo(Run *R)
     if (!ok) return -45;
     Buf b = {0};
     char p[1024];
-    static const char *nm[] = {"a", "e", "i", "q"};
+    static const char *nm[] = {"a", "e", "q", "i", "node", "peri", "M"};
     bp(&b, "Monte Carlo: %d of %d variant orbits (observations perturbed by their sigmas, two-body fits)\n", ok, trials);
-    for (int k = 0; k < 4; k++) { double m = sum[k] / ok; bp(&b, "%-2s mean %.10g  sigma %.4g\n", nm[k], m, sqrt(fmax(sq[k] / ok - m * m, 0))); }
+    for (int k = 0; k < 7; k++) {
+        double m = sum[k] / ok;
+        R->mc_sg[k] = sqrt(fmax(sq[k] / ok - m * m, 0));
+        bp(&b, "%-4s mean %.10g  sigma %.4g\n", nm[k], q0[k] + m, R->mc_sg[k]);
+    }
+    R->mc_ok = ok; R->mc_trials = trials;
     path_of(R, "monte.txt", p);
     int w = save(p, &b);
     free(b.s);
