@@ -10,6 +10,8 @@ dotnet build stubs/services/ServiceStandIn.csproj -nologo -v q -clp:ErrorsOnly >
 # Stand-ins for the Windows programs the window starts: notepad.exe and mspaint.exe by name from
 # PATH (stubs/programs).
 dotnet build stubs/viewer/Viewer.csproj -nologo -v q -clp:ErrorsOnly >&2
+# The original Windows GUI program's stand-in, chosen with "Locate original…" (stubs/original).
+dotnet build stubs/original/OriginalStandIn.csproj -nologo -v q -clp:ErrorsOnly >&2
 export PATH="$PWD/stubs/programs:$PATH"
 data=${ORBITWORKBENCH_STANDIN_DATA:-${XDG_CACHE_HOME:-$HOME/.cache}/orbitworkbench-standin}
 log=$(mktemp)

@@ -53,7 +53,7 @@ internal static class OriginalGui
         // A remembered path that no longer passes the check is dropped, but its folder is then
         // also left out of the search roots.
         if (remembered is not null && !IsOriginal(remembered)) remembered = null;
-        string?[] roots = [Path.GetDirectoryName(remembered ?? ""), @"C:\find_orbit", @"C:\find_orb",
+        string?[] roots = [remembered is null ? null : Path.GetDirectoryName(remembered), @"C:\find_orbit", @"C:\find_orb",
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Find_Orb"),
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Find_Orb"),
             AppContext.BaseDirectory];

@@ -250,6 +250,37 @@ public class PanelJobTests
     };
 
     [Fact]
+    public void Original_asks_for_the_program_refuses_another_then_starts_the_located_one_on_the_observations() => Ui.Run(() =>
+    {
+        // Tests.csproj builds both stand-ins in their own folders, where OriginalGui.Find does not look.
+        string stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs"));
+        string viewer = Path.Combine(stubs, "viewer/bin/Debug/net48/Viewer.exe"), original = Path.Combine(stubs, "original/bin/Debug/net48/find_o64.exe");
+        using var form = Open();
+        var button = All(form).OfType<Button>().First(b => b.Text == "Original");
+        Answer = dialog =>
+        {
+            if (!Text(dialog).Contains("Locate its executable")) return FileAnswer(viewer)(dialog);
+            Press(dialog, "Yes");
+            return true;
+        };
+        button.PerformClick();
+        Assert.True(Pump(() => Dialogs.Any(d => d.Contains("not the console program or OrbitWorkbench.")) && !Get<bool>(form, "launchingOriginal")), string.Join("\n--\n", Dialogs));
+        Answer = FileAnswer(original);
+        button.ContextMenuStrip!.Items[0].PerformClick();
+        button.PerformClick();
+        Assert.True(Pump(() => Get<ActivityStatus>(form, "status").Text.EndsWith("Original Windows Find_Orb opened with the current observations.")), Get<ActivityStatus>(form, "status").Text);
+        string folder = Directory.GetDirectories(Path.Combine(AppPaths.Home, "work", "original-gui")).Single();
+        Assert.Equal(Get<List<ObservationRow>>(form, "rows").Select(r => r.Obs80), File.ReadLines(Path.Combine(folder, "observations.obs")).Where(l => l.Length == 80));
+        Assert.Equal(["JPL_FILENAME=" + CoreService.DefaultJplFile], File.ReadLines(Path.Combine(folder, "environ.dat")).Where(l => l.StartsWith("JPL_FILENAME=")));
+        // Mono runs the staged copy of the managed stand-in; it stays open showing the observations.
+        string Command(string proc) { try { return File.ReadAllText(proc + "/cmdline"); } catch (IOException) { return ""; } }
+        string? started = null;
+        Assert.True(Pump(() => (started = Directory.GetDirectories("/proc").FirstOrDefault(d => Command(d).Contains(Path.Combine(folder, "find_o64.exe")))) is not null, 10));
+        Assert.False(Pump(() => !Command(started!).Contains(folder), 2), "The stand-in ended instead of showing the observations.");
+        Process.GetProcessById(int.Parse(Path.GetFileName(started))).Kill();
+    });
+
+    [Fact]
     public void Elements_box_switches_format_on_click_and_saves_the_shown_text() => Ui.Run(() =>
     {
         using var form = Open();
