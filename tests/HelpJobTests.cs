@@ -183,21 +183,33 @@ public class HelpJobTests
     });
 
     [Fact]
-    public void Language_setting_reaches_the_core_and_keeps_english_texts_without_translations() => Ui.Run(() =>
+    public void Language_setting_translates_the_window_reaches_the_core_and_opens_its_help_page() => Ui.Run(() =>
     {
+        NeedsStandIn();
         var form = Open();
         var language = Field<ComboBox>(form, "language");
         try
         {
+            Paste(form, File.ReadAllText(Observations));
+            var status = Field<ActivityStatus>(form, "status");
             Find<Button>(form, "Settings").PerformClick();
             language.SelectedIndex = 1;
-            Pump(() => false, 0.5);
-            Assert.True(Drawn(language), "the Settings panel shows the language");
+            Pump(() => status.Text.Contains(" Beobachtungen · ") && Idle(form), 30);
             var options = (CalculationOptions)typeof(MainForm).GetMethod("Options", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, [0, false, ""])!;
             Assert.Equal("de", options.Environment["LANGUAGE"]);
+            Assert.Equal("Datei", form.MainMenuStrip!.Items[0].Text);
+            Assert.NotNull(Find<Button>(form, "Voller Schritt"));
+            Assert.Matches("^(Aktuelle Bahnlösung · )?30 Beobachtungen · 30 verwendet · RMS ", status.Text);
+            string opened = Opener();
+            File.Delete(opened);
+            Menu(form, "Hilfe", "Hilfe").PerformClick();
+            Pump(() => File.Exists(opened), 5);
+            Assert.Equal(Path.Combine(AppContext.BaseDirectory, "website", "de", "help.html"), File.ReadAllText(opened).Trim());
+            language.SelectedIndex = 0;
+            Pump(() => status.Text.Contains(" observations · ") && Idle(form), 30);
+            Assert.Equal("File", form.MainMenuStrip!.Items[0].Text);
             Assert.NotNull(Find<Button>(form, "Full step"));
-            Assert.Equal("Settings", Field<GroupBox>(form, "settingsPanel").Text);
-            Assert.Equal("Current observations are retained.", UiText.T("Current observations are retained."));
+            Assert.Matches("^(Current fitted orbit · )?30 observations · 30 used · RMS ", status.Text);
         }
         finally { language.SelectedIndex = 0; Close(form); }
     });
