@@ -220,6 +220,10 @@ internal sealed partial class MainForm
             document.PrintPage += (_, e) =>
             {
                 if (e.Graphics == null) return;
+                // libgdiplus places print text in points whatever the page unit (shapes and images
+                // keep 1/100 inch), so there the text is scaled to 1/100 inch, as MarginBounds is;
+                // Mono hands every page the same Graphics, so its transform is reset first.
+                if (!OperatingSystem.IsWindows()) { e.Graphics.ResetTransform(); e.Graphics.ScaleTransform(0.72f, 0.72f); }
                 int columns = lines.Max(line => line.Length);
                 // The font is scaled to fit the longest line across the page, using roughly 5.7
                 // units per character at 8 pt, and clamped to 5–8 pt. For example, 200 columns on

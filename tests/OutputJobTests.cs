@@ -1,6 +1,9 @@
 using System.Diagnostics;
+using System.Drawing.Printing;
 using System.IO.Compression;
 using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Text.Json;
 using System.Xml.Linq;
 using FindOrbGui;
@@ -9,7 +12,7 @@ using Xunit;
 namespace Tests;
 
 /// <summary>
-/// The output jobs on a fit of the sample object: the pseudo-MPEC, the
+/// The output jobs on a fit of the sample object: the pseudo-MPEC and its printing, the
 /// residual table export and "Open in editor" on the panes and views.
 /// </summary>
 [Collection("Window")]
@@ -96,6 +99,68 @@ public class OutputJobTests
         using var image = new Bitmap(Path.Combine(programs, "mspaint.exe.got"));
         Assert.True(image.Width > 100 && image.Height > 100);
     }
+
+    [Fact]
+    public async Task Printed_pseudo_mpec_keeps_every_line_inside_the_page_margins()
+    {
+        var result = await Fit();
+        string file = Path.Combine(AppPaths.Home, $"pseudo-mpec-{Guid.NewGuid():N}.ps");
+        Exception? failure = null;
+        Ui.Run(() =>
+        {
+            using var form = new MainForm(null);
+            form.Show();
+            Pump(() => false, 1);
+            Field(form, "currentResult").SetValue(form, result);
+            bool pressed = false;
+            using var answer = new System.Windows.Forms.Timer { Interval = 100, Enabled = true };
+            answer.Tick += (_, _) =>
+            {
+                if (Application.OpenForms.Cast<Form>().LastOrDefault(open => open.Modal && open.Visible) is not { } dialog) return;
+                if (dialog.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(dialog) is PrintDialog print)
+                {
+                    try { PrintOnPostScript(print.Document, file); } catch (Exception error) { failure = error; }
+                    dialog.Close();
+                }
+                else if (!pressed)
+                {
+                    pressed = true;
+                    // Print opens the print dialog, which this timer answers once this tick is over.
+                    dialog.BeginInvoke(new Action(() => { Buttons(dialog).First(b => b.Text == "Print").PerformClick(); dialog.Close(); }));
+                }
+                else if (!Buttons(dialog).Any(b => b.Text == "Print")) dialog.Close();
+            };
+            Buttons(form).First(b => b.Text == "Pseudo-MPEC").PerformClick();
+        });
+        if (failure is not null) throw new InvalidOperationException("Printing failed.", failure);
+        // Each page's ink, in points from the lower left of the 841 × 595 page, lies within its one-inch margins.
+        var boxes = Regex.Matches(File.ReadAllText(file), @"%%PageBoundingBox: (\d+) (\d+) (\d+) (\d+)").Cast<Match>()
+            .Select(m => m.Groups.Cast<Group>().Skip(1).Select(g => int.Parse(g.Value)).ToArray()).ToArray();
+        Assert.True(boxes.Length > 1);
+        Assert.All(boxes, box => Assert.True(box[0] >= 71 && box[1] >= 71 && box[2] <= 841 - 71 && box[3] <= 595 - 71, string.Join(" ", box)));
+    }
+
+    [DllImport("libgdiplus", CharSet = CharSet.Ansi)] static extern int GdipGetPostScriptGraphicsContext(string file, int width, int height, double dpiX, double dpiY, out IntPtr graphics);
+    [DllImport("libgdiplus")] static extern int GdipGetPostScriptSavePage(IntPtr graphics);
+
+    /// <summary>
+    /// Pages the document onto the PostScript surface that Mono's printing hands to CUPS (A4
+    /// landscape, in points), as PrintDocument.Print does, without a printer.
+    /// </summary>
+    static void PrintOnPostScript(PrintDocument document, string file)
+    {
+        Assert.Equal(0, GdipGetPostScriptGraphicsContext(file, 841, 595, 300, 300, out IntPtr surface));
+        using var graphics = (Graphics)typeof(Graphics).GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance, null, [typeof(IntPtr)], null)!.Invoke([surface]);
+        var page = new PrintPageEventArgs(graphics, new Rectangle(100, 100, 969, 627), new Rectangle(0, 0, 1169, 827), document.DefaultPageSettings);
+        do
+        {
+            typeof(PrintDocument).GetMethod("OnPrintPage", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(document, [page]);
+            GdipGetPostScriptSavePage(surface);
+        }
+        while (page.HasMorePages);
+    }
+
+    static IEnumerable<Button> Buttons(Control root) => root.Controls.Cast<Control>().SelectMany(c => c is Button b ? [b] : Buttons(c));
 
     static FieldInfo Field(object owner, string name) => owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!;
 
