@@ -41,7 +41,7 @@ sealed class EncountersView : UserControl
     internal event Action? Requested;
     internal event Action? EphemerisRangeRequested;
     readonly Label state = new() { BackColor = WorkbenchStyle.Control, ForeColor = WorkbenchStyle.MutedText, Dock = DockStyle.Bottom, Height = ControlMetrics.InfoBarHeight, AutoSize = false, Padding = new(8, 7, 8, 0) };
-    internal readonly DataGridView Table = new() { AutoGenerateColumns = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.None, Dock = DockStyle.None, ReadOnly = true, AllowUserToResizeRows = false };
+    internal readonly DataGridView Table = new() { AutoGenerateColumns = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.None, Dock = DockStyle.None, ReadOnly = true, AllowUserToAddRows = false, AllowUserToResizeRows = false };
     readonly Button units = ControlMetrics.ActionButton();
     readonly UiContextMenu columnMenu = new();
     readonly UiToolTip tips = new() { AutoPopDelay = 12000 };

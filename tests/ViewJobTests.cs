@@ -96,7 +96,7 @@ public class ViewJobTests
     });
 
     [Fact]
-    public void Encounters_view_lists_closest_approaches_and_switches_units() => Ui.Run(() =>
+    public void Encounters_view_lists_closest_approaches_switches_units_and_exports_its_rows() => Ui.Run(() =>
     {
         using var form = Open();
         Click(form, "Encounters");
@@ -105,6 +105,19 @@ public class ViewJobTests
         Assert.Contains(view.Results, r => EncountersView.Bodies[r.Body] == "Sun" && r.DistanceAu > 1);
         Get<Button>(view, "units").PerformClick();
         Assert.Equal("Distance (km)", view.Table.Columns[2].HeaderText);
+        // Table menu → Export → CSV into the file named in the save dialog; a message is closed.
+        string file = Path.Combine(AppPaths.Home, $"encounters-{Guid.NewGuid():N}.csv");
+        using var answer = new System.Windows.Forms.Timer { Interval = 100, Enabled = true };
+        answer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible) is not { } dialog) return;
+            IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
+            if (All(dialog).OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown) is not { } name) { dialog.Close(); return; }
+            name.Text = file;
+            Buttons(dialog).First(b => b.Text.Replace("&", "") == "Save").PerformClick();
+        };
+        view.Table.ContextMenuStrip!.Items.OfType<ToolStripMenuItem>().First(i => i.Text == "Export").DropDownItems[0].PerformClick();
+        Assert.Equal(view.Results.Count + 1, File.ReadAllLines(file).Length);
     });
 
     [Fact]
