@@ -69,8 +69,8 @@ internal sealed class AstronomicalDatePicker : UserControl
         open.Click += (_, _) =>
         {
             // Pending typing is committed first so the selector opens on the date the user sees;
-            // invalid text throws here.
-            CommitEntry();
+            // invalid text stays marked and the selector opens on the last accepted date.
+            TryCommit();
             if (Choose(FindForm(), value, customFormat.Contains("HH", StringComparison.Ordinal), out AstronomicalDate selected))
                 JulianValue = selected.Julian;
         };
@@ -79,7 +79,7 @@ internal sealed class AstronomicalDatePicker : UserControl
         entry.Validating += (_, e) => { if (!TryCommit()) { e.Cancel = true; entry.SelectAll(); } };
         entry.KeyDown += (_, e) =>
         {
-            if (e.KeyCode == Keys.Enter) { CommitEntry(); e.SuppressKeyPress = true; }
+            if (e.KeyCode == Keys.Enter) { if (!TryCommit()) entry.SelectAll(); e.SuppressKeyPress = true; }
             if (e.KeyCode == Keys.Down && e.Alt) { open.PerformClick(); e.SuppressKeyPress = true; }
         };
         UpdateHelp();

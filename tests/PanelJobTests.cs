@@ -388,6 +388,20 @@ public class PanelJobTests
         Press(Get<GroupBox>(form, "ephemerisPanel"), "Now");
     });
 
+    [Fact]
+    public void Enter_on_an_invalid_date_marks_the_field_and_keeps_the_last_date() => Ui.Run(() =>
+    {
+        using var form = Open();
+        var calendar = Get<AstronomicalDatePicker>(form, "ephemCalendar");
+        double saved = calendar.SavedJulianValue;
+        var entry = All(calendar).OfType<TextBox>().Single();
+        entry.Text = "2026-13-45";
+        Key(entry, Keys.Enter);
+        Assert.Equal("2026-13-45", entry.Text);
+        Assert.Equal(Color.MistyRose, entry.BackColor);
+        Assert.Equal(saved, calendar.SavedJulianValue);
+    });
+
     static string Lines(string from, string to, int skip, int take) =>
         string.Join("\n", File.ReadLines(Observations).Where(l => l.Length == 80).Skip(skip).Take(take).Select(l => l.Replace(from, to)));
 
