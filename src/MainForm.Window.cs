@@ -205,6 +205,8 @@ sealed partial class MainForm
     {
         objectSelectionDelay.Stop();
         if (objectDocument is null || objectWindow is null || objectWindow.ConfirmationMode || importPending) return;
+        // An empty selection keeps the current object, shown selected again.
+        if (objectWindow.Selection.Length == 0) { objectWindow.SetSelection(SelectedObjectIndexes(objectDocument)); return; }
         CaptureWorkspace();
         objectRevision++;
         requestedAutomaticView = null;

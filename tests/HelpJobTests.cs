@@ -79,6 +79,23 @@ public class HelpJobTests
     });
 
     [Fact]
+    public void Object_window_keeps_the_current_object_when_every_object_is_unselected() => Ui.Run(() =>
+    {
+        var form = Open();
+        try
+        {
+            Paste(form, TwoObjects());
+            var list = Field<ListBox>(Field<ObjectSelectionWindow>(form, "objectWindow"), "objects");
+            string current = Field<Label>(form, "objectLabel").Text;
+            list.ClearSelected();
+            Pump(() => list.SelectedIndices.Count > 0, 5);
+            Assert.Equal(current, Field<Label>(form, "objectLabel").Text);
+            Assert.Equal(Field<ObservationObjects>(form, "objectDocument").SelectedCount, list.SelectedIndices.Count);
+        }
+        finally { Close(form); }
+    });
+
+    [Fact]
     public void Current_NEOCP_and_PCCP_lists_load_refresh_and_import_a_chosen_object() => Ui.Run(() =>
     {
         NeedsStandIn();
