@@ -172,7 +172,7 @@ internal sealed partial class MainForm : Form
         WithOrbitImage(path => Process.Start(new ProcessStartInfo("mspaint.exe") { ArgumentList = { path }, UseShellExecute = true }));
 
     private void CopyOrbitImage() =>
-        WithOrbitImage(path => { using Bitmap image = new(path); Clipboard.SetImage(image); });
+        WithOrbitImage(path => Clipboard.SetImage(new Bitmap(path)));
 
     private void PrintOrbitImage() => WithOrbitImage(PrintImage);
 

@@ -180,7 +180,7 @@ internal sealed partial class MainForm
         view.ContextMenuStrip = menu;
         // Ctrl+C renders the view to a temporary image, places it on the clipboard and suppresses
         // the key so the control does not handle it again.
-        view.KeyDown += (_, e) => { if (e.Control && e.KeyCode == Keys.C) { WithViewImage(view, name, false, path => { using Bitmap image = new(path); Clipboard.SetImage(image); }); e.SuppressKeyPress = true; } };
+        view.KeyDown += (_, e) => { if (e.Control && e.KeyCode == Keys.C) { WithViewImage(view, name, false, path => Clipboard.SetImage(new Bitmap(path))); e.SuppressKeyPress = true; } };
     }
 
 

@@ -151,7 +151,7 @@ internal sealed partial class MainForm
         }
         orbitMenu.Items.Add(new ToolStripSeparator());
         orbitMenu.Items.Add("Open in editor", null, (_, _) => WithOrbitImage(path => { Process.Start(new ProcessStartInfo("mspaint.exe") { ArgumentList = { path }, UseShellExecute = true }); }));
-        orbitMenu.Items.Add("Copy", null, (_, _) => WithOrbitImage(path => { using Bitmap bitmap = new(path); Clipboard.SetImage(bitmap); }));
+        orbitMenu.Items.Add("Copy", null, (_, _) => WithOrbitImage(path => Clipboard.SetImage(new Bitmap(path))));
         orbitMenu.Items.Add("Print", null, (_, _) => WithOrbitImage(PrintImage));
         orbitView.ContextMenuStrip = orbitMenu;
         AttachImageMenu(scatterView, "residual-scatter");
@@ -167,7 +167,7 @@ internal sealed partial class MainForm
     {
         var menu = new UiContextMenu();
         menu.Items.Add("Open in editor", null, (_, _) => WithViewImage(view, name, false, path => { Process.Start(new ProcessStartInfo("mspaint.exe") { ArgumentList = { path }, UseShellExecute = true }); }));
-        menu.Items.Add("Copy", null, (_, _) => WithViewImage(view, name, false, path => { using Bitmap bitmap = new(path); Clipboard.SetImage(bitmap); }));
+        menu.Items.Add("Copy", null, (_, _) => WithViewImage(view, name, false, path => Clipboard.SetImage(new Bitmap(path))));
         menu.Items.Add("Print", null, (_, _) => WithViewImage(view, name, false, PrintImage));
         view.ContextMenuStrip = menu;
     }

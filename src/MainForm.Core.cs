@@ -154,10 +154,10 @@ internal sealed partial class MainForm
                 if (e.Control && e.KeyCode == Keys.C)
                 {
                     // Ctrl+C renders the view to a temporary image file and loads it into a Bitmap
-                    // for the clipboard; the using releases the bitmap after SetImage.
+                    // for the clipboard, which keeps it: Mono's clipboard reads it only when asked.
                     WithViewImage(view, name, false, path =>
                     {
-                        using var image = new Bitmap(path);
+                        var image = new Bitmap(path);
                         Clipboard.SetImage(image);
                     });
                     e.SuppressKeyPress = true;
