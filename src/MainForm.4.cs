@@ -151,7 +151,7 @@ internal sealed partial class MainForm
         }
         orbitMenu.Items.Add(new ToolStripSeparator());
         orbitMenu.Items.Add("Open in editor", null, (_, _) => WithOrbitImage(path => { Process.Start(new ProcessStartInfo("mspaint.exe") { ArgumentList = { path }, UseShellExecute = true }); }));
-        orbitMenu.Items.Add("Copy", null, (_, _) => WithOrbitImage(path => { using Bitmap bitmap = new(path); Clipboard.SetImage(bitmap); }));
+        orbitMenu.Items.Add("Copy", null, (_, _) => WithOrbitImage(path => Clipboard.SetImage(new Bitmap(path))));
         orbitMenu.Items.Add("Print", null, (_, _) => WithOrbitImage(PrintImage));
         orbitView.ContextMenuStrip = orbitMenu;
         AttachImageMenu(scatterView, "residual-scatter");
@@ -167,7 +167,7 @@ internal sealed partial class MainForm
     {
         var menu = new UiContextMenu();
         menu.Items.Add("Open in editor", null, (_, _) => WithViewImage(view, name, false, path => { Process.Start(new ProcessStartInfo("mspaint.exe") { ArgumentList = { path }, UseShellExecute = true }); }));
-        menu.Items.Add("Copy", null, (_, _) => WithViewImage(view, name, false, path => { using Bitmap bitmap = new(path); Clipboard.SetImage(bitmap); }));
+        menu.Items.Add("Copy", null, (_, _) => WithViewImage(view, name, false, path => Clipboard.SetImage(new Bitmap(path))));
         menu.Items.Add("Print", null, (_, _) => WithViewImage(view, name, false, PrintImage));
         view.ContextMenuStrip = menu;
     }
@@ -220,6 +220,10 @@ internal sealed partial class MainForm
             document.PrintPage += (_, e) =>
             {
                 if (e.Graphics == null) return;
+                // libgdiplus places print text in points whatever the page unit (shapes and images
+                // keep 1/100 inch), so there the text is scaled to 1/100 inch, as MarginBounds is;
+                // Mono hands every page the same Graphics, so its transform is reset first.
+                if (!OperatingSystem.IsWindows()) { e.Graphics.ResetTransform(); e.Graphics.ScaleTransform(0.72f, 0.72f); }
                 int columns = lines.Max(line => line.Length);
                 // The font is scaled to fit the longest line across the page, using roughly 5.7
                 // units per character at 8 pt, and clamped to 5–8 pt. For example, 200 columns on
