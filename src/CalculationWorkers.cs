@@ -1,11 +1,12 @@
+using System.Diagnostics;
 using System.Text.Json;
 
 namespace FindOrbGui;
 
 /// <summary>
-/// Dispatches core calculations: in the GUI each request takes one of MaximumWorkers slots and runs
-/// in-process on the pool, with its phase file polled for progress; in worker mode (--core-worker,
-/// --core-host) a request file is answered with a reply file.
+/// Dispatches core calculations: in the GUI each request is handed to a --core-host process of this
+/// program (WorkerHosts, at most MaximumWorkers at once), with its phase file polled for progress;
+/// in worker mode (--core-worker, --core-host) a request file is answered with a reply file.
 /// </summary>
 internal static class CalculationWorkers
 {
@@ -13,7 +14,6 @@ internal static class CalculationWorkers
     internal static readonly int MaximumWorkers = Math.Max(1, Environment.ProcessorCount - 1);
     internal static bool IsWorker { get; private set; }
 
-    private static readonly SemaphoreSlim Slots = new(MaximumWorkers);
     private static readonly object Gate = new();
     private static readonly HashSet<CancellationTokenSource> Running = [];
     private static readonly AsyncLocal<(SynchronizationContext? Context, string? PhaseFile)> Caller = new();
@@ -28,34 +28,68 @@ internal static class CalculationWorkers
         }
         using var token = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
         lock (Gate) Running.Add(token);
-        string phase = Path.Combine(AppPaths.Home, "work", "progress", Guid.NewGuid().ToString("N") + ".txt");
+        string work = Path.Combine(AppPaths.Home, "work", "progress", Guid.NewGuid().ToString("N"));
+        string phase = work + ".txt", request = work + ".request.json", replyPath = work + ".reply.json";
+        Process? host = null;
+        bool healthy = false;
         try
         {
-            await Slots.WaitAsync(token.Token);
-            try
+            // Under Mono a managed .exe is started through mono itself, so the assembly's path will do.
+            host = await WorkerHosts.Rent(typeof(CalculationWorkers).Assembly.Location, token.Token);
+            CalculationJobs.StartCurrent();
+            Directory.CreateDirectory(Path.GetDirectoryName(phase)!);
+            Caller.Value = (SynchronizationContext.Current, null);
+            var environment = options.Environment.ToDictionary(p => p.Key, p => p.Value);
+            environment["GUI_PROGRESS_FILE"] = phase;
+            File.WriteAllText(request, JsonSerializer.Serialize(new WorkerRequest(input, options with { Environment = environment }, replyPath), DesktopSessionStore.Json));
+            host.StandardInput.WriteLine(request);
+            host.StandardInput.Flush();
+            string last = "";
+            // The core rewrites its phase file as it goes; each new text is reported once. A stop
+            // ends the wait at the next poll, never inside Cancel, and the finally below ends the
+            // host with the request.
+            while (!File.Exists(replyPath))
             {
-                CalculationJobs.StartCurrent();
-                Directory.CreateDirectory(Path.GetDirectoryName(phase)!);
-                Caller.Value = (SynchronizationContext.Current, null);
-                var environment = options.Environment.ToDictionary(p => p.Key, p => p.Value);
-                environment["GUI_PROGRESS_FILE"] = phase;
-                var work = CoreService.CalculateIsolatedCancellableAsync(input, options with { Environment = environment }, token.Token);
-                string last = "";
-                // The core rewrites its phase file as it goes; each new text is reported once.
-                while (await Task.WhenAny(work, Task.Delay(100)) != work)
-                {
-                    string current = ReadPhase(phase);
-                    if (current.Length > 0 && current != last) ReportWorkerProgress(phase, last = current);
-                }
-                return await work;
+                string current = ReadPhase(phase);
+                if (current.Length > 0 && current != last) ReportWorkerProgress(phase, last = current);
+                if (host.HasExited && !File.Exists(replyPath)) throw new IOException("The calculation host ended without answering the request.");
+                await Task.Delay(100);
+                token.Token.ThrowIfCancellationRequested();
             }
-            finally { Slots.Release(); }
+            var reply = JsonSerializer.Deserialize<WorkerReply>(File.ReadAllText(replyPath), DesktopSessionStore.Json)!;
+            healthy = !reply.Retire;
+            return reply.Result ?? throw Failure(reply.Error ?? "", reply.Cancelled);
         }
         finally
         {
+            if (host is not null) WorkerHosts.Return(host, healthy);
             lock (Gate) Running.Remove(token);
-            try { File.Delete(phase); } catch (IOException) { }
+            foreach (string file in new[] { phase, request, replyPath })
+                try { File.Delete(file); } catch (IOException) { }
         }
+    }
+
+    /// <summary>
+    /// Rebuilds a host's failure as the exception type the window's callers tell apart; the first
+    /// line of Error names the type, the rest is the message.
+    /// </summary>
+    private static Exception Failure(string error, bool cancelled)
+    {
+        string type = error.Split('\n')[0], message = error[Math.Min(error.Length, type.Length + 1)..];
+        return type switch
+        {
+            _ when cancelled => new OperationCanceledException(message),
+            nameof(PlanetaryCoverageException) => new PlanetaryCoverageException(message),
+            nameof(InvalidDataException) => new InvalidDataException(message),
+            nameof(FileNotFoundException) => new FileNotFoundException(message),
+            nameof(DirectoryNotFoundException) => new DirectoryNotFoundException(message),
+            nameof(IOException) => new IOException(message),
+            nameof(UnauthorizedAccessException) => new UnauthorizedAccessException(message),
+            nameof(JsonException) => new JsonException(message),
+            nameof(FormatException) => new FormatException(message),
+            nameof(ArgumentException) or nameof(ArgumentOutOfRangeException) or nameof(ArgumentNullException) => new ArgumentException(message),
+            _ => new InvalidOperationException(message)
+        };
     }
 
     private static string ReadPhase(string path)
@@ -64,7 +98,7 @@ internal static class CalculationWorkers
         catch (IOException) { return ""; }
     }
 
-    /// <summary>Cancels every request in flight; the native core is stopped by CoreService.</summary>
+    /// <summary>Cancels every request in flight; the host running each one is ended.</summary>
     internal static void Cancel()
     {
         lock (Gate) foreach (var token in Running) token.Cancel();

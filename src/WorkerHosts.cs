@@ -136,8 +136,10 @@ internal static class WorkerHosts
         {
             using var parent = Process.GetProcessById(parentId);
             // A matching PID alone is not enough, since a PID can be reused by another process;
-            // the parent's start ticks must also match, otherwise the host exits with 2.
-            if (parent.StartTime.ToUniversalTime().Ticks != parentStart) return 2;
+            // the parent's start ticks must also match, otherwise the host exits with 2. Mono's
+            // readings of one process's start time differ by a few milliseconds, so within a second
+            // counts as a match.
+            if (Math.Abs(parent.StartTime.ToUniversalTime().Ticks - parentStart) >= TimeSpan.TicksPerSecond) return 2;
             // Ends the host when the parent exits, even while it waits on input.
             _ = Task.Run(async () =>
             {

@@ -64,7 +64,7 @@ public class DataJobTests
         Assert.True(Ui.Pump(() => finished.IsCompleted));
         string waiting = Path.Combine(AppPaths.Home, "K24T99Q.obs");
         File.WriteAllText(waiting, File.ReadAllText(Observations).Replace("K24T01X", "K24T99Q"));
-        var slots = (SemaphoreSlim)typeof(CalculationWorkers).GetField("Slots", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        var slots = (SemaphoreSlim)typeof(WorkerHosts).GetField("Slots", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
         for (int i = 0; i < CalculationWorkers.MaximumWorkers; i++) slots.Wait();
         Task<CalculationResult> queued;
         try

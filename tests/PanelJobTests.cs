@@ -151,9 +151,30 @@ public class PanelJobTests
         Assert.Equal("1F8", Setting(form, "PERTURBERS"));
     });
 
-    [Fact]
-    public void Stop_cancels_a_running_calculation_and_keeps_the_previous_result() => Ui.Run(() =>
+    /// <summary>
+    /// Id of the --core-host process that took the first job of the kind queued after the log's first
+    /// skipped lines ("Started PID=" or "Reusing PID="); it must be another, running process of the program.
+    /// </summary>
+    static int Host(int skipped, string kind)
     {
+        var line = File.ReadLines(AppLog.Path).Skip(skipped).SkipWhile(l => !l.Contains("[JOB-QUEUED]") || !l.Contains("kind=" + kind)).First(l => l.Contains("[WORKER-HOST] "));
+        using var host = Process.GetProcessById(int.Parse(line.Split('=')[1].Split(';')[0]));
+        int own = Process.GetCurrentProcess().Id;
+        Assert.NotEqual(own, host.Id);
+        Assert.Contains("--core-host " + own, File.ReadAllText($"/proc/{host.Id}/cmdline").Replace('\0', ' '));
+        return host.Id;
+    }
+
+    static bool Ended(int id)
+    {
+        try { using var process = Process.GetProcessById(id); return process.HasExited; }
+        catch (ArgumentException) { return true; }
+    }
+
+    [Fact]
+    public void Stop_ends_the_host_of_a_running_calculation_and_keeps_the_previous_result() => Ui.Run(() =>
+    {
+        if (AppLog.Path.Length == 0) AppLog.Start([]);
         using var form = Open();
         string before = Run(form);
         var statuses = new List<string>();
@@ -161,12 +182,18 @@ public class PanelJobTests
         status.TextChanged += (_, _) => statuses.Add(status.Text);
         Press(form, "Vaisala");
         Box(form, "noise").Text = "1";
+        int logged = File.ReadAllLines(AppLog.Path).Length;
         Press(Get<GroupBox>(form, "extrasPanel"), "Run Monte Carlo");
         Assert.True(Pump(() => CalculationJobs.Snapshot().Any(j => j.Kind == "monte" && j.State == "Running")));
+        int host = Host(logged, "monte");
         Press(form, "Stop");
-        Assert.True(Pump(() => !Get<bool>(form, "isBusy")));
+        Assert.True(Pump(() => !Get<bool>(form, "isBusy") && Ended(host)));
         Assert.True(statuses.Any(s => s.Contains("Calculation stopped.")), string.Join("\n", statuses));
         Assert.Equal(before, Run(form));
+        // The next fit is answered by another host.
+        logged = File.ReadAllLines(AppLog.Path).Length;
+        Fit(form, "Full step");
+        Assert.NotEqual(host, Host(logged, "Orbit fit"));
         // Pause needs the isolated worker program, which is not shipped; the cancel buttons lie above
         // each view's toolbar so that they can be clicked.
         Assert.All(Get<List<(Button Pause, Button Cancel)>>(form, "propagationButtons"), b =>

@@ -68,12 +68,16 @@ public class ViewJobTests
     public void Orbit_view_shows_the_orbit_and_planet_paths_on_screen_and_moves_the_time_marker() => Ui.Run(() =>
     {
         using var form = Open();
+        // The encounters the view computes beside it may report their progress on the status line afterwards.
+        var status = Get<ActivityStatus>(form, "status");
+        var statuses = new List<string>();
+        status.TextChanged += (_, _) => statuses.Add(status.Text);
         Click(form, "Orbit");
         var view = Get<OrbitView>(form, "orbitView");
         Until(() => Get<OrbitScene?>(view, "scene") is { ObjectPath.Length: > 0, PlanetPaths.Length: 8 });
         // The view's window is where its parent shows it, not left off screen.
         Assert.Equal(view.Parent!.PointToScreen(view.Location), view.PointToScreen(Point.Empty));
-        Until(() => Get<ActivityStatus>(form, "status").Text.StartsWith("Orbit time: 2024-03-11", StringComparison.Ordinal));
+        Until(() => statuses.Any(s => s.Contains("Orbit time: 2024-03-11")));
     });
 
     [Fact]
