@@ -170,7 +170,8 @@ public class HelpJobTests
                 Assert.True(Colours(screenshot) > 5, "the screenshot shows the window");
             Assert.True(new FileInfo(attachments[2]).Length > 0);
             Pump(() => File.Exists(opened) && File.ReadAllLines(opened).Length == 2, 5);
-            Assert.StartsWith("mailto:reports%40mail.example?subject=OrbitWorkbench%20problem%20report", File.ReadAllLines(opened)[0]);
+            // The draft and the folder are two openers started together, so either may record first.
+            Assert.Contains(File.ReadAllLines(opened), line => line.StartsWith("mailto:reports%40mail.example?subject=OrbitWorkbench%20problem%20report"));
         }
         finally { Close(form); }
     });
