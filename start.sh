@@ -25,4 +25,9 @@ done
 export $(grep '^ORBITWORKBENCH_' "$log" | head -2)
 export MONO_IOMAP=all no_proxy=127.0.0.1,localhost
 unset http_proxy https_proxy HTTP_PROXY HTTPS_PROXY
-xvfb-run -a -s "-screen 0 1920x1080x24" mono bin/Debug/net48/OrbitWorkbench.exe "$@"
+# A window manager (Debian's openbox) on the same screen gives every window a title bar with its
+# close and maximise buttons and closes the active window on Alt+F4; it ends with the program.
+# Without it the program starts on the bare screen.
+run='exec mono bin/Debug/net48/OrbitWorkbench.exe "$@"'
+command -v openbox >/dev/null && run='openbox & wm=$!; mono bin/Debug/net48/OrbitWorkbench.exe "$@"; rc=$?; kill $wm; exit $rc'
+xvfb-run -a -s "-screen 0 1920x1080x24" sh -c "$run" sh "$@"

@@ -69,8 +69,11 @@ internal sealed class ReportDialog : Form
             {
                 Directory.CreateDirectory(Folder);
                 string path = Path.Combine(Folder, "screenshot-" + stamp + ".png");
-                using var bitmap = new Bitmap(control.Width, control.Height);
-                using (var graphics = Graphics.FromImage(bitmap)) graphics.CopyFromScreen(control.Location, Point.Empty, control.Size);
+                // Only the part on the screen is taken: a maximised window's frame reaches past the
+                // screen's edges, and X refuses to read outside them.
+                var area = Rectangle.Intersect(control.Bounds, Screen.FromControl(control).Bounds);
+                using var bitmap = new Bitmap(area.Width, area.Height);
+                using (var graphics = Graphics.FromImage(bitmap)) graphics.CopyFromScreen(area.Location, Point.Empty, area.Size);
                 bitmap.Save(path, ImageFormat.Png);
                 screenshot = path;
             }

@@ -154,6 +154,8 @@ public class HelpJobTests
         try
         {
             Paste(form, File.ReadAllText(Observations));
+            // A maximised window's frame begins off the screen; the screenshot takes the visible part.
+            form.Location = new Point(-8, -8);
             string opened = Opener();
             File.Delete(opened);
             var attachments = Modal(() => Find<Button>(form, "Report").PerformClick(), dialog =>
