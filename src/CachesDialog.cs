@@ -14,7 +14,7 @@ internal sealed class CachesDialog : Form
         AllowUserToAddRows = false,
         AllowUserToDeleteRows = false,
         RowHeadersVisible = false,
-        ScrollBars = ScrollBars.Horizontal,
+        ScrollBars = ScrollBars.Both,
         AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCells,
         ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize
     };
