@@ -746,7 +746,7 @@ internal sealed class ElementsView : Control
     {
         // Planet angles need Sun-centred elements (code 0). Moon angles (body 10) need
         // Earth-centred elements (code 3).
-        if (displayCenter != 0 && (displayCenter != 3 || DiagnosticBody != 10))
+        if (DiagnosticBody == 10 ? displayCenter != 3 && !(displayCenter == 0 && allResonancePlanets.Checked) : displayCenter != 0)
         {
             g.DrawString(UiText.T("Planet resonances require Sun-centred elements; Moon resonances require Earth-centred elements. Change Center and recalculate."), Font, Brushes.DarkRed, bounds);
             return;
