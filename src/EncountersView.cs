@@ -34,8 +34,7 @@ sealed class EncountersView : UserControl
         set { configuringFilter = true; try { allWithinInfluence.Checked = value; } finally { configuringFilter = false; } }
     }
     /// <summary>
-    /// Bad, non-finite or non-positive text reads as 1 %, the same default the text handler writes
-    /// back.
+    /// Bad, non-finite or non-positive text reads as 1 %.
     /// </summary>
     internal double InfluencePercent { get { return double.TryParse(influence.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) && double.IsFinite(value) && value > 0 ? value : 1; } set => influence.Text = value.ToString("G6", CultureInfo.InvariantCulture); }
     internal event Action? Requested;
@@ -206,10 +205,10 @@ sealed class EncountersView : UserControl
         }
     private void InfluenceTextChanged(object? sender, EventArgs e)
         {
-            // Invalid input is replaced with "1". That assignment raises this handler again with
-            // valid text, so listeners are notified for both the inner and the outer call.
+            // Invalid or incomplete input is left as typed so editing can continue; listeners are
+            // only notified once the text is a valid threshold.
             if (!double.TryParse(influence.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) || !double.IsFinite(value) || value <= 0)
-            { influence.Text = "1"; ShowMessage("Enter a positive gravitational influence threshold in percent."); }
+            { ShowMessage("Enter a positive gravitational influence threshold in percent."); return; }
             InfluenceChanged?.Invoke(InfluencePercent);
             // A new threshold only triggers a recalculation while the influence filter is on.
             if (AllWithinInfluence) Requested?.Invoke();
