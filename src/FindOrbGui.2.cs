@@ -152,7 +152,7 @@ internal static class SkyImageAdjustments
         Bitmap result = new(source.Width, source.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
         // Drawing into a fresh 32bpp bitmap fixes the byte layout that the loop relies on,
         // whatever the source format, and leaves the source bitmap untouched.
-        using (System.Drawing.Graphics graphics = Graphics.FromImage(result)) graphics.DrawImageUnscaled(source, 0, 0);
+        using (System.Drawing.Graphics graphics = Graphics.FromImage(result)) graphics.DrawImage(source, new Rectangle(0, 0, source.Width, source.Height));
         byte[] map = new byte[256];
         for (int i = 0; i < map.Length; ++i)
             map[i] = (byte)Math.Clamp(Math.Round(255d * Math.Pow(Math.Clamp((i / 255d - 0.5d) * contrast + 0.5d, 0d, 1d), 1d / gamma)), 0d, 255d);
