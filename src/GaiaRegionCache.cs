@@ -109,7 +109,7 @@ internal static class GaiaRegionCache
             var planned = Plan(ra, dec, radius, magnitude);
             (CatalogStar[] Stars, string Url) fetched;
             try { fetched = await Fetch(planned); }
-            catch (InvalidDataException)
+            catch (IOException error) when (error.InnerException is InvalidDataException)
             {
                 // If the enlarged region is declared incomplete, still supply the smaller exact
                 // request the caller asked for rather than abandoning the look-up.
