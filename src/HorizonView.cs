@@ -132,6 +132,8 @@ internal sealed class HorizonView:Control {
     public async Task LoadTerrainAsync(CalculationOptions? options) {
         if(!(windowResult!=null ? TerrainHorizon.TryArchivedLocation(options,observer,windowResult.RunDirectory,out double lat,out double lon)
                                 : TerrainHorizon.TryLocation(options,observer,out lat,out lon))) {
+            terrainCancellation?.Cancel();
+            terrainKey="";
             terrain=[];
             terrainMessage="No terrain horizon for this observer.";
             Invalidate();
