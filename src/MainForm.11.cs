@@ -108,9 +108,9 @@ internal sealed partial class MainForm
             try { await action(); Reload(); }
             catch (Exception ex) { AppLog.Error("SESSIONS", ex); details.Text = $"[{Stamp()}] {ex.Message} · chat=my_find_orbit"; }
         }
-        void AddButton(string text, int x, int width, Func<Task> action)
+        void AddButton(string text, int x, int width, int row, Func<Task> action)
         {
-            Button button = new() { Text = text, Left = x, Top = 285, Width = width, Height = 27 };
+            Button button = new() { Text = text, Left = x, Top = 285 + row * 35, Width = width, Height = 27 };
             button.Click += async (_, _) => await Run(action);
             dialog.Controls.Add(button);
         }
@@ -158,12 +158,12 @@ internal sealed partial class MainForm
         list.SelectedIndexChanged += (_, _) => { if (list.SelectedItem is NamedSession item) name.Text = item.Name; };
         side.Controls.Add(details); side.Controls.Add(name);
         dialog.Controls.Add(list); dialog.Controls.Add(side);
-        AddButton("Save current", side.Left, side.Width - DpiSize(20), Save);
-        AddButton("Load selected", side.Left, side.Width - DpiSize(20), Load);
-        AddButton("Backup", side.Left, DpiSize(78), Backup);
-        AddButton("Delete", side.Left + DpiSize(88), DpiSize(100), Delete);
-        AddButton("Export session", side.Left, DpiSize(110), Export);
-        AddButton("Import archive", side.Left + DpiSize(120), DpiSize(105), Import);
+        AddButton("Save current", side.Left, side.Width - DpiSize(20), 0, Save);
+        AddButton("Load selected", side.Left, side.Width - DpiSize(20), 1, Load);
+        AddButton("Backup", side.Left, DpiSize(78), 2, Backup);
+        AddButton("Delete", side.Left + DpiSize(88), DpiSize(100), 2, Delete);
+        AddButton("Export session", side.Left, DpiSize(110), 3, Export);
+        AddButton("Import archive", side.Left + DpiSize(120), DpiSize(105), 3, Import);
         Reload();
         UiText.ShowDialog(dialog, this);
     }
