@@ -49,8 +49,8 @@ sealed partial class MainForm:Form{
    if(objectDocument?.SelectedCount==1&&objectWindow!=null){objectDocument.SelectedObjects[0].Name=currentResult.ObjectName;objectWindow.RefreshNames();}
    var presentation=Stopwatch.StartNew();
    var selectedView=SelectedView;
-   changingWorkspaceView=true;try{DisplayResult(currentResult,withEphemeris);if(automaticViewTask is({IsCompleted:false} viewing))
-    if(selectedView=="Elements")ShowElementsPlot();else if(selectedView=="Ephemeris")ShowEphemerisView();}finally{changingWorkspaceView=false;}
+   changingWorkspaceView=true;try{DisplayResult(currentResult,withEphemeris);}finally{changingWorkspaceView=false;}
+   if(selectedView=="Elements")ShowElementsPlot();else if(selectedView=="Ephemeris")ShowEphemerisView();
    RecordActiveObject();
    QueueSessionSave();
    if(action=="gauss")status.Text+=" · Gauss initial orbit; refine with Full step";
