@@ -259,6 +259,12 @@ internal sealed partial class MainForm
                     state.SeriesKey = seriesKey;
                     state.SeriesRequestKey = ViewWorkspace.ElementRequest(options, state.FitHash);
                     state.SeriesDescription = plan.Description;
+                    if (previousSeries is not null && missing.Length == 0)
+                    {
+                        state.SeriesPath = Path.Combine(previousSeries, "element-series.csv");
+                        state.SeriesHash = FitSolutionCache.Hash(state.SeriesPath);
+                        state.SeriesUncertaintyHash = FitSolutionCache.Hash(Path.Combine(previousSeries, "element-position-uncertainty.csv"));
+                    }
                     if (showingOrbit && orbitView.SyncElements)
                     {
                         WorkspacePhase("Updating Orbit from completed Elements…", state.SeriesDescription);
@@ -341,12 +347,13 @@ internal sealed partial class MainForm
             CalculationProgress.Changed -= ReceiveProgress;
             // Extension-to-limit is a one-shot request; clearing it on every exit path prevents a
             // later run from resuming it unasked.
-            if (ActiveObject is { } currentState)
+            var ownsRun = ReferenceEquals(automaticCancellation, cancellation);
+            if (ownsRun && revision == objectRevision && ActiveObject is { } currentState)
                 currentState.ElementUntilLimit = false;
             // A newer run may already have installed its own source; only the one this run owns is
             // cleared.
             if (ReferenceEquals(automaticCancellation, cancellation)) automaticCancellation = null;
-            requestedAutomaticView = null;
+            if (ownsRun) requestedAutomaticView = null;
             if (!IsDisposed)
             {
                 if (stopped != stopRevision && revision == objectRevision)
@@ -356,7 +363,7 @@ internal sealed partial class MainForm
                     else if (showingElements) elementsView.ShowMessage(latestFailure);
                     else if (showingOrbit) orbitView.TimeFailed();
                 }
-                automaticViewTask = null;
+                if (ownsRun) automaticViewTask = null;
                 prefetchingElements = false;
                 UpdatePropagationControls();
                 // A non-empty latestFailure is left on the status bar; otherwise the message
