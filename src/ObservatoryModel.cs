@@ -442,9 +442,9 @@ internal static class TableExporter
             xml.Append("<Row>");
             foreach (var value in values)
             {
-                // Only double and int values are typed as Number. Booleans arrive here as the text
+                // Only finite double and int values are typed as Number. Booleans arrive here as the text
                 // "1"/"0" and are marked String.
-                var type = value is double or int ? "Number" : "String";
+                var type = value is int || value is double number && double.IsFinite(number) ? "Number" : "String";
                 xml.Append("<Cell><Data ss:Type=\"").Append(type).Append("\">")
                     .Append(System.Security.SecurityElement.Escape(Text(value))).Append("</Data></Cell>");
             }
