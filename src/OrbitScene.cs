@@ -211,7 +211,7 @@ internal sealed class OrbitScene
         // Element-series columns 2..8 overwrite the matching JSON element fields, so Load rebuilds
         // the orbit at the propagated epoch.
         foreach (var (name, index) in new[] { ("a", 2), ("e", 3), ("q", 4), ("i", 5), ("asc_node", 6), ("arg_per", 7), ("M", 8) })
-            elements![name] = row[index];
+            elements![name] = double.IsFinite(row[index]) ? JsonValue.Create(row[index]) : null;
         elements!["central body"] = "Sun";
         elements!["epoch"] = state[1];
         elements!["epoch_iso"] = ElementEpochPlan.Date(state[0]).ToString("yyyy-MM-dd HH:mm:ss") + " UTC";
