@@ -211,10 +211,10 @@ sealed class OrbitView : Control
         cameraY = Number(settings, "orbit.cameraY", 0);
         cameraZ = Number(settings, "orbit.cameraZ", 0);
         // Restored angles are clamped to the same limits as the inputs: yaw ±π, tilt ±1.55 rad
-        // (just under ±89°), zoom 0.05 to 100.
+        // (just under ±89°), zoom 0.05 to 10000.
         yaw = Math.Clamp(Number(settings, "orbit.yaw", yaw), -Math.PI, Math.PI);
         tilt = Math.Clamp(Number(settings, "orbit.tilt", tilt), -1.55, 1.55);
-        zoom = Math.Clamp(Number(settings, "orbit.zoom", zoom), 0.05, 100);
+        zoom = Math.Clamp(Number(settings, "orbit.zoom", zoom), 0.05, 10000);
         // Apply the durable camera after the first scene is selected, otherwise the
         // normal ShowScene path deliberately resets it to a new-object default.
         restoredZoom = true;
@@ -321,7 +321,7 @@ sealed class OrbitView : Control
         };
         Resize += delegate { LayoutControls(); };
         UiText.Changed += LayoutControls;
-        MouseWheel += delegate(object? _, MouseEventArgs args) { zoom = Math.Clamp(zoom * Math.Pow(1.2, args.Delta / 120.0), 0.05, 100); Invalidate(); };
+        MouseWheel += delegate(object? _, MouseEventArgs args) { zoom = Math.Clamp(zoom * Math.Pow(1.2, args.Delta / 120.0), 0.05, 10000); Invalidate(); };
         // Translation and box selection take the press first; a rotation drag starts only above
         // the bottom 86 pixels, where the controls sit.
         MouseDown += delegate(object? _, MouseEventArgs args) { if (BeginTranslation(args) || BeginRegion(args)) { Focus(); return; } if (args.Button == MouseButtons.Left && args.Y < Height - 86) dragStart = args.Location; Focus(); };
@@ -802,7 +802,7 @@ sealed class OrbitView : Control
         double pixelsPerAu = Math.Max(1e-12, Math.Min(Width - 45, plot.Height - 20) /
             (2 * scene.InitialRadius) * zoom);
         double screenDx = (e.X - start.X) / pixelsPerAu;
-        double screenDy = -(e.Y - start.Y) / pixelsPerAu;
+        double screenDy = (e.Y - start.Y) / pixelsPerAu;
         // Alt-drag moves the camera along Z using the raw pixel distance, with no tilt correction.
         if (translatingZ) cameraZ += (e.Y - start.Y) / pixelsPerAu;
         else {
