@@ -91,7 +91,7 @@ internal static class HipsSurvey
         // Redrawing into 32bpp ARGB gives 4 bytes per pixel, which the per-pixel copy into display
         // assumes whatever the JPEG's own format.
         using var normalized = new System.Drawing.Bitmap(512, 512, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-        using (var graphics = System.Drawing.Graphics.FromImage(normalized)) graphics.DrawImageUnscaled(source, 0, 0);
+        using (var graphics = System.Drawing.Graphics.FromImage(normalized)) graphics.DrawImage(source, new System.Drawing.Rectangle(0, 0, 512, 512));
         var data = normalized.LockBits(new System.Drawing.Rectangle(0, 0, 512, 512),
             System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
         var pixels = new byte[512 * 512 * 4];
