@@ -97,6 +97,11 @@ public class ViewJobTests
         Assert.Equal(0, resizes);
         Click(form, "Elements");
         Assert.Equal(14, view.CurrentElement);
+        // A refit while the view is shown keeps it and plots the new fit's series.
+        var fit = Get<CalculationResult>(form, "currentResult");
+        Button(form, "Full step").PerformClick();
+        Until(() => Get<CalculationResult>(form, "currentResult") != fit && Get<double[][]>(view, "data").Length > 100);
+        Assert.True(view.Visible && Get<bool>(form, "showingElements"));
     });
 
     [Fact]
@@ -107,6 +112,11 @@ public class ViewJobTests
         var view = Get<EncountersView>(form, "encountersView");
         Until(() => view.Results.Count > 0);
         Assert.Contains(view.Results, r => EncountersView.Bodies[r.Body] == "Sun" && r.DistanceAu > 1);
+        // A fractional threshold is typed from an empty box, one key at a time.
+        var influence = Get<TextBox>(view, "influence");
+        influence.Clear();
+        foreach (char key in "0.5") influence.AppendText(key.ToString());
+        Assert.Equal(0.5, view.InfluencePercent);
         Get<Button>(view, "units").PerformClick();
         Assert.Equal("Distance (km)", view.Table.Columns[2].HeaderText);
         // Table menu → Export → CSV into the file named in the save dialog; a message is closed.
