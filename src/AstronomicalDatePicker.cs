@@ -10,8 +10,8 @@ namespace FindOrbGui;
 /// </summary>
 internal sealed class AstronomicalDatePicker : UserControl
 {
-    private const double MinJulian = -3100015.5;
-    private const double MaxJulian = 8000016.5;
+    private const double MinJulian = AstronomicalDate.MinimumJulian;
+    private const double MaxJulian = AstronomicalDate.MaximumJulian;
     private readonly TextBox entry = new() { Dock = DockStyle.Fill };
     private readonly Button open = new() { Text = "▾", Dock = DockStyle.Right, Width = 25, TabStop = false };
     private readonly UiToolTip help = new();

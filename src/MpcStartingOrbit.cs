@@ -41,7 +41,7 @@ static class MpcStartingOrbit
         var idData = vectors.GetProperty("designation_data"); var packed = idData.GetProperty("packed_permid").GetString(); if (string.IsNullOrWhiteSpace(packed)) packed = idData.GetProperty("packed_primary_provisional_designation").GetString();
         // The squared radius is taken before the length check, so a short state array is still
         // rejected by the combined test below.
-        var rSquared = state.Take(3).Sum(x => x * x); if (state.Length != 6 || state.Any(x => !double.IsFinite(x)) || !double.IsFinite(epoch) || epoch is < -3100015.5 or > 8000016.5 || string.IsNullOrWhiteSpace(packed) || packed.Length > 12 || packed.Any(c => char.IsWhiteSpace(c) || char.IsControl(c)) || rSquared <= 0) throw new InvalidDataException("MPC starting orbit has incomplete or invalid identity/state metadata; independent orbit search will be used.");
+        var rSquared = state.Take(3).Sum(x => x * x); if (state.Length != 6 || state.Any(x => !double.IsFinite(x)) || !double.IsFinite(epoch) || epoch is < AstronomicalDate.MinimumJulian or > AstronomicalDate.MaximumJulian || string.IsNullOrWhiteSpace(packed) || packed.Length > 12 || packed.Any(c => char.IsWhiteSpace(c) || char.IsControl(c)) || rSquared <= 0) throw new InvalidDataException("MPC starting orbit has incomplete or invalid identity/state metadata; independent orbit search will be used.");
         return new(packed, epoch, state);
     }
     internal static async Task TryDownloadAsync(string designation, System.IProgress<string>? progress)
