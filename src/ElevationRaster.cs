@@ -173,13 +173,13 @@ internal sealed class ElevationRaster
                 throw new InvalidDataException("Select at most 64 adjoining elevation rasters with a combined input size of 512MiB. Use a geographic cutout for larger data sets.");
             ElevationRaster[] maps = files.Select(f => Read(f, token)).ToArray();
             if (maps.Length == 0) throw new InvalidDataException("Select at least one elevation raster.");
-            double Sample(double a, double b)
+            double Sample(double latitudeDegrees, double longitudeDegrees)
             {
                 // Rasters are tried in selection order; the first with a finite height wins where
                 // tiles overlap.
                 foreach (ElevationRaster m in maps)
                 {
-                    double h = m.Height(a, b);
+                    double h = m.Height(latitudeDegrees, longitudeDegrees);
                     if (double.IsFinite(h)) return h;
                 }
                 return double.NaN;
@@ -225,11 +225,11 @@ internal sealed class ElevationRaster
                         gap = true;
                         continue;
                     }
-                    double normal = 6_371_008.8 + ground;
+                    double groundRadius = 6_371_008.8 + ground;
                     // Geometric elevation angle of the terrain point as seen from two metres above the
                     // observer's elevation on a spherical Earth; no refraction is applied.
-                    double rayAltitude = Math.Atan2((normal) * Math.Cos(angular)
-                        - (6_371_008.8 + observerHeight + 2), normal * Math.Sin(angular));
+                    double rayAltitude = Math.Atan2((groundRadius) * Math.Cos(angular)
+                        - (6_371_008.8 + observerHeight + 2), groundRadius * Math.Sin(angular));
                     best = Math.Max(best, rayAltitude / toRadians);
                 }
                 // A direction without any terrain sample fails the whole import rather than

@@ -2,5 +2,5 @@ using System.Text.Json;
 
 namespace FindOrbGui;
 
-/// <summary>One observed terrain-line azimuth/altitude sample and its observing time.</summary>
+/// <summary>One object azimuth/altitude sample and its time.</summary>
 internal sealed record HorizonPoint(double Azimuth, double Altitude, string Time);

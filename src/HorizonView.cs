@@ -320,8 +320,8 @@ internal sealed class HorizonView:Control {
         double lastAzimuth=0;
         g.SetClip(plot);
         if(terrain.Length!=0) {
-            int source=latitude>=0 ? 0 : 180;
-            double ground=TerrainHorizon.At(terrain,source);
+            int edgeAzimuth=latitude>=0 ? 0 : 180;
+            double ground=TerrainHorizon.At(terrain,edgeAzimuth);
             // Terrain samples exactly at ±180 are dropped, and then both chart edges are pinned to
             // the terrain height at the azimuth those edges represent. For a northern site that
             // azimuth is 0°, and for a southern site it is 180°. This makes the dashed line start

@@ -161,19 +161,19 @@ internal static class LocalHorizonProfiles
             ? System.Text.RegularExpressions.Regex.Split(line.Trim(), @"\s+")
             : System.Text.RegularExpressions.Regex.Split(line, System.Text.RegularExpressions.Regex.Escape(delimiter.ToString()) + "(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)");
         var azKeys = new[] { "a", "az", "azi", "azimuth", "azimut", "ahor", "bearing" }; var altKeys = new[] { "h", "alt", "altitude", "elevation", "height", "hhor", "hohe", "hoehe" };
-        int a = 0, z = 1, start = 0; bool northWhenHours = false;
+        int azimuthColumn = 0, altitudeColumn = 1, start = 0; bool southBased = false;
         // Only the first 30 data lines are searched for a header. Without one, column 0 is
         // azimuth, column 1 is altitude, and parsing starts at line 0.
         for (var i = 0; i < Math.Min(30, rawLines.Length); i++)
         {
             var cells = Split(rawLines[i]).Select(Key).ToArray();
-            var p = Array.FindIndex(cells, k => azKeys.Contains(k)); var h = Array.FindIndex(cells, k => altKeys.Contains(k));
+            var azimuthIndex = Array.FindIndex(cells, k => azKeys.Contains(k)); var altitudeIndex = Array.FindIndex(cells, k => altKeys.Contains(k));
             var zenith = Array.FindIndex(cells, k => k is "zd" or "zenithdistance" or "zenitdistanz");
-            if (p < 0 || (h < 0 && zenith < 0)) continue;
+            if (azimuthIndex < 0 || (altitudeIndex < 0 && zenith < 0)) continue;
             // Columns named "ahor", or "a" paired with "hhor", are taken as azimuth counted from
             // south, so 180° is added; for example, 10 becomes 190.
-            a = p; z = h >= 0 ? h : zenith; start = i + 1; northWhenHours = cells[p] == "ahor" || (cells[p] == "a" && cells[z] == "hhor");
-            explicitMode = explicitMode.Length != 0 ? explicitMode : (h >= 0 ? "azDeg_altDeg" : "azDeg_zdDeg"); break;
+            azimuthColumn = azimuthIndex; altitudeColumn = altitudeIndex >= 0 ? altitudeIndex : zenith; start = i + 1; southBased = cells[azimuthIndex] == "ahor" || (cells[azimuthIndex] == "a" && cells[altitudeColumn] == "hhor");
+            explicitMode = explicitMode.Length != 0 ? explicitMode : (altitudeIndex >= 0 ? "azDeg_altDeg" : "azDeg_zdDeg"); break;
         }
         explicitMode = explicitMode.Length != 0 ? explicitMode : "azDeg_altDeg";
         var mode = explicitMode.ToLowerInvariant(); if (!new[] { "azdeg_altdeg", "azdeg_zddeg", "azrad_altrad", "azrad_zdrad", "azgrad_altgrad", "azgrad_zdgrad" }.Contains(mode)) throw new InvalidDataException("Unsupported polygonal horizon angle mode: " + explicitMode);
@@ -183,10 +183,10 @@ internal static class LocalHorizonProfiles
         var points = new List<TerrainPoint>(); int malformed = 0;
         foreach (var raw in rawLines.Skip(start))
         {
-            var parts = Split(raw); if (parts.Length <= Math.Max(a, z) || !Number(parts[a], out var azimuth) || !Number(parts[z], out var value)) { malformed++; continue; }
+            var parts = Split(raw); if (parts.Length <= Math.Max(azimuthColumn, altitudeColumn) || !Number(parts[azimuthColumn], out var azimuth) || !Number(parts[altitudeColumn], out var value)) { malformed++; continue; }
             // Zenith distance becomes altitude: zd 80° gives altitude 10°.
             azimuth *= factor; value *= factor; if (mode.Contains("_zd")) value = 90 - value;
-            points.Add(new(azimuth + (northWhenHours ? 180 : 0) + rotation, value));
+            points.Add(new(azimuth + (southBased ? 180 : 0) + rotation, value));
         }
         // Up to max(2, a quarter of the good rows) bad lines are tolerated; for example, 40 good
         // rows allow 10 bad ones.

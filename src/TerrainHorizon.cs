@@ -44,9 +44,9 @@ internal static class TerrainHorizon
 	internal static bool TryLocation(CalculationOptions options,string code,out double latitude,out double longitude)
 	{
 		longitude=latitude=0;
-		if(options?.Environment.TryGetValue("GUI_EPHEM_LOCATION",out var ephemeris)==true&&!string.IsNullOrWhiteSpace(ephemeris))
+		if(options?.Environment.TryGetValue("GUI_EPHEM_LOCATION",out var location)==true&&!string.IsNullOrWhiteSpace(location))
 		{
-			var parts=ephemeris.Split(' ',StringSplitOptions.RemoveEmptyEntries);
+			var parts=location.Split(' ',StringSplitOptions.RemoveEmptyEntries);
 			if(parts.Length<2||!double.TryParse(parts[0][1..],System.Globalization.NumberStyles.Float,System.Globalization.CultureInfo.InvariantCulture,out latitude)||!double.TryParse(parts[1][1..],System.Globalization.NumberStyles.Float,System.Globalization.CultureInfo.InvariantCulture,out longitude))return false;
 			// Each token starts with a hemisphere letter followed by the number. For example
 			// "N45.5 W70" gives latitude 45.5 and longitude -70.
@@ -77,7 +77,7 @@ internal static class TerrainHorizon
 	}
 	internal static bool TryArchivedLocation(CalculationOptions options,string code,string run,out double latitude,out double longitude)
 	{
-		if(options?.Environment.TryGetValue("GUI_EPHEM_LOCATION",out var ephemeris)==true&&!string.IsNullOrWhiteSpace(ephemeris))return TryLocation(options,code,out latitude,out longitude);
+		if(options?.Environment.TryGetValue("GUI_EPHEM_LOCATION",out var location)==true&&!string.IsNullOrWhiteSpace(location))return TryLocation(options,code,out latitude,out longitude);
 		longitude=latitude=0;
 		// Code 500 and codes that are not three characters long have no surface position in the
 		// station table.

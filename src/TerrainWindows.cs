@@ -31,16 +31,16 @@ static class HorizonWindows {
 		// Equal times would create zero-width brackets, and each refinement step needs a strictly
 		// increasing pair.
 		if(samples.Zip(samples.Skip(1)).Any(p=>p.Second.Jd<=p.First.Jd))throw new InvalidDataException("Horizon times must be distinct.");
-		// Each adjacent pair whose clearance sign differs holds one crossing. "Below" is just the
-		// earlier sample and may be the one above terrain. Several crossings between two grid
+		// Each adjacent pair whose clearance sign differs holds one crossing. Either the earlier or
+		// the later sample may be the one above terrain. Several crossings between two grid
 		// points cancel out and are not seen.
-		var brackets=samples.Zip(samples.Skip(1)).Where(p=>(Clearance(p.First,terrain)>0)!=(Clearance(p.Second,terrain)>0)).Select(p=>(Below:p.First,Above:p.Second)).ToArray();
+		var brackets=samples.Zip(samples.Skip(1)).Where(p=>(Clearance(p.First,terrain)>0)!=(Clearance(p.Second,terrain)>0)).Select(p=>(Earlier:p.First,Later:p.Second)).ToArray();
 		// Keeps bisecting until every bracket spans at most 1 s (Jd difference × 86400). A 0.01
 		// day (864 s) bracket needs 10 halvings.
-		while(brackets.Any(p=>(p.Above.Jd-p.Below.Jd)*86400>1)){
+		while(brackets.Any(p=>(p.Later.Jd-p.Earlier.Jd)*86400>1)){
 			token.ThrowIfCancellationRequested();
-			int[] pending=Enumerable.Range(0,brackets.Length).Where(i=>(brackets[i].Above.Jd-brackets[i].Below.Jd)*86400>1).ToArray();
-			double[] epochs=pending.Select(i=>(brackets[i].Below.Jd+brackets[i].Above.Jd)/2).ToArray();
+			int[] pending=Enumerable.Range(0,brackets.Length).Where(i=>(brackets[i].Later.Jd-brackets[i].Earlier.Jd)*86400>1).ToArray();
+			double[] epochs=pending.Select(i=>(brackets[i].Earlier.Jd+brackets[i].Later.Jd)/2).ToArray();
 			// All pending midpoints go out in one batch, so each round costs one native run.
 			var refined=await evaluate(epochs,token);
 			// Results are matched to requests by position, so the count and each time must match
@@ -48,13 +48,13 @@ static class HorizonWindows {
 			if(refined.Length!=epochs.Length||refined.Where((p,i)=>Math.Abs(p.Jd-epochs[i])>1e-8).Any())throw new InvalidDataException("Native terrain-crossing times do not match the request.");
 			// The midpoint replaces whichever end has the same clearance sign, which keeps the
 			// crossing inside the bracket.
-			for(int i=0;i<pending.Length;++i){int bracket=pending[i];var p=brackets[bracket];if((Clearance(refined[i],terrain)>0)==(Clearance(p.Below,terrain)>0))p.Below=refined[i];else p.Above=refined[i];brackets[bracket]=p;}
+			for(int i=0;i<pending.Length;++i){int bracket=pending[i];var p=brackets[bracket];if((Clearance(refined[i],terrain)>0)==(Clearance(p.Earlier,terrain)>0))p.Earlier=refined[i];else p.Later=refined[i];brackets[bracket]=p;}
 		}
 		// A first sample above terrain starts a window at the grid start, marked as clipped.
 		var windows=new List<TerrainWindow>();double? start=Clearance(samples[0],terrain)>0?samples[0].Jd:null;bool clipped=start.HasValue;
-		// Each crossing is placed at the midpoint of its final bracket. A "Below" end above
+		// Each crossing is placed at the midpoint of its final bracket. An earlier end above
 		// terrain means a set, and anything else means a rise.
-		foreach(var p in brackets){double epoch=(p.Below.Jd+p.Above.Jd)/2;if(Clearance(p.Below,terrain)>0){if(start is not null)windows.Add(new TerrainWindow(start.Value,epoch,clipped,false));start=null;}
+		foreach(var p in brackets){double epoch=(p.Earlier.Jd+p.Later.Jd)/2;if(Clearance(p.Earlier,terrain)>0){if(start is not null)windows.Add(new TerrainWindow(start.Value,epoch,clipped,false));start=null;}
 			else{start=epoch;clipped=false;}}
 		// A window still open at the last sample is closed at the grid end and marked as clipped.
 		if(start is not null)windows.Add(new TerrainWindow(start.Value,samples[^1].Jd,clipped,true));
@@ -62,7 +62,7 @@ static class HorizonWindows {
 	}
 	internal static async Task<TerrainWindow[]> GetAsync(CalculationResult result,CalculationOptions options,TerrainPoint[] terrain,CancellationToken token){
 		string fit=Path.Combine(result.RunDirectory,"fit.bin");
-		var (samples,digestSource)=await Task.Run(()=>{
+		var (samples,digest)=await Task.Run(()=>{
 			var horizon=Read(Path.Combine(result.RunDirectory,"horizon-points.csv"));
 			// Any missing observer file is entered as "missing", so adding that file later changes
 			// the key.
@@ -72,7 +72,7 @@ static class HorizonWindows {
 			string inputs=FitSolutionCache.Hash(fit)+"/"+FitSolutionCache.Hash(options.JplFile)+"/"+FitSolutionCache.Hash(Path.Combine(AppContext.BaseDirectory,"findorb_core.dll"))+"/"+options.EphemerisStation+"/"+options.Environment.GetValueOrDefault("GUI_EPHEM_LOCATION","")+"/"+observerFiles+"/"+JsonSerializer.Serialize(terrain)+"/"+JsonSerializer.Serialize(horizon);
 			return(horizon,ViewWorkspace.Digest("terrain-windows-v2/"+inputs));
 		},token);
-		string cache=Path.Combine(AppPaths.Home,"cache","horizon-windows");Directory.CreateDirectory(cache);string file=Path.Combine(cache,digestSource+".json");
+		string cache=Path.Combine(AppPaths.Home,"cache","horizon-windows");Directory.CreateDirectory(cache);string file=Path.Combine(cache,digest+".json");
 		// A corrupt or mismatched cache entry is logged and then recomputed instead of failing.
 		if(File.Exists(file)){try{using var doc=JsonDocument.Parse(await File.ReadAllTextAsync(file,token));string? p=doc.RootElement.GetProperty("payload").GetString();if(ViewWorkspace.Digest(p)!=doc.RootElement.GetProperty("sha256").GetString())throw new InvalidDataException("Terrain-window cache checksum mismatch.");var value=JsonSerializer.Deserialize<TerrainWindow[]>(p);if(value==null||value.Any(w=>!double.IsFinite(w.Start)||!double.IsFinite(w.End)||w.End<w.Start))throw new InvalidDataException("Invalid cached terrain windows.");return value;}catch(Exception e) when(e is IOException or JsonException or InvalidDataException){AppLog.Error("TERRAIN-WINDOW-CACHE",e);}}
 		var windows=await RefineAsync(samples,terrain,async(epochs,cancellation)=>{
