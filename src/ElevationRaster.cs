@@ -45,7 +45,7 @@ internal sealed class ElevationRaster
             Match name = Regex.Match(Path.GetFileNameWithoutExtension(file), @"^([NS])(\d{2})([EW])(\d{3})$", RegexOptions.IgnoreCase);
             // The tile is square with two bytes per sample, so the side is the square root of half
             // the length; the next check rejects any remainder.
-            int size = (int)Math.Sqrt((double)(info.Length / 2));
+            int size = (int)Math.Sqrt(info.Length / 2);
             if (!name.Success || (size != 1201 && size != 3601) || 2L * size * size != info.Length)
                 throw new InvalidDataException("SRTM HGT requires an uncompressed 1201×1201 or 3601×3601 signed big-endian grid named like N54E008.hgt.");
             int latitude = int.Parse(name.Groups[2].Value, CultureInfo.InvariantCulture) * (name.Groups[1].Value.Equals("S", StringComparison.OrdinalIgnoreCase) ? -1 : 1);
@@ -237,7 +237,7 @@ internal sealed class ElevationRaster
                 if (!double.IsFinite(best))
                     throw new InvalidDataException("The raster has no usable terrain samples in one or more directions. Select adjoining tiles or a larger cutout; the previous horizon is retained.");
                 if (gap) gapDirections++;
-                points[azimuth] = new((double)azimuth, best);
+                points[azimuth] = new(azimuth, best);
             }
             LocalHorizonProfile profile = new(FormattableString.Invariant($"DEM {radiusKm:0}km · PVGIS elevation +2m · geometric, no refraction")
                 + (gapDirections > 0 ? $" · WARNING: incomplete terrain in {gapDirections}/360 directions" : ""),
