@@ -60,16 +60,16 @@ internal static class MpcNameIndex
             {
                 try
                 {
-                    using var proofDocument = JsonDocument.Parse(File.ReadAllText(metadata));
+                    using var metadataDocument = JsonDocument.Parse(File.ReadAllText(metadata));
                     byte[] cachedBytes = File.ReadAllBytes(file);
                     string actual = Convert.ToHexString(SHA256.HashData(cachedBytes));
                     // The cache is used only when its SHA-256 matches the recorded hash; a
                     // mismatch leaves cached null, which forces a download with no offline
                     // fallback.
-                    if (actual == proofDocument.RootElement.GetProperty("sha256").GetString())
+                    if (actual == metadataDocument.RootElement.GetProperty("sha256").GetString())
                     {
                         cached = JsonSerializer.Deserialize<MpcNamedObject[]>(cachedBytes);
-                        saved = proofDocument.RootElement.GetProperty("downloadedUtc").GetDateTimeOffset();
+                        saved = metadataDocument.RootElement.GetProperty("downloadedUtc").GetDateTimeOffset();
                     }
                 }
                 catch (Exception ex)

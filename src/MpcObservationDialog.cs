@@ -67,7 +67,7 @@ internal sealed class MpcObservationDialog : Form
             finally { search.Enabled = true; }
         };
         // Picking a match only fills the designation box; nothing is selected automatically.
-        nameMatches.SelectedIndexChanged += (_, _) => { if (nameMatches.SelectedItem is MpcNamedObject object_) designation.Text = object_.Designation; };
+        nameMatches.SelectedIndexChanged += (_, _) => { if (nameMatches.SelectedItem is MpcNamedObject match) designation.Text = match.Designation; };
         help.SetToolTip(search, "Search all cached MPC minor-planet, comet and interstellar names by substring, without case sensitivity. Examples: Jahn → Jostjahn; Halley; Borisov. The complete index refreshes at most once per day when searched. Choose the desired match before Find at MPC.");
         help.SetToolTip(nameMatches, "All matching names are listed, with permanent number or designation and category. No first match is silently selected. Click a row to fill its designation above.");
         Controls.Add(new Label { Text = "Current NEOCP / PCCP:", Left = 12, Top = 210, AutoSize = true });

@@ -19,7 +19,7 @@ internal sealed class MpcStatusHandler : DelegatingHandler
         var host = request.RequestUri?.Host ?? "";
         var mpc = host == "minorplanetcenter.net"
             || host.EndsWith(".minorplanetcenter.net", StringComparison.OrdinalIgnoreCase);
-        var reused = false;
+        var reported = false;
         var watch = Stopwatch.StartNew();
         try
         {
@@ -32,7 +32,7 @@ internal sealed class MpcStatusHandler : DelegatingHandler
                 if (response.IsSuccessStatusCode)
                 {
                     MpcStatusReport.Report(body, watch.ElapsedMilliseconds);
-                    reused = true;
+                    reported = true;
                 }
             }
             return response;
@@ -41,7 +41,7 @@ internal sealed class MpcStatusHandler : DelegatingHandler
         {
             // Also runs when the send throws or is cancelled, so a failed fetch still triggers a
             // status report.
-            if (mpc && !reused)
+            if (mpc && !reported)
                 MpcStatusReport.Trigger();
         }
     }

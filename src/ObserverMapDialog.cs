@@ -21,10 +21,10 @@ internal sealed class ObserverMapDialog : Form
         map = new OsmMapView(latitude, longitude) { Dock = DockStyle.Fill };
         map.ObserverLocationChanged += (_, _) => UpdateCoordinates();
         var tools = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 34 };
-        T("+", () => map.ChangeZoom(1));
-        T("−", () => map.ChangeZoom(-1));
-        T("Home", map.Home);
-        T("Retry", map.Retry);
+        AddButton("+", () => map.ChangeZoom(1));
+        AddButton("−", () => map.ChangeZoom(-1));
+        AddButton("Home", map.Home);
+        AddButton("Retry", map.Retry);
         tools.Controls.Add(new Label { Text = "Wheel: zoom · drag: move · click: choose location", AutoSize = true, Margin = new Padding(12, 9, 0, 0) });
 
         var bottom = new Panel { Dock = DockStyle.Bottom, Height = 38 };
@@ -35,7 +35,7 @@ internal sealed class ObserverMapDialog : Form
         AcceptButton = ok;
         UpdateCoordinates();
 
-        void T(string text, Action action)
+        void AddButton(string text, Action action)
         {
             var b = new Button { Text = text, Width = 60, Height = 27 };
             b.Click += (_, _) => action();
@@ -201,11 +201,11 @@ internal sealed class OsmMapView : Control
             // tx can be negative or past the last tile column when the view spans the
             // antimeridian. It is wrapped for the fetch and the key, while rect keeps the
             // unwrapped tx for placement.
-            int drawnX = (tx % tileCount + tileCount) % tileCount;
-            string key = $"{zoom}/{drawnX}/{ty}";
+            int wrappedX = (tx % tileCount + tileCount) % tileCount;
+            string key = $"{zoom}/{wrappedX}/{ty}";
             var rect = new Rectangle((int)Math.Round(tx * 256 - minX), (int)Math.Round(ty * 256 - minY), 256, 256);
             if (tiles.TryGetValue(key, out var bitmap)) g.DrawImageUnscaled(bitmap, rect.Location);
-            else { g.DrawRectangle(Pens.LightGray, rect); if (!pending.Contains(key) && !failed.Contains(key)) Fetch(key, drawnX, ty, zoom); }
+            else { g.DrawRectangle(Pens.LightGray, rect); if (!pending.Contains(key) && !failed.Contains(key)) Fetch(key, wrappedX, ty, zoom); }
         }
         var observer = WorldPixel(Latitude, Longitude, zoom);
         double world = 256.0 * tileCount;

@@ -21,8 +21,8 @@ internal static class SolarTimeEvents
     {
         var start = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(day.Date, DateTimeKind.Unspecified), zone);
         var end = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(day.Date.AddDays(1), DateTimeKind.Unspecified), zone);
-        var joined = CalculateJulian(ElementEpochPlan.Julian(start), ElementEpochPlan.Julian(end), latitude, longitude, height, provider);
-        return joined.Select(item => new SolarEvent(item.Name,
+        var julianEvents = CalculateJulian(ElementEpochPlan.Julian(start), ElementEpochPlan.Julian(end), latitude, longitude, height, provider);
+        return julianEvents.Select(item => new SolarEvent(item.Name,
             item.UtcJulian is { } value ? DateTime.SpecifyKind(ElementEpochPlan.Date(value), DateTimeKind.Utc) : null)).ToArray();
     }
 
@@ -119,16 +119,16 @@ internal static class SolarTimeEvents
                 // The highest sample is bracketed by its neighbours, clamped at the interval ends.
                 // It is then refined by ternary search to 0.25 s.
                 var maximumIndex = Array.IndexOf(rawValues, rawValues.Max());
-                var left2 = raw[Math.Max(0, maximumIndex - 1)];
-                var right2 = raw[Math.Min(count, maximumIndex + 1)];
-                while ((right2 - left2) * 86400 > .25)
+                var peakLeft = raw[Math.Max(0, maximumIndex - 1)];
+                var peakRight = raw[Math.Min(count, maximumIndex + 1)];
+                while ((peakRight - peakLeft) * 86400 > .25)
                 {
-                    var a = left2 + (right2 - left2) / 3;
-                    var b = right2 - (right2 - left2) / 3;
+                    var a = peakLeft + (peakRight - peakLeft) / 3;
+                    var b = peakRight - (peakRight - peakLeft) / 3;
                     var pair = Values([a, b]);
-                    if (pair[0] < pair[1]) left2 = a; else right2 = b;
+                    if (pair[0] < pair[1]) peakLeft = a; else peakRight = b;
                 }
-                events.Add(new SolarJulianEvent("Sun highest point", left2 + (right2 - left2) / 2));
+                events.Add(new SolarJulianEvent("Sun highest point", peakLeft + (peakRight - peakLeft) / 2));
                 return Cache[cacheKey] = events.ToArray();
             }
             finally
