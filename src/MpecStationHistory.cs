@@ -26,12 +26,12 @@ internal static class MpecStationHistory
     }
 
     /// <summary>The remembered lines for code that note lacks, as a suffix to the note, or "".</summary>
-    public static string MissingFromRun(string code, string historical)
+    public static string MissingFromRun(string code, string note)
     {
         List<string> missing;
         lock (Gate)
             missing = Load().TryGetValue(code, out var lines)
-                ? lines.Where(line => historical.IndexOf(line[4..], StringComparison.OrdinalIgnoreCase) < 0).ToList()
+                ? lines.Where(line => note.IndexOf(line[4..], StringComparison.OrdinalIgnoreCase) < 0).ToList()
                 : [];
         return missing.Count == 0 ? "" : Environment.NewLine + Heading + Environment.NewLine + string.Join(Environment.NewLine, missing.Select(line => "   " + line));
     }

@@ -26,12 +26,12 @@ internal static class PseudoMpec
         text.AppendLine("OrbitWorkbench — local orbit determination circular");
         text.AppendLine().AppendLine(Centered(result.ObjectName)).AppendLine();
         text.AppendLine("Observations:");
-        var exactLines = Path.Combine(result.RunDirectory, "observations.obs");
+        var observationsPath = Path.Combine(result.RunDirectory, "observations.obs");
         // The run's observations.obs file is preferred over the stored rows; only 80-column lines
         // are kept either way.
-        var lines = File.Exists(exactLines)
+        var lines = File.Exists(observationsPath)
             ? [
-                .. File.ReadLines(exactLines)
+                .. File.ReadLines(observationsPath)
                     .Where(line => line.Length == 80)
             ]
             : result.Rows.Select(row => row.Obs80).Where(line => line.Length == 80)
@@ -58,8 +58,8 @@ internal static class PseudoMpec
                 : "(" + code + ") Station information unavailable.";
             // Notes read from the run's residual file take precedence over the supplied station
             // notes.
-            if (runNotes.TryGetValue(code, out var historical))
-                note = historical + MpecStationHistory.MissingFromRun(code, historical);
+            if (runNotes.TryGetValue(code, out var runNote))
+                note = runNote + MpecStationHistory.MissingFromRun(code, runNote);
             // A leading "(code)" becomes a bare code, so "(500) x" turns into "500 x".
             if (note.StartsWith("(" + code + ")")) note = code + note[(code.Length + 2)..];
             foreach (var line in Wrap(note, 79)) text.AppendLine(line);
@@ -84,12 +84,12 @@ internal static class PseudoMpec
         {
         // Residuals are laid out in three columns filled top to bottom; 7 rows give 3 lines per
         // column.
-        int each = (result.Rows.Count + 2) / 3;
-        for (int i = 0; i < each; i++)
+        int rowsPerColumn = (result.Rows.Count + 2) / 3;
+        for (int i = 0; i < rowsPerColumn; i++)
         {
             for (int column = 0; column < 3; column++)
             {
-                int index = i + column * each;
+                int index = i + column * rowsPerColumn;
                 if (index >= result.Rows.Count) continue;
                 var row = result.Rows[index];
                 // Takes the two-digit year, month and day from the fixed OBS80 date columns.
@@ -124,13 +124,13 @@ internal static class PseudoMpec
             var line = source.TrimEnd();
             while (line.Length > width)
             {
-                var break_at = line.LastIndexOf(' ', width);
+                var breakAt = line.LastIndexOf(' ', width);
                 // If the only space lies in the first four characters, the line is split hard at
                 // the width instead.
-                if (break_at < 4) break_at = width;
-                yield return line[..break_at];
+                if (breakAt < 4) breakAt = width;
+                yield return line[..breakAt];
                 // Continuation lines are indented by three spaces.
-                line = "   " + line[break_at..].TrimStart();
+                line = "   " + line[breakAt..].TrimStart();
             }
             yield return line;
         }
