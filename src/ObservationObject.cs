@@ -31,7 +31,7 @@ private delegate int Unpack(string packed,StringBuilder name,int capacity);
 /// A blank first five columns means the designation sits in columns 6 to 12, so that part becomes
 /// the key.
 /// </summary>
-internal static string Key(string line){var unpacked=line[..5];return string.IsNullOrWhiteSpace(unpacked)?line[5..12].Trim():unpacked.Trim();}
+internal static string Key(string line){var number=line[..5];return string.IsNullOrWhiteSpace(number)?line[5..12].Trim():number.Trim();}
 /// <summary>
 /// Second lines of a two-line record are marked by r, s or v in column 15; only exact 80-character
 /// lines count.
@@ -64,12 +64,12 @@ var output = Path.Combine(root, Guid.NewGuid().ToString("N") + ".obs");
 using var writer = new StreamWriter(output, false, Encoding.ASCII);
 // Companions are mapped to their first matching measurement so exclusions and sigmas keyed on the
 // measurement text also cover the companion.
-var companions = lines.Where(IsMeasurement).GroupBy(PairKey).ToDictionary(g => g.Key, g => g.First());
+var measurementsByPair = lines.Where(IsMeasurement).GroupBy(PairKey).ToDictionary(g => g.Key, g => g.First());
 foreach (var line in lines) {
 // Non-80-character lines such as headers and directives are copied whatever the selection.
 if (line.Length != 80) { writer.WriteLine(line); continue; }
 if (!selected.Contains(Key(line))) continue;
-var original = IsCompanion(line) && companions.TryGetValue(PairKey(line), out var measurement) ? measurement : line;
+var original = IsCompanion(line) && measurementsByPair.TryGetValue(PairKey(line), out var measurement) ? measurement : line;
 if (sigmas.TryGetValue(original, out var sigma))
 writer.WriteLine("#Posn sigma " + sigma.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
 // The suppress and include directives bracket only this record, so exclusion never leaks onto
@@ -95,8 +95,8 @@ var code=line[77..80].Trim();
 // Metadata is gathered only when a selected measurement's station equals the code of the block it
 // sits in.
 if(code.Length==0||currentCode==null||!code.Equals(currentCode,StringComparison.OrdinalIgnoreCase))continue;
-if(!selectedCodes.TryGetValue(code,out var output)) selectedCodes[code]=output=new(StringComparer.Ordinal);
-foreach(var companion in block) output.Add(companion);}
+if(!selectedCodes.TryGetValue(code,out var stationLines)) selectedCodes[code]=stationLines=new(StringComparer.Ordinal);
+foreach(var metadataLine in block) stationLines.Add(metadataLine);}
 return selectedCodes.ToDictionary(pair=>pair.Key,pair=>pair.Value.ToArray(),StringComparer.OrdinalIgnoreCase);}
 /// <summary>
 /// Column 65 is blanked and the designation columns dropped, because the core may alter both;

@@ -22,11 +22,11 @@ internal sealed record ObservationRow(string Obs80, bool Included, double Ra, do
         // A zero residual has no direction, so the angle is null.
         double? position = double.IsFinite(residualRa) && double.IsFinite(residualDec) && (residualRa != 0 || residualDec != 0)
             ? (Math.Atan2(residualRa, residualDec) * 180 / Math.PI + 360) % 360 : null;
-        return new(item.TryGetProperty("OBS80", out var obs) ? obs.GetString() ?? "" : "",
-            item.TryGetProperty("incl", out var inc) && inc.GetInt32() != 0, residualRa, residualDec,
+        return new(item.TryGetProperty("OBS80", out var obs80) ? obs80.GetString() ?? "" : "",
+            item.TryGetProperty("incl", out var included) && included.GetInt32() != 0, residualRa, residualDec,
             Math.Sqrt(residualRa * residualRa + residualDec * residualDec), ComponentTime(residualRa, motionRa), ComponentTime(residualDec, motionDec),
             double.IsFinite(residualTime) ? residualTime : null, position,
-            item.TryGetProperty("obscode", out var st) ? st.GetString() ?? "" : "",
+            item.TryGetProperty("obscode", out var station) ? station.GetString() ?? "" : "",
             item.TryGetProperty("iso date", out var date) ? date.GetString() ?? "" : "");
     }
     /// <summary>Display format only; sort/calculation values remain full IEEE values. Extreme values use
@@ -162,11 +162,11 @@ internal static class ObservationSorting
             if (field is >= 0 and <= 6 or >= 10 and <= 12)
             {
                 var x = Number(a); var y = Number(b);
-                bool xa = x is { } a1 && double.IsFinite(a1), ya = y is { } a2 && double.IsFinite(a2);
+                bool xFinite = x is { } xValue && double.IsFinite(xValue), yFinite = y is { } yValue && double.IsFinite(yValue);
                 // Rows without a finite value come after all finite ones and are returned before
                 // the descending flip, so they stay last in both directions.
-                if (xa != ya) return xa ? -1 : 1;
-                c = xa ? x!.Value.CompareTo(y) : 0;
+                if (xFinite != yFinite) return xFinite ? -1 : 1;
+                c = xFinite ? x!.Value.CompareTo(y) : 0;
             }
             else c = StringComparer.Ordinal.Compare(Text(a), Text(b));
             // Only the value comparison is negated; the tie case stays 0, so OrderBy's stable sort
