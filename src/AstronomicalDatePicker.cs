@@ -199,10 +199,10 @@ internal sealed class AstronomicalDatePicker : UserControl
             // value set by refresh.
             day.Click += (_, _) => { current = new AstronomicalDate((double)day.Tag! + current.SecondsOfDay / 86400.0); refresh(); };
         }
-        string theTime = initial.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
-        NumericUpDown hh = new() { Minimum = 0, Maximum = 23, Value = int.Parse(theTime[..2], CultureInfo.InvariantCulture), Left = 8, Top = 280, Width = 65, Visible = clock };
-        NumericUpDown mm = new() { Minimum = 0, Maximum = 59, Value = int.Parse(theTime[3..5], CultureInfo.InvariantCulture), Left = 83, Top = 280, Width = 65, Visible = clock };
-        NumericUpDown ss = new() { Minimum = 0, Maximum = 59, Value = int.Parse(theTime[6..8], CultureInfo.InvariantCulture), Left = 158, Top = 280, Width = 65, Visible = clock };
+        string initialClock = initial.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
+        NumericUpDown hh = new() { Minimum = 0, Maximum = 23, Value = int.Parse(initialClock[..2], CultureInfo.InvariantCulture), Left = 8, Top = 280, Width = 65, Visible = clock };
+        NumericUpDown mm = new() { Minimum = 0, Maximum = 59, Value = int.Parse(initialClock[3..5], CultureInfo.InvariantCulture), Left = 83, Top = 280, Width = 65, Visible = clock };
+        NumericUpDown ss = new() { Minimum = 0, Maximum = 59, Value = int.Parse(initialClock[6..8], CultureInfo.InvariantCulture), Left = 158, Top = 280, Width = 65, Visible = clock };
         Button okay = new() { Text = "Use date", Left = 8, Top = 320, Width = 95, DialogResult = DialogResult.OK };
         Button cancel = new() { Text = "Cancel", Left = 113, Top = 320, Width = 95, DialogResult = DialogResult.Cancel };
         tips.SetToolTip(year, "Astronomical year; year 0 is 1 BCE. This calendar uses proleptic Gregorian rules at every epoch. Selecting a date does not extend the installed planetary ephemeris.");

@@ -230,10 +230,10 @@ internal static class PositionalCovarianceRecovery {
         // Never cache a result under a hash that no longer matches the applied solution.
         if (FitSolutionCache.Hash(attempt.Source) != attempt.SourceHash)
             throw new IOException("The applied solution changed during covariance recovery; the result was not cached.");
-        using System.Text.Json.JsonDocument decision = System.Text.Json.JsonDocument.Parse(AtomicSessionFile.Read(statusPath));
+        using System.Text.Json.JsonDocument status = System.Text.Json.JsonDocument.Parse(AtomicSessionFile.Read(statusPath));
         // A status of 0 means recovered. Any other value still caches the status file alone, so
         // the stop reason can be reused without rerunning.
-        bool recovered = decision.RootElement.GetProperty("status").GetInt32() == 0;
+        bool recovered = status.RootElement.GetProperty("status").GetInt32() == 0;
         // A recovered status is trusted only with a fit.bin whose sigma kind is 1. Otherwise
         // nothing is cached.
         if (recovered && (!File.Exists(Path.Combine(run, "fit.bin")) || SigmaKind(Path.Combine(run, "fit.bin")) != 1))
