@@ -7,8 +7,8 @@ internal static class EphemerisTiming
     internal static AstronomicalDate Combine(
         AstronomicalDatePicker date, AstronomicalDatePicker clock)
     {
-        var local = new AstronomicalDate(date.JulianValue);
-        return AstronomicalDate.FromCivil(local.Year, local.Month, local.Day,
+        var calendarDate = new AstronomicalDate(date.JulianValue);
+        return AstronomicalDate.FromCivil(calendarDate.Year, calendarDate.Month, calendarDate.Day,
             ClockSeconds(clock));
     }
 

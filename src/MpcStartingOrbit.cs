@@ -24,21 +24,21 @@ static class MpcStartingOrbit
     {
         // The first object with exactly one mpc_orb entry is used; First throws
         // InvalidOperationException when none exists, which the caller treats as a fallback.
-        var vectors = root.EnumerateArray().First(item => item.ValueKind == JsonValueKind.Object && item.TryGetProperty("mpc_orb", out var orb) && orb.GetArrayLength() == 1).GetProperty("mpc_orb")[0];
-        var epochData = vectors.GetProperty("epoch_data"); var timeform = epochData.GetProperty("timeform").GetString(); var timescale = timeform == "MJD" ? epochData.GetProperty("timesystem").GetString() : null;
+        var orbit = root.EnumerateArray().First(item => item.ValueKind == JsonValueKind.Object && item.TryGetProperty("mpc_orb", out var orb) && orb.GetArrayLength() == 1).GetProperty("mpc_orb")[0];
+        var epochData = orbit.GetProperty("epoch_data"); var timeform = epochData.GetProperty("timeform").GetString(); var timescale = timeform == "MJD" ? epochData.GetProperty("timesystem").GetString() : null;
         if (timeform != "MJD" || (timescale != "TDT" && timescale != "TT")) throw new InvalidDataException("MPC starting orbit has an unsupported epoch time scale or representation; independent orbit search will be used.");
-        var version = vectors.GetProperty("software_data").GetProperty("mpcorb_version").GetString(); if (version != "0.7") throw new InvalidDataException("MPC starting orbit uses an unverified exchange-format version; independent orbit search will be used.");
-        var system = vectors.GetProperty("system_data");
+        var version = orbit.GetProperty("software_data").GetProperty("mpcorb_version").GetString(); if (version != "0.7") throw new InvalidDataException("MPC starting orbit uses an unverified exchange-format version; independent orbit search will be used.");
+        var system = orbit.GetProperty("system_data");
         // Only ecliptic ICRF axes with an obliquity of 84381.448 arcseconds, within 1e-6, are
         // accepted; the obliquity is parsed with invariant culture whether it arrives as a number
         // or a string.
         if (system.GetProperty("refframe").GetString() != "ICRF" || system.GetProperty("refsys").GetString() != "Ecliptic" || !double.TryParse(system.GetProperty("EclipticObliquityArcseconds").ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var obliquityArcsec) || Math.Abs(obliquityArcsec - 84381.448) > 1e-6) throw new InvalidDataException("MPC starting orbit has unsupported reference axes; independent orbit search will be used.");
-        var cartesian = vectors.GetProperty("CAR"); var names = cartesian.GetProperty("coefficient_names"); if (!names.EnumerateArray().Select(item => item.GetString()).ToArray().SequenceEqual(["x", "y", "z", "vx", "vy", "vz"])) throw new InvalidDataException("MPC starting orbit has an unexpected Cartesian coefficient order; independent orbit search will be used.");
+        var cartesian = orbit.GetProperty("CAR"); var names = cartesian.GetProperty("coefficient_names"); if (!names.EnumerateArray().Select(item => item.GetString()).ToArray().SequenceEqual(["x", "y", "z", "vx", "vy", "vz"])) throw new InvalidDataException("MPC starting orbit has an unexpected Cartesian coefficient order; independent orbit search will be used.");
         // The MJD epoch is shifted by 2400000.5 to a Julian date.
         var state = cartesian.GetProperty("coefficient_values").EnumerateArray().Select(v => v.GetDouble()).ToArray(); var epoch = epochData.GetProperty("epoch").GetDouble() + 2400000.5;
         // A permanent packed number is preferred; the packed provisional designation is used only
         // when it is blank.
-        var idData = vectors.GetProperty("designation_data"); var packed = idData.GetProperty("packed_permid").GetString(); if (string.IsNullOrWhiteSpace(packed)) packed = idData.GetProperty("packed_primary_provisional_designation").GetString();
+        var idData = orbit.GetProperty("designation_data"); var packed = idData.GetProperty("packed_permid").GetString(); if (string.IsNullOrWhiteSpace(packed)) packed = idData.GetProperty("packed_primary_provisional_designation").GetString();
         // The squared radius is taken before the length check, so a short state array is still
         // rejected by the combined test below.
         var rSquared = state.Take(3).Sum(x => x * x); if (state.Length != 6 || state.Any(x => !double.IsFinite(x)) || !double.IsFinite(epoch) || epoch is < AstronomicalDate.MinimumJulian or > AstronomicalDate.MaximumJulian || string.IsNullOrWhiteSpace(packed) || packed.Length > 12 || packed.Any(c => char.IsWhiteSpace(c) || char.IsControl(c)) || rSquared <= 0) throw new InvalidDataException("MPC starting orbit has incomplete or invalid identity/state metadata; independent orbit search will be used.");
