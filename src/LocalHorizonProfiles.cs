@@ -226,14 +226,14 @@ internal static class LocalHorizonProfiles
             {
                 // Inner arrays are read as [azimuth, altitude], and any extra elements are
                 // ignored.
-                var values = item.EnumerateArray().ToArray(); if (values.Length >= 2 && Number(values[0].ToString(), out var a) && Number(values[1].ToString(), out var z)) points.Add(new(a, z));
+                var values = item.EnumerateArray().ToArray(); if (values.Length >= 2 && Number(values[0].ToString(), out var azimuth) && Number(values[1].ToString(), out var altitude)) points.Add(new(azimuth, altitude));
             }
             else if (item.ValueKind == JsonValueKind.Object)
             {
                 var data = item.EnumerateObject().ToDictionary(p => Key(p.Name), p => p.Value.ToString());
                 // Candidate keys are tried in order; for example, "azimuthdeg" wins over "az".
                 var azKey = new[] { "azimuthdeg", "azimuth", "azimut", "az", "a", "ahor" }.FirstOrDefault(data.ContainsKey); var altKey = new[] { "altitudedeg", "altitude", "alt", "h", "hhor", "height" }.FirstOrDefault(data.ContainsKey);
-                if (azKey is not null && altKey is not null && Number(data[azKey], out var a) && Number(data[altKey], out var z)) points.Add(new(a + (azKey == "ahor" || (azKey == "a" && altKey == "hhor") ? 180 : 0), z));
+                if (azKey is not null && altKey is not null && Number(data[azKey], out var azimuth) && Number(data[altKey], out var altitude)) points.Add(new(azimuth + (azKey == "ahor" || (azKey == "a" && altKey == "hhor") ? 180 : 0), altitude));
             }
         }
         return points.Count > 0 ? Normalize(points) : null;
