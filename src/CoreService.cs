@@ -343,7 +343,7 @@ internal static class CoreService
         // Overrides match whole observation lines by ordinal comparison. A line differs from an
         // override if it has any other spacing or trailing characters, and then it is left
         // unchanged.
-        var handledSigmaLines = new HashSet<string>(options.Excluded ?? [], StringComparer.Ordinal);
+        var excludedLines = new HashSet<string>(options.Excluded ?? [], StringComparer.Ordinal);
         if ((options.Excluded?.Count ?? 0) > 0
             || (options.SigmaOverrides?.Count ?? 0) > 0)
         {
@@ -358,9 +358,9 @@ internal static class CoreService
                 if (options.SigmaOverrides is not null
                     && options.SigmaOverrides.TryGetValue(line, out var value))
                     writer.WriteLine("#Posn sigma " + value.ToString("R", CultureInfo.InvariantCulture));
-                if (handledSigmaLines.Contains(line)) writer.WriteLine("#suppress_obs");
+                if (excludedLines.Contains(line)) writer.WriteLine("#suppress_obs");
                 writer.WriteLine(line);
-                if (handledSigmaLines.Contains(line)) writer.WriteLine("#include_obs");
+                if (excludedLines.Contains(line)) writer.WriteLine("#include_obs");
                 if (options.SigmaOverrides?.ContainsKey(line) == true) writer.WriteLine("#override_sigma");
             }
         }
@@ -403,25 +403,25 @@ internal static class CoreService
             var jsonPath = Path.Combine(run, "total.json");
             if (!File.Exists(jsonPath)) throw new InvalidDataException("The core did not create total.json.");
             using var document = JsonDocument.Parse(File.ReadAllText(jsonPath));
-            var result = document.RootElement.GetProperty("objects");
+            var objects = document.RootElement.GetProperty("objects");
             // Only the first object in total.json is read. An empty "objects" makes First() throw.
-            var orbit = result.EnumerateObject().First();
+            var orbit = objects.EnumerateObject().First();
             var obs = orbit.Value.GetProperty("observations");
             var rows = obs.GetProperty("residuals").EnumerateArray().Select(ObservationRow.FromJson).ToArray();
             var elementsPath = Path.Combine(run, "elements.txt");
-            var id = File.Exists(elementsPath) ? File.ReadAllText(elementsPath)
+            var elements = File.Exists(elementsPath) ? File.ReadAllText(elementsPath)
                 : orbit.Value.GetProperty("elements").ToString();
             bool alternativeSelected = options.Environment.TryGetValue("GUI_ALTERNATIVE_ELEMENTS", out var choice) && choice == "1";
             // The primary and alternative element texts swap when GUI_ALTERNATIVE_ELEMENTS is "1".
             // If the alternative file is missing, both texts are the same.
             var alternativePath = Path.Combine(run, alternativeSelected ? "elements_classic.txt" : "elements_alt.txt");
-            var alternative = File.Exists(alternativePath) ? File.ReadAllText(alternativePath) : id;
+            var alternative = File.Exists(alternativePath) ? File.ReadAllText(alternativePath) : elements;
 
             int used = obs.GetProperty("used").GetInt32();
             var rms = orbit.Value.GetProperty("elements").GetProperty("rms_residual").GetDouble();
             AppLog.Write("PERF", $"workers=1; staging_ms={stagingMs:F1}; native_ms={nativeMs:F1}; decode_ms={totalClock.Elapsed.TotalMilliseconds-stagingMs-nativeMs:F1}");
-            return new CalculationResult(orbit.Name, alternativeSelected ? alternative : id,
-                alternativeSelected ? id : alternative, rows, used, rms, run);
+            return new CalculationResult(orbit.Name, alternativeSelected ? alternative : elements,
+                alternativeSelected ? elements : alternative, rows, used, rms, run);
         }
         finally { positionalAttempt?.Dispose(); }
     }
