@@ -59,11 +59,11 @@ internal static class NativeProcessRunner {
     }
     static int RunWithSlot(string dll, string input, string run, string jpl, string settings, string? phase, CancellationToken token) {
         const string prefix = @"Local\OrbitWorkbench.Native.";
-        string event0 = prefix + Guid.NewGuid().ToString("N");
-        using var signal = new EventWaitHandle(false, EventResetMode.ManualReset, event0);
+        string cancelEventName = prefix + Guid.NewGuid().ToString("N");
+        using var signal = new EventWaitHandle(false, EventResetMode.ManualReset, cancelEventName);
         // The pause event starts in the current paused state and the cancel event starts unset.
         // Both are named after a fresh GUID, so concurrent workers never share a kernel event.
-        using var pause = new EventWaitHandle(IsPaused, EventResetMode.ManualReset, event0 + ".Pause");
+        using var pause = new EventWaitHandle(IsPaused, EventResetMode.ManualReset, cancelEventName + ".Pause");
         using var cancel = token.Register(() => signal.Set());
         string settingsPath = Path.Combine(run, "native-settings.txt");
         // UTF-8 without a BOM and with throwing on invalid data. An unpaired surrogate in the
@@ -76,8 +76,8 @@ internal static class NativeProcessRunner {
         };
         // Passes the owner PID together with its start time, which lets the worker tell this
         // process apart from a later process that reuses the same PID.
-        foreach (string argument in new[] { dll, input, run, jpl, settingsPath, event0, Environment.ProcessId.ToString(CultureInfo.InvariantCulture),
-            currentProcess.StartTime.ToFileTimeUtc().ToString(CultureInfo.InvariantCulture), event0 + ".Pause" }) info.ArgumentList.Add(argument);
+        foreach (string argument in new[] { dll, input, run, jpl, settingsPath, cancelEventName, Environment.ProcessId.ToString(CultureInfo.InvariantCulture),
+            currentProcess.StartTime.ToFileTimeUtc().ToString(CultureInfo.InvariantCulture), cancelEventName + ".Pause" }) info.ArgumentList.Add(argument);
         CalculationWorkers.ReportDataProgress("Starting isolated calculation worker…");
         using var child = Process.Start(info) ?? throw new IOException("The isolated native calculation worker could not start.");
         try {
