@@ -126,24 +126,24 @@ internal static class Bc405BinaryCache {
 	static string Convert(string source,string sourceHash,string path,string proofPath,CancellationToken cancellation) {
 		string stage=path+"."+Guid.NewGuid().ToString("N")+".tmp";
 		try {
-			using var sourceHasher=IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+			using var binaryHasher=IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
 			using var sourceSha=SHA256.Create();
 			// The buffer holds 8192 doubles, 65536 bytes; it is flushed when full and once more
-			// after the loop, and each flush feeds the same bytes to sourceHasher, so binaryHash
+			// after the loop, and each flush feeds the same bytes to binaryHasher, so binaryHash
 			// describes exactly what was written to the stage file.
 			long values=0;const int bufferDoubles=8192;var buffer=new byte[checked(bufferDoubles*sizeof(double))];int used=0;var progress=Environment.TickCount64;
 			using(var input=new FileStream(source,FileMode.Open,FileAccess.Read,FileShare.Read,1<<17,FileOptions.SequentialScan))using(var hashing=new CryptoStream(input,sourceSha,CryptoStreamMode.Read))using(var reader=new StreamReader(hashing,Encoding.ASCII,false,1<<17))using(var output=new FileStream(stage,FileMode.CreateNew,FileAccess.Write,FileShare.None,1<<17,FileOptions.SequentialScan)){
 				string? line;
-				while((line=reader.ReadLine())!=null){cancellation.ThrowIfCancellationRequested();if(!double.TryParse(line,NumberStyles.Float,CultureInfo.InvariantCulture,out double value)||!double.IsFinite(value))throw new InvalidDataException("The verified BC405 input contains an invalid numerical record; the original provider has been retained.");BinaryPrimitives.WriteDoubleLittleEndian(buffer.AsSpan(used,8),value);used+=8;values++;if(used==buffer.Length){output.Write(buffer,0,used);sourceHasher.AppendData(buffer,0,used);used=0;}if(Environment.TickCount64>=progress){CalculationWorkers.ReportDataProgress($"Preparing reusable BC405 binary data: {values*8}/{ExpectedBytes}","One-time lossless decimal-to-double conversion; all asteroid samples and the original force model are retained.");progress=Environment.TickCount64+250;}}
+				while((line=reader.ReadLine())!=null){cancellation.ThrowIfCancellationRequested();if(!double.TryParse(line,NumberStyles.Float,CultureInfo.InvariantCulture,out double value)||!double.IsFinite(value))throw new InvalidDataException("The verified BC405 input contains an invalid numerical record; the original provider has been retained.");BinaryPrimitives.WriteDoubleLittleEndian(buffer.AsSpan(used,8),value);used+=8;values++;if(used==buffer.Length){output.Write(buffer,0,used);binaryHasher.AppendData(buffer,0,used);used=0;}if(Environment.TickCount64>=progress){CalculationWorkers.ReportDataProgress($"Preparing reusable BC405 binary data: {values*8}/{ExpectedBytes}","One-time lossless decimal-to-double conversion; all asteroid samples and the original force model are retained.");progress=Environment.TickCount64+250;}}
 				// The source hash is read only after ReadLine returns null, because the
 				// CryptoStream has then consumed the whole input; a file that changed after its
 				// earlier verification is rejected here before anything is published.
-				string observedInput=System.Convert.ToHexString(sourceSha.Hash!); if(used>0){output.Write(buffer,0,used);sourceHasher.AppendData(buffer,0,used);} output.Flush(true); if(!observedInput.Equals(sourceHash,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("BC405 changed during preparation or differs from the verified provider. No replacement data were accepted.");
+				string observedInput=System.Convert.ToHexString(sourceSha.Hash!); if(used>0){output.Write(buffer,0,used);binaryHasher.AppendData(buffer,0,used);} output.Flush(true); if(!observedInput.Equals(sourceHash,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("BC405 changed during preparation or differs from the verified provider. No replacement data were accepted.");
 			}
 			// Each value takes 8 bytes, so ExpectedBytes of 52617600 corresponds to 6577200
 			// values; a count that is off by one value still fails.
 			if(values*8!=ExpectedBytes)throw new InvalidDataException("The BC405 sample count differs from the supported 300-asteroid provider. No alternative force model has been substituted.");
-			string binaryHash=System.Convert.ToHexString(sourceHasher.GetHashAndReset());
+			string binaryHash=System.Convert.ToHexString(binaryHasher.GetHashAndReset());
 			string independentHash=FitSolutionCache.HashWithProgress(stage,cancellation,p=>CalculationWorkers.ReportDataProgress("Verifying newly prepared BC405 data",stage));
 			// Rehashing the stage file from disk compares what actually landed on storage against
 			// the hash of the bytes that were handed to the stream.
