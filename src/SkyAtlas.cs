@@ -87,8 +87,8 @@ internal static class SkyAtlas
             // The magnitude 8 star file is preferred; the magnitude 6 file is used only when it is
             // missing.
             string selected = File.Exists(Path.Combine(folder, "stars.8.json")) ? "stars.8.json" : "stars.6.json";
-            using JsonDocument stars8 = JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, selected)));
-            foreach (JsonElement f in stars8.RootElement.GetProperty("features").EnumerateArray())
+            using JsonDocument starsDocument = JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, selected)));
+            foreach (JsonElement f in starsDocument.RootElement.GetProperty("features").EnumerateArray())
             {
                 JsonElement c = f.GetProperty("geometry").GetProperty("coordinates");
                 double m = f.GetProperty("properties").GetProperty("mag").GetDouble();
