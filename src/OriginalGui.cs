@@ -181,7 +181,7 @@ internal sealed class OriginalObservationsView : ObservationList
                 indexes.Enqueue(i);
             }
         }
-        List<int> selectedRows = [];
+        List<int> selectedIndexes = [];
         BeginUpdate();
         try
         {
@@ -197,9 +197,9 @@ internal sealed class OriginalObservationsView : ObservationList
                 }
                 Entry entry = new(row, text);
                 int added = Items.Add(entry);
-                if (selected.Contains(row.Obs80)) selectedRows.Add(added);
+                if (selected.Contains(row.Obs80)) selectedIndexes.Add(added);
             }
-            RestoreObservationIndexes(selectedRows);
+            RestoreObservationIndexes(selectedIndexes);
             if (Items.Count > 0) TopIndex = Math.Clamp(top, 0, Items.Count - 1);
             // Tabs count as eight spaces for an approximate scroll width; an empty list gets width
             // 1.
@@ -235,8 +235,8 @@ internal sealed class OriginalObservationsView : ObservationList
             return;
         }
         nint dc = e.Graphics.GetHdc();
-        nint antialiased = font.ToHfont();
-        nint previous = SelectObject(dc, antialiased);
+        nint fontHandle = font.ToHfont();
+        nint previous = SelectObject(dc, fontHandle);
         try
         {
             // Mode 1 is transparent, which keeps the background already drawn for selection.
@@ -245,7 +245,7 @@ internal sealed class OriginalObservationsView : ObservationList
             SetTextColor(dc, (uint)textColor.R | ((uint)textColor.G << 8) | ((uint)textColor.B << 16));
             TabbedTextOut(dc, e.Bounds.X, e.Bounds.Y, entry.Text, entry.Text.Length, scaled.Length, scaled, e.Bounds.X);
         }
-        finally { SelectObject(dc, previous); DeleteObject(antialiased); e.Graphics.ReleaseHdc(dc); }
+        finally { SelectObject(dc, previous); DeleteObject(fontHandle); e.Graphics.ReleaseHdc(dc); }
         e.DrawFocusRectangle();
     }
 }
