@@ -112,8 +112,8 @@ internal static class UiText
         for (int index = 0; index < text.Length;)
         {
             PhraseNode node = Phrases;
-            string[]? protectedMatch = null;
-            int protectedEnd = index;
+            string[]? phraseMatch = null;
+            int phraseEnd = index;
             // A phrase may only start at a word boundary; the walk keeps the longest match that
             // also ends at one.
             if (index == 0 || !Word(text[index - 1]))
@@ -122,10 +122,10 @@ internal static class UiText
                 // A node with values that is followed by a word character is a partial word, so
                 // the walk goes on looking for a longer match.
                 if (node.Values is null || (pos + 1 < text.Length && Word(text[pos + 1]))) continue;
-                protectedMatch = node.Values; protectedEnd = pos + 1;
+                phraseMatch = node.Values; phraseEnd = pos + 1;
             }
-            if (protectedMatch is null) result.Append(text[index++]);
-            else { result.Append(protectedMatch[language - 1]); index = protectedEnd; }
+            if (phraseMatch is null) result.Append(text[index++]);
+            else { result.Append(phraseMatch[language - 1]); index = phraseEnd; }
         }
         text = result.ToString();
         for (int index = 0; index < protectedValues.Count; index++) text = text.Replace("\uE000" + index + "\uE001", protectedValues[index]);
