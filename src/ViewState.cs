@@ -120,8 +120,8 @@ static class WindowGeometry
 	/// </summary>
 	internal static Rectangle Maximized(Rectangle monitor,Rectangle work,int sidebar)
 	{
-		int narrowWorkArea=Math.Clamp(sidebar,0,Math.Max(0,work.Width-200));
-		return new Rectangle(work.Left-monitor.Left+narrowWorkArea,work.Top-monitor.Top,work.Width-narrowWorkArea,work.Height);
+		int sidebarWidth=Math.Clamp(sidebar,0,Math.Max(0,work.Width-200));
+		return new Rectangle(work.Left-monitor.Left+sidebarWidth,work.Top-monitor.Top,work.Width-sidebarWidth,work.Height);
 	}
 	internal static Rectangle Restore(Rectangle saved,IReadOnlyList<Rectangle> workAreas,int sidebar=0)
 	{
@@ -129,10 +129,10 @@ static class WindowGeometry
 		// Largest overlap wins, computed in long to avoid overflow. A fully off-screen window
 		// overlaps nothing, so the nearest top-left corner decides.
 		var area=workAreas.OrderByDescending(w=>{ var overlap=Rectangle.Intersect(w,saved); return (long)Math.Max(0,overlap.Width)*Math.Max(0,overlap.Height); }).ThenBy(w=>Math.Abs((long)w.Left-saved.Left)+Math.Abs((long)w.Top-saved.Top)).First();
-		int narrowWorkArea=Math.Clamp(sidebar,0,Math.Max(0,area.Width-200));
+		int sidebarWidth=Math.Clamp(sidebar,0,Math.Max(0,area.Width-200));
 		// Math.Min keeps the 200×150 minimum from exceeding a smaller area, since Math.Clamp
 		// throws when min exceeds max.
-		int width=Math.Clamp(saved.Width,Math.Min(200,area.Width-narrowWorkArea),area.Width-narrowWorkArea),height=Math.Clamp(saved.Height,Math.Min(150,area.Height),area.Height);
-		return new Rectangle(Math.Clamp(saved.X,area.Left+narrowWorkArea,area.Right-width),Math.Clamp(saved.Y,area.Top,area.Bottom-height),width,height);
+		int width=Math.Clamp(saved.Width,Math.Min(200,area.Width-sidebarWidth),area.Width-sidebarWidth),height=Math.Clamp(saved.Height,Math.Min(150,area.Height),area.Height);
+		return new Rectangle(Math.Clamp(saved.X,area.Left+sidebarWidth,area.Right-width),Math.Clamp(saved.Y,area.Top,area.Bottom-height),width,height);
 	}
 }
