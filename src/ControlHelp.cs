@@ -88,8 +88,8 @@ static class ControlHelp
                 }
                 // A control inside a container that has help inherits the container's text before
                 // any type-based fallback is tried.
-                if (text is null && c.Parent is { } containerHelp && UiToolTip.HasHelp(containerHelp))
-                    text = UiToolTip.SourceHelp(containerHelp);
+                if (text is null && c.Parent is { } container && UiToolTip.HasHelp(container))
+                    text = UiToolTip.SourceHelp(container);
                 text ??= Special(c, root, label);
                 if (text is not null)
                 {
