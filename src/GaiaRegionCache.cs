@@ -213,12 +213,12 @@ internal static class GaiaRegionCache
     {
         // Gaia's TAP verdict is in the VOTable. An HTTP-200 response may still carry a QUERY_STATUS
         // other than OK; never turn such a field into a cached, seemingly complete region.
-        var document = System.Xml.Linq.XDocument.Parse(xml).Descendants().ToArray();
-        var status = document.Where(e => e.Name.LocalName == "INFO" && (string?)e.Attribute("name") == "QUERY_STATUS").ToArray();
+        var elements = System.Xml.Linq.XDocument.Parse(xml).Descendants().ToArray();
+        var status = elements.Where(e => e.Name.LocalName == "INFO" && (string?)e.Attribute("name") == "QUERY_STATUS").ToArray();
         if (status.Length == 0 || status.Any(e => !string.Equals((string?)e.Attribute("value"), "OK", StringComparison.OrdinalIgnoreCase)))
             throw new InvalidDataException("Gaia TAP returned an error or a truncated result; no partial catalogue is accepted.");
         // SingleOrDefault also rejects a response holding more than one table.
-        var table = document.SingleOrDefault(e => e.Name.LocalName == "TABLE") ?? throw new InvalidDataException("Gaia TAP returned no star table.");
+        var table = elements.SingleOrDefault(e => e.Name.LocalName == "TABLE") ?? throw new InvalidDataException("Gaia TAP returned no star table.");
         var fields = table.Elements().Where(e => e.Name.LocalName == "FIELD").Select(e => (string?)e.Attribute("name")).ToArray();
         // Columns are found by name, so their order in the response does not matter.
         int ra = Array.IndexOf(fields, "ra"), dec = Array.IndexOf(fields, "dec"), mag = Array.IndexOf(fields, "phot_g_mean_mag");
