@@ -7,7 +7,7 @@ internal sealed class AstronomyDataDialog : Form
 {
     private readonly Action onChanged; private readonly CheckBox[] selection = new CheckBox[AstronomyDataInstaller.Items.Length];
     private readonly Label[] statuses = new Label[AstronomyDataInstaller.Items.Length];
-    private readonly UiToolTip catalogueTips = new UiToolTip();
+    private readonly UiToolTip tips = new UiToolTip();
 
     /// <summary>
     /// The install token exists only while an install runs, so a null value means idle; the
@@ -31,26 +31,26 @@ internal sealed class AstronomyDataDialog : Form
         // Rows are 32 pixels apart, so each item beyond the third moves the lower controls down by
         // 32; with five items that is 64 extra pixels.
         int extra = Math.Max(0, AstronomyDataInstaller.Items.Length - 3) * 32; ClientSize = new(570, 336 + extra); FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = MinimizeBox = false;
-        var write = new Label { Left = 14, Top = 14, Width = 540, Height = 48, Text = "One click downloads the missing files from JPL and Project Pluto, extracts the archive, and installs everything in the correct data folder. This can take several minutes." }; Controls.Add(write);
+        var intro = new Label { Left = 14, Top = 14, Width = 540, Height = 48, Text = "One click downloads the missing files from JPL and Project Pluto, extracts the archive, and installs everything in the correct data folder. This can take several minutes." }; Controls.Add(intro);
         for (int i = 0; i < AstronomyDataInstaller.Items.Length; i++)
         {
             AstronomyDataItem item = AstronomyDataInstaller.Items[i]; int top = 75 + i * 32;
             // The first three items start checked unless installAll is set, in which case every
             // item starts checked.
-            var check = new CheckBox { Left = 16, Top = top, Width = 385, Height = 24, Checked = installAll || i < 3, AutoEllipsis = true, Text = $"{item.Name} — {item.Role}" }; selection[i] = check; Controls.Add(check); catalogueTips.SetToolTip(check, item.Name + "\n" + item.Role + "\n" + item.FileName + "\nDownload: " + CacheCatalog.Size(item.DownloadBytes) + "\n" + item.Source);
+            var check = new CheckBox { Left = 16, Top = top, Width = 385, Height = 24, Checked = installAll || i < 3, AutoEllipsis = true, Text = $"{item.Name} — {item.Role}" }; selection[i] = check; Controls.Add(check); tips.SetToolTip(check, item.Name + "\n" + item.Role + "\n" + item.FileName + "\nDownload: " + CacheCatalog.Size(item.DownloadBytes) + "\n" + item.Source);
             check.CheckedChanged += (_, _) => RefreshStatus();
             var status = new Label { Left = 412, Top = top, Width = 140, Height = 24, TextAlign = ContentAlignment.TopRight }; statuses[i] = status; Controls.Add(status);
         }
         progress.SetBounds(14, 179 + extra, 540, 27); Controls.Add(progress);
         message.SetBounds(14, 214 + extra, 540, 22); Controls.Add(message);
-        install.SetBounds(14, 250 + extra, 274, 30); catalogueTips.SetToolTip(install, "Download the selected missing astronomy files from their providers, verify them, extract archives and install them in the correct folder. Existing verified files are retained. Cancel stops the current download."); install.Click += async (_, _) => await InstallAsync(); Controls.Add(install);
+        install.SetBounds(14, 250 + extra, 274, 30); tips.SetToolTip(install, "Download the selected missing astronomy files from their providers, verify them, extract archives and install them in the correct folder. Existing verified files are retained. Cancel stops the current download."); install.Click += async (_, _) => await InstallAsync(); Controls.Add(install);
         // While an install runs this button acts as Cancel and only signals the token; the dialog
         // closes through a later click once the install has finished.
         close.SetBounds(469, 250 + extra, 85, 30); close.Click += (_, _) => { if (cancellation is null) Close(); else cancellation.Cancel(); }; Controls.Add(close);
         var catalogues = new Button { Text = "Star catalogues…", Left = 14, Top = 291 + extra, Width = 180, Height = 28 };
         catalogues.Click += (_, _) => { using var dialog = new StarCatalogDialog(); UiText.ShowDialog(dialog, this); }; Controls.Add(catalogues);
-        catalogueTips.SetToolTip(catalogues, "Find existing local Gaia / GRAPPA and UCAC4 catalogues, select another catalogue folder, or download and install UCAC4 automatically. Alternative Gaia servers and cached fields are used when no local catalogue covers the chart.");
-        Disposed += (_, _) => { validation.Cancel(); validation.Dispose(); catalogueTips.Dispose(); };
+        tips.SetToolTip(catalogues, "Find existing local Gaia / GRAPPA and UCAC4 catalogues, select another catalogue folder, or download and install UCAC4 automatically. Alternative Gaia servers and cached fields are used when no local catalogue covers the chart.");
+        Disposed += (_, _) => { validation.Cancel(); validation.Dispose(); tips.Dispose(); };
         // Closing is refused during an install and turned into a cancel request, so the running
         // task never updates a disposed form.
         FormClosing += (_, args) => { if (cancellation is not null) { cancellation.Cancel(); args.Cancel = true; } };
