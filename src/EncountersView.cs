@@ -292,7 +292,7 @@ sealed class EncountersView : UserControl
         tips.SetToolTip(StartUtc, HoverText.EncounterInput("start UTC"));
         tips.SetToolTip(EndUtc, HoverText.EncounterInput("end UTC"));
         widthButton.Text = UiText.F("{0} widths", UiText.T("Reset") + "/" + UiText.T("Optimize")); columnsButton.Text = UiText.T("Columns"); allWithinInfluence.Text = UiText.T("Force all influences");
-        widthButton.AccessibleName = HoverText.EncReset; widthButton.AccessibleDescription = HoverText.EncReset; columnsButton.AccessibleName = HoverText.EncYears; columnsButton.AccessibleDescription = HoverText.EncYears; allWithinInfluence.AccessibleName = HoverText.EncForce; allWithinInfluence.AccessibleDescription = HoverText.EncForce; influence.AccessibleName = HoverText.EncOutput; influence.AccessibleDescription = HoverText.EncOutput;
+        widthButton.AccessibleName = HoverText.EncReset; widthButton.AccessibleDescription = HoverText.EncReset; columnsButton.AccessibleName = HoverText.EncColumns; columnsButton.AccessibleDescription = HoverText.EncColumns; allWithinInfluence.AccessibleName = HoverText.EncForce; allWithinInfluence.AccessibleDescription = HoverText.EncForce; influence.AccessibleName = HoverText.EncInfluence; influence.AccessibleDescription = HoverText.EncInfluence;
         Label startLabel = ControlMetrics.Label($"{UiText.T("Start UTC")}:"), endLabel = ControlMetrics.Label($"{UiText.T("End UTC")}:");
         RunButton.FlatStyle = FlatStyle.Flat; RunButton.Text = "Calculate"; EphemerisRangeButton.Text = "Ephemeris range";
         RunButton.Width = ControlMetrics.Dpi(130, this); EphemerisRangeButton.Width = ControlMetrics.Dpi(94, this);

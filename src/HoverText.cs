@@ -17,10 +17,10 @@ static class HoverText{
 		_=>name};
 	internal static string EncounterInput(string field)=>ControlHelp.Describe(char.ToUpperInvariant(field[0])+field[1..]);
 	internal static string EncReset=>ControlHelp.Describe("Optimal width / Reset");
-	internal static string EncYears=>ControlHelp.Describe("Columns…");
+	internal static string EncColumns=>ControlHelp.Describe("Columns…");
 	internal static string EncRange=>ControlHelp.Describe("Ephemeris interval");
 	internal const string EncForce="List every minimum of a body whose gravitational influence reaches the threshold, instead of one closest approach per body. Changing it recalculates the encounters.";
-	internal const string EncOutput="Gravitational influence threshold in percent of the Sun's acceleration (default 1). While all influences are forced, a new value recalculates the encounters.";
+	internal const string EncInfluence="Gravitational influence threshold in percent of the Sun's acceleration (default 1). While all influences are forced, a new value recalculates the encounters.";
 	internal const string EncCalculate="Calculate the closest approaches to the Sun, planets, Pluto and Moon between the start and end UTC.";
 	internal static string Format(string? text){
 		if(string.IsNullOrEmpty(text))return"";var lines=new List<string>();
