@@ -40,10 +40,9 @@ internal sealed class ActivityStatus : Label {
 	}
 
 	private void RenderText() {
-		string time = operations <= 0
+		base.Text = operations <= 0
 			? UiText.T(description)
 			: $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {UiText.T(description)} · {UiText.T("elapsed")} {elapsed.Elapsed.TotalSeconds:0}s";
-		base.Text = time;
 	}
 	public ActivityStatus() {
 		SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);

@@ -121,8 +121,7 @@ internal sealed class CachesDialog : Form
         };
         foreach (var format in new[] { "CSV", "TXT", "JSON", "XML", "ODS", "XLS" })
         {
-            var captured = format;
-            exportMenu.Items.Add(format, null, (_, _) => Export(captured));
+            exportMenu.Items.Add(format, null, (_, _) => Export(format));
         }
         export.Click += delegate { exportMenu.Show(export, 0, export.Height); };
 
@@ -226,8 +225,7 @@ internal sealed class CachesDialog : Form
         {
             // Scanning runs off the UI thread; the form may be closed before it returns, hence the
             // disposal check before touching controls.
-            var result = await Task.Run(() => CacheCatalog.Scan(AppPaths.Home));
-            groups = result;
+            groups = await Task.Run(() => CacheCatalog.Scan(AppPaths.Home));
             if (IsDisposed) return;
             // Rows are rebuilt from scratch, so check marks from before a reload are lost and must
             // be set again.

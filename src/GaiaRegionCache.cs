@@ -47,10 +47,9 @@ internal static class GaiaRegionCache
         double radiusStep = Math.Pow(2, Math.Floor(Math.Log2(Math.Max(radius / 4, 1e-8))));
         // With that 0.25 step, dec 10.13 snaps to round(40.52) * 0.25 = 10.25.
         double regionDec = Math.Clamp(Math.Round(dec / radiusStep) * radiusStep, -90, 90);
-        double zone = radiusStep;
         // An RA step of the same angular size widens by 1/cos(dec). The 0.01 floor and the 360 cap
         // keep it finite near the poles.
-        double regionRa = Math.Min(360, zone / Math.Max(0.01, Math.Cos(regionDec * Math.PI / 180)));
+        double regionRa = Math.Min(360, radiusStep / Math.Max(0.01, Math.Cos(regionDec * Math.PI / 180)));
         // Adding 360 before the modulo keeps a negative rounded RA within 0..360.
         regionRa = (Math.Round(ra / regionRa) * regionRa + 360) % 360;
         // The radius grows by 40% plus the centre shift, then rounds up to a whole step, so the

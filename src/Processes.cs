@@ -310,9 +310,8 @@ internal sealed class ObservationHeaderView : Label {
     ObservationColumn? At(int x) => Columns?.Invoke().FirstOrDefault(column => x >= Measure(new string('0', column.Start)) && x < Measure(new string('0', column.Start + column.Length)));
     int Measure(string text) => TextRenderer.MeasureText(text, Font, new System.Drawing.Size(int.MaxValue, Height), TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine).Width;
     protected override void OnPaint(PaintEventArgs e) {
-        var graphics = e.Graphics;
         // FixedText replaces Text only while at least one column is defined.
-        TextRenderer.DrawText(graphics, Columns?.Invoke().Length > 0 ? FixedText?.Invoke() ?? Text : Text, Font, ClientRectangle, ForeColor, TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine);
+        TextRenderer.DrawText(e.Graphics, Columns?.Invoke().Length > 0 ? FixedText?.Invoke() ?? Text : Text, Font, ClientRectangle, ForeColor, TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine);
     }
     protected override void Dispose(bool disposing) { if (disposing) tips.Dispose(); base.Dispose(disposing); }
 }
