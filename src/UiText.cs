@@ -141,7 +141,7 @@ internal static class UiText
     {
         // Values outside 0 to 5 are clamped, so the index always fits the catalogue's translation
         // arrays.
-        language = Math.Clamp(index, 0, 5);
+        language = Math.Clamp(index, UiLanguage.English, UiLanguage.Spanish);
         IsApplying = true;
         try
         {
