@@ -27,9 +27,9 @@ internal static class LocalStarCatalogs
         if (File.Exists(tycho))
             foreach (Match m in Regex.Matches(Encoding.Latin1.GetString(File.ReadAllBytes(tycho)),
                 @"[A-Za-z]:[\\/][\x20-\x7e]{2,259}")) roots.Add(m.Value.Trim());
-        string settings = Path.Combine(local, "Astrometrica");
-        if (Directory.Exists(settings))
-            foreach (string file in Directory.EnumerateFiles(settings, "*.cfg"))
+        string astrometrica = Path.Combine(local, "Astrometrica");
+        if (Directory.Exists(astrometrica))
+            foreach (string file in Directory.EnumerateFiles(astrometrica, "*.cfg"))
                 foreach (string line in File.ReadLines(file))
                     if (Regex.IsMatch(line, "^(UCAC4Dir|GaiaDir|GRAPPADir)=", RegexOptions.IgnoreCase))
                         roots.Add(line[(line.IndexOf('=') + 1)..].Trim());
