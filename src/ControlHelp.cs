@@ -146,18 +146,18 @@ static class ControlHelp
         // Without a parent there are no sibling labels to search.
         if (c.Parent is null) return "";
         // Prefer a label immediately left of a field, then one directly above it.
-        var left = c.Parent.Controls.OfType<Label>()
+        var caption = c.Parent.Controls.OfType<Label>()
             .Where(l => !string.IsNullOrWhiteSpace(l.Text) && l.Right <= c.Left + 8 && Math.Abs(l.Top - c.Top) < 14)
             .OrderBy(l => Math.Abs(l.Top - c.Top) * 100 + Math.Abs(l.Right - c.Left))
             .FirstOrDefault();
         // A label above is accepted only if it ends at most 4 px below the field's top and less
         // than 34 px above it, and overlaps the field horizontally. The nearest such label wins.
-        left ??= c.Parent.Controls.OfType<Label>()
+        caption ??= c.Parent.Controls.OfType<Label>()
             .Where(l => l.Bottom <= c.Top + 4 && c.Top - l.Bottom < 34 && l.Left <= c.Right && l.Right >= c.Left)
             .OrderBy(l => c.Top - l.Bottom)
             .FirstOrDefault();
         // The English text is returned, so lookups in Descriptions and InputHelp match regardless
         // of the displayed language.
-        return left is null ? "" : UiText.English(left);
+        return caption is null ? "" : UiText.English(caption);
     }
 }
