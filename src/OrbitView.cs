@@ -79,12 +79,12 @@ sealed class OrbitView : Control
 
         // Source and Box zoom need their preferred widths plus 15 scaled pixels to the left of the
         // stereo buttons, or they drop to a second row.
-        bool planeBelow = right < orbitSource.PreferredSize.Width + boxZoom.PreferredSize.Width + D(15);
+        bool secondRow = right < orbitSource.PreferredSize.Width + boxZoom.PreferredSize.Width + D(15);
         // When the mono/LR/RL/red-green buttons leave no room, move the source and box controls
         // to the row below, anchored to the right edge so they cannot slide under the image-mode buttons.
-        if (planeBelow)
+        if (secondRow)
             right = Width - D(81);
-        int buttonTop = D(planeBelow ? 29 : 3);
+        int buttonTop = D(secondRow ? 29 : 3);
         foreach (var button in new[] { orbitSource, boxZoom })
         {
             button.Size = new Size(Math.Max(D(75),
@@ -807,11 +807,11 @@ sealed class OrbitView : Control
         if (translatingZ) cameraZ += (e.Y - start.Y) / pixelsPerAu;
         else {
             // Convert the screen displacement back through the camera rotation.
-            double taniltyXY = screenDy / Math.Max(.05, Math.Cos(tilt));
+            double tiltCorrectedDy = screenDy / Math.Max(.05, Math.Cos(tilt));
             // These are the inverse of the yaw rotation in Project; subtracting moves the camera
             // against the drag so the scene follows the pointer.
-            cameraX -= Math.Cos(yaw) * screenDx + Math.Sin(yaw) * taniltyXY;
-            cameraY -= -Math.Sin(yaw) * screenDx + Math.Cos(yaw) * taniltyXY;
+            cameraX -= Math.Cos(yaw) * screenDx + Math.Sin(yaw) * tiltCorrectedDy;
+            cameraY -= -Math.Sin(yaw) * screenDx + Math.Cos(yaw) * tiltCorrectedDy;
         }
         translating = e.Location;
         LayoutTranslation();
