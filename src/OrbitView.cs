@@ -582,7 +582,7 @@ sealed class OrbitView : Control
         {
             // A small parallax in each direction plus whole-panel clipping draws the same
             // projection for each eye.
-            double eye = StereoMode == "LR" ? -.04 : .04;
+            double eye = StereoMode == "LR" ? -StereoDiagram.EyeSeparation : StereoDiagram.EyeSeparation;
             var state = g.Save(); g.SetClip(new Rectangle(0, 0, width / 2, height));
             DrawOrbit(g, width / 2, height, eye); g.Restore(state);
             state = g.Save(); g.TranslateTransform(width / 2, 0);
@@ -595,8 +595,8 @@ sealed class OrbitView : Control
         {
             using var left = new Bitmap(width, height);
             using var right = new Bitmap(width, height);
-            using (var graphics = Graphics.FromImage(left)) DrawOrbit(graphics, width, height, -.04);
-            using (var graphics = Graphics.FromImage(right)) DrawOrbit(graphics, width, height, .04);
+            using (var graphics = Graphics.FromImage(left)) DrawOrbit(graphics, width, height, -StereoDiagram.EyeSeparation);
+            using (var graphics = Graphics.FromImage(right)) DrawOrbit(graphics, width, height, StereoDiagram.EyeSeparation);
             var full = new Rectangle(0, 0, width, height);
             var red = left.LockBits(full, ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
             var green = right.LockBits(full, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
