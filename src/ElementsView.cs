@@ -241,7 +241,7 @@ internal sealed class ElementsView : Control
         // The span is clamped to at least 1e-8 days and at most the full epoch range. The start is
         // then clamped so the window stays inside the limits. Panning past an edge keeps the width
         // and stops at the boundary.
-        const double low=-3_100_015.5, high=8_000_016.5; double span=Math.Clamp(last-first,1e-8,high-low);
+        const double low=AstronomicalDate.MinimumJulian, high=AstronomicalDate.MaximumJulian; double span=Math.Clamp(last-first,1e-8,high-low);
         first=Math.Clamp(first,low,high-span); last=first+span;
     }
     private void RequestRange(double first, double last)
@@ -548,7 +548,7 @@ internal sealed class ElementsView : Control
             double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double x) ? x : double.NaN).ToArray()).ToArray();
         // Every row needs 16 columns (epoch, centre, 7 values, 7 sigmas) and an epoch inside the
         // same limits ClampViewport enforces. One bad row rejects the whole file.
-        if (rows.Length == 0 || rows.Any(row => row.Length < 16 || !double.IsFinite(row[0]) || row[0] < -3_100_015.5 || row[0] > 8_000_016.5))
+        if (rows.Length == 0 || rows.Any(row => row.Length < 16 || !double.IsFinite(row[0]) || row[0] < AstronomicalDate.MinimumJulian || row[0] > AstronomicalDate.MaximumJulian))
             throw new InvalidDataException("The element series contains an incomplete row or invalid epoch.");
         // All rows must share one centre code in row[1]. A mixed file is cleared instead of being
         // drawn with inconsistent elements.
