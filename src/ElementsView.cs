@@ -1285,9 +1285,9 @@ foreach (var label in diagnosticTools.Controls.OfType<Label>())
         var ax = DiagnosticAxis(valid.Select(fx));
         // Resonance angles use a fixed 0–360 axis instead of one fitted to the data.
         var ay = circular ? ElementAngleGeometry.BoundedAxis(0, 360, 360) : DiagnosticAxis(valid.Select(fy));
-        float labels = ScatterTicks(ay, 5).Max(t => g.MeasureString(t.label, Font).Width) + 10;
-        float side = Math.Max(1, Math.Min(bounds.Width - labels - 16, bounds.Height - Font.Height*(4.5f)));
-        var plot = new RectangleF(bounds.Left + labels, bounds.Top + Font.Height*(1.3f), side, side);
+        float labelWidth = ScatterTicks(ay, 5).Max(t => g.MeasureString(t.label, Font).Width) + 10;
+        float side = Math.Max(1, Math.Min(bounds.Width - labelWidth - 16, bounds.Height - Font.Height*(4.5f)));
+        var plot = new RectangleF(bounds.Left + labelWidth, bounds.Top + Font.Height*(1.3f), side, side);
         DrawDiagnosticAxes(g, plot, ax, ay, nameX, nameY);
         var state = g.Save(); g.SetClip(plot); PointF? previous=null; double previousY=0;
         foreach (var row in valid)
