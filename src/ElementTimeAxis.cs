@@ -22,8 +22,8 @@ internal static class ElementTimeAxis
         {
             double raw = span / 365.2425 / 5;
             double power = Math.Pow(10, Math.Floor(Math.Log10(Math.Max(1, raw))));
-            int min = (int)Math.Max(1, (new[] { 1, 2, 5, 10 }.First(x => x * power >= raw)) * power);
-            int year = (int)Math.Ceiling(date.Year / (double)min) * min;
+            int yearStep = (int)Math.Max(1, (new[] { 1, 2, 5, 10 }.First(x => x * power >= raw)) * power);
+            int year = (int)Math.Ceiling(date.Year / (double)yearStep) * yearStep;
             // Caps the year loop so a huge last value cannot run it without end.
             while (year <= 17191)
             {
@@ -31,7 +31,7 @@ internal static class ElementTimeAxis
                 double jd = boundary.Julian;
                 if (jd > last) break;
                 if (jd >= first) ticks.Add((jd, boundary.ToString("yyyy", System.Globalization.CultureInfo.InvariantCulture)));
-                year += min;
+                year += yearStep;
             }
         }
         else if (span > 45)
