@@ -13,10 +13,8 @@ internal sealed record ElementEpochPlan(double[] Epochs,double Start,double End,
 	{
 		SortedSet<double> all=new(original);
 		if(all.Count==0||all.Any(x=>!double.IsFinite(x))) throw new InvalidDataException("No valid ephemeris epochs are available for Elements.");
-		// Span starts at the end epoch itself, and the test below compares it with the Julian date
-		// one year after start.
-		double start=all.Min,end=all.Max,span=end;
-		bool expand=span<Civil(start).AddYears(1).Julian;
+		double start=all.Min,end=all.Max;
+		bool expand=end<Civil(start).AddYears(1).Julian;
 		if(expand)
 		{
 			AstronomicalDate middle=Civil(start+(end-start)/2);
