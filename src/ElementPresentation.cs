@@ -79,7 +79,7 @@ internal static class ElementPresentation
 				if(!elements.TryGetProperty("sigma_"+element.Name,out System.Text.Json.JsonElement sigma))continue;
 				// Bold when |value| ≥ threshold × sigma and sigma is positive, e.g. 0.5 with sigma
 				// 0.1 passes threshold 3.
-				if(element.Value.TryGetDouble(out double base_) && sigma.TryGetDouble(out double sd) && sd>0 && Math.Abs(base_)>=threshold*sd)
+				if(element.Value.TryGetDouble(out double value) && sigma.TryGetDouble(out double sd) && sd>0 && Math.Abs(value)>=threshold*sd)
 					foreach(Match match in Regex.Matches(text.Text,ParameterPattern(element.Name))){
 						text.Select(match.Index,match.Length);text.SelectionFont=new(text.Font,FontStyle.Bold);}
 			}
