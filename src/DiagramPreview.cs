@@ -1,7 +1,7 @@
 namespace FindOrbGui {
 internal sealed class DiagramPreview : System.Windows.Forms.Form {
 	private System.Action<System.Drawing.Graphics, System.Drawing.RectangleF>? painter;
-	private const int HideTopmost=-1;
+	private const int HitTransparent=-1;
 	protected override bool ShowWithoutActivation=>true;
 	/// <summary>
 	/// Extra extended window styles are merged into the base ones rather than replacing them.
@@ -24,7 +24,7 @@ internal sealed class DiagramPreview : System.Windows.Forms.Form {
 	/// Hit-test answers with -1 so mouse input passes through, and mouse activation answers 3 so
 	/// clicks never activate the preview.
 	/// </summary>
-	protected override void WndProc(ref System.Windows.Forms.Message m){ if(m.Msg==0x84){ m.Result=new System.IntPtr(HideTopmost); return; } if(m.Msg==0x21){ m.Result=new System.IntPtr(3); return; } base.WndProc(ref m); }
+	protected override void WndProc(ref System.Windows.Forms.Message m){ if(m.Msg==0x84){ m.Result=new System.IntPtr(HitTransparent); return; } if(m.Msg==0x21){ m.Result=new System.IntPtr(3); return; } base.WndProc(ref m); }
 	/// <summary>
 	/// Dropping the painter means a later repaint draws nothing stale.
 	/// </summary>
