@@ -12,7 +12,7 @@ internal static class ElementWorkerScheduling
 
     private static string FileFor(CalculationOptions options)
     {
-        string[] takenInputs =
+        string[] keyedInputs =
         [
             "GUI_ELEMENT_CENTER",
             "GUI_ELEMENT_OBSERVER",
@@ -24,7 +24,7 @@ internal static class ElementWorkerScheduling
             + "/"
             + FitSolutionCache.Hash(Path.Combine(AppContext.BaseDirectory, "findorb_core.dll"))
             + "/"
-            + string.Join('/', takenInputs.Select(k => options.Environment.GetValueOrDefault(k)));
+            + string.Join('/', keyedInputs.Select(k => options.Environment.GetValueOrDefault(k)));
         return Path.Combine(AppPaths.Home, "cache", "worker-costs", "elements-" + ViewWorkspace.Digest(key) + ".json");
     }
 
@@ -42,12 +42,12 @@ internal static class ElementWorkerScheduling
                 || !double.IsFinite(cost.NativeMs) || cost.NativeMs <= 0 || cost.TotalMs < cost.NativeMs) return false;
             // Native time is scaled linearly by rows; the rest of the measured total is taken as
             // fixed sequential cost.
-            double writer = cost.NativeMs * (double)rows / cost.Rows;
+            double nativeEstimate = cost.NativeMs * (double)rows / cost.Rows;
             double sequential = cost.TotalMs - cost.NativeMs;
             // Parallel must beat three quarters of the sequential estimate after doubling fixed
             // cost, halving native work and adding 200 ms; with fixed 100 and native 2000, 1400 <
             // 1575 so parallel is chosen.
-            return 2 * sequential + writer / 2 + 200 < 0.75 * (sequential + writer);
+            return 2 * sequential + nativeEstimate / 2 + 200 < 0.75 * (sequential + nativeEstimate);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
             or JsonException or KeyNotFoundException)
