@@ -42,7 +42,7 @@ internal static class ElementWorkerScheduling
                 || !double.IsFinite(cost.NativeMs) || cost.NativeMs <= 0 || cost.TotalMs < cost.NativeMs) return false;
             // Native time is scaled linearly by rows; the rest of the measured total is taken as
             // fixed sequential cost.
-            double nativeEstimate = cost.NativeMs * (double)rows / cost.Rows;
+            double nativeEstimate = cost.NativeMs * rows / cost.Rows;
             double sequential = cost.TotalMs - cost.NativeMs;
             // Parallel must beat three quarters of the sequential estimate after doubling fixed
             // cost, halving native work and adding 200 ms; with fixed 100 and native 2000, 1400 <
