@@ -123,10 +123,10 @@ internal sealed class OrbitScene
             // IsFinite filters.
             if (factor <= 0) return new(double.NaN, double.NaN, double.NaN);
             double r = p / factor;
-            double node = argument + anomaly;
-            double cy = Math.Cos(ascendingNode), sy = Math.Sin(ascendingNode);
-            double cn = Math.Cos(node), sn = Math.Sin(node), ci = Math.Cos(inclination), si = Math.Sin(inclination);
-            return new(r * (cy * cn - sy * sn * ci), r * (sy * cn + cy * sn * ci), r * sn * si);
+            double latitudeArgument = argument + anomaly;
+            double cNode = Math.Cos(ascendingNode), sNode = Math.Sin(ascendingNode);
+            double cu = Math.Cos(latitudeArgument), su = Math.Sin(latitudeArgument), ci = Math.Cos(inclination), si = Math.Sin(inclination);
+            return new(r * (cNode * cu - sNode * su * ci), r * (sNode * cu + cNode * su * ci), r * su * si);
         }
         var orbit = Enumerable.Range(0, 361).Select(i => Orbit(-limit + 2 * limit * i / 360))
             .Where(point => double.IsFinite(point.X)).ToArray();
