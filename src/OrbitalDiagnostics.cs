@@ -102,12 +102,12 @@ internal static class OrbitalDiagnostics
         if (rNorm <= 0d) return null;
         DiagnosticVector h = DiagnosticVector.Cross(r, v);
         double hNorm = h.Norm;
-        double source = DiagnosticVector.Dot(v, v) - 2d * mu / rNorm;
-        double sourceMagnitude = DiagnosticVector.Dot(v, v) + 2d * mu / rNorm;
-        // The source is v² − 2μ/r, which is v∞² on a hyperbola. Requiring it to exceed 2e-14 of v²
+        double vInfinitySquared = DiagnosticVector.Dot(v, v) - 2d * mu / rNorm;
+        double termsMagnitude = DiagnosticVector.Dot(v, v) + 2d * mu / rNorm;
+        // vInfinitySquared is v² − 2μ/r, which is v∞² on a hyperbola. Requiring it to exceed 2e-14 of v²
         // + 2μ/r rejects bound orbits and near-parabolic states, where cancellation leaves only
         // rounding noise.
-        if (!(source > sourceMagnitude * 2e-14) || !(hNorm > 0d) || !double.IsFinite(source + hNorm))
+        if (!(vInfinitySquared > termsMagnitude * 2e-14) || !(hNorm > 0d) || !double.IsFinite(vInfinitySquared + hNorm))
             return null; // Bound two-body orbit: incoming asymptote is mathematically undefined.
 
         DiagnosticVector eccentricity = DiagnosticVector.Cross(v, h) / mu - r / rNorm;
@@ -130,13 +130,13 @@ internal static class OrbitalDiagnostics
         t /= t.Norm;
         // S × h has length |h|, so dividing by v∞ gives a B vector whose magnitude is the impact
         // parameter h/v∞.
-        DiagnosticVector impact = DiagnosticVector.Cross(incoming, h) / Math.Sqrt(source);
+        DiagnosticVector impact = DiagnosticVector.Cross(incoming, h) / Math.Sqrt(vInfinitySquared);
         // S, T and R form a right-handed frame, and ξ and ζ are the components of B along T and R.
         DiagnosticVector rHat = DiagnosticVector.Cross(incoming, t);
         double xi = DiagnosticVector.Dot(impact, t);
         double zeta = DiagnosticVector.Dot(impact, rHat);
         return double.IsFinite(xi + zeta)
-            ? new BPlanePoint(xi, zeta, impact, incoming, t, rHat, Math.Sqrt(source))
+            ? new BPlanePoint(xi, zeta, impact, incoming, t, rHat, Math.Sqrt(vInfinitySquared))
             : null;
     }
 
