@@ -88,13 +88,13 @@ internal static class SkyPolygons
             // Alpha rises by 5 per layer (14, 19, 24 ...), so later layers shade denser regions
             // darker.
             using var brush = new SolidBrush(Color.FromArgb(14 + layerIndex * 5, 155, 176, 198));
-            foreach (var coordinates in layers[layerIndex].Polygons)
+            foreach (var polygon in layers[layerIndex].Polygons)
             {
                 // Alternate fill lets inner rings of one polygon cut holes in the outer ring.
                 using var path = new GraphicsPath(FillMode.Alternate);
-                foreach (var coordinate in coordinates)
+                foreach (var outline in polygon)
                 {
-                    var ring = coordinate.Select(Project).ToList();
+                    var ring = outline.Select(Project).ToList();
                     foreach (var clip in clips)
                     {
                         // A ring reduced below three vertices has no area, so the remaining planes
