@@ -100,7 +100,7 @@ internal static class SkyPolygons
                         // A ring reduced below three vertices has no area, so the remaining planes
                         // are skipped.
                         if (ring.Count < 3) break;
-                        var due = new List<Vector>();
+                        var clipped = new List<Vector>();
                         // Sutherland–Hodgman pass: starting from the last vertex closes the ring
                         // so the wrap-around edge is clipped too.
                         var prior = ring[^1];
@@ -114,15 +114,15 @@ internal static class SkyPolygons
                                 // lies in 0..1; interpolating W as well keeps the crossing point
                                 // on the plane.
                                 var fraction = priorValue / (priorValue - value);
-                                due.Add(new(
+                                clipped.Add(new(
                                     prior.X + fraction * (vertex.X - prior.X),
                                     prior.Y + fraction * (vertex.Y - prior.Y),
                                     prior.W + fraction * (vertex.W - prior.W)));
                             }
-                            if (value >= 0) due.Add(vertex);
+                            if (value >= 0) clipped.Add(vertex);
                             (prior, priorValue) = (vertex, value);
                         }
-                        ring = due;
+                        ring = clipped;
                     }
                     if (ring.Count < 3) continue;
                     // Screen x is mirrored so east is drawn to the left, and screen y is mirrored
