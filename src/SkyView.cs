@@ -761,14 +761,14 @@ internal sealed class SkyView : Control
             if (point.Y >= plot.Top && point.Y <= plot.Bottom)
                 g.DrawString(UiText.T(SkyScale.Label(dec, false, decStep)), Font, Brushes.LightBlue, plot.Left - 91, point.Y - 7);
         }
-        var track = this.track.Select(point => Project(point.Ra, point.Dec)).ToArray();
+        var projectedTrack = this.track.Select(point => Project(point.Ra, point.Dec)).ToArray();
         using var trackPen = new Pen(Color.FromArgb(255, 108, 72), 2.2f);
         g.SetClip(plot);
-        for (int index = 1; index < track.Length; index++)
-            if (float.IsFinite(track[index - 1].X) && float.IsFinite(track[index].X)) g.DrawLine(trackPen, track[index - 1], track[index]);
-        for (int index = 0; index < track.Length; index++)
+        for (int index = 1; index < projectedTrack.Length; index++)
+            if (float.IsFinite(projectedTrack[index - 1].X) && float.IsFinite(projectedTrack[index].X)) g.DrawLine(trackPen, projectedTrack[index - 1], projectedTrack[index]);
+        for (int index = 0; index < projectedTrack.Length; index++)
         {
-            var point = track[index];
+            var point = projectedTrack[index];
             if (plot.Contains(point))
             {
                 g.FillEllipse(Brushes.Gold, point.X - 3.5f, point.Y - 3.5f, 7, 7);
@@ -780,7 +780,7 @@ internal sealed class SkyView : Control
         {
             // Every visible tick remains individually hoverable; the label
             // layout only decides which short labels are legible.
-            labels = TrackLabels.Layout(g, markerFont, this.track, track, plot);
+            labels = TrackLabels.Layout(g, markerFont, this.track, projectedTrack, plot);
             foreach (TrackLabel label in labels)
             {
                 g.FillRectangle(labelBrush, label.Bounds);
