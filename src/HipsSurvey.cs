@@ -179,9 +179,9 @@ internal static class HipsSurvey
                             Buffer.BlockCopy(pixels, source, display, destination, 4);
                         }
                     var result = new System.Drawing.Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-                    var target = result.LockBits(new System.Drawing.Rectangle(0, 0, width, height), System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-                    System.Runtime.InteropServices.Marshal.Copy(display, 0, target.Scan0, display.Length);
-                    result.UnlockBits(target);
+                    var locked = result.LockBits(new System.Drawing.Rectangle(0, 0, width, height), System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                    System.Runtime.InteropServices.Marshal.Copy(display, 0, locked.Scan0, display.Length);
+                    result.UnlockBits(locked);
                     return result;
                 }, token);
                 // Published after every batch of four tiles so the view fills in progressively.
