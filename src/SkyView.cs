@@ -512,13 +512,13 @@ internal sealed class SkyView : Control
         while (reader.ReadLine() is { } line)
         {
             if (line.StartsWith('#') || line.StartsWith('-')) continue;
-            string[] tab = line.Trim().Split('\t');
-            if (tab.Length < 3) continue;
-            if (!double.TryParse(tab[0].Trim(), System.Globalization.NumberStyles.Float,
+            string[] columns = line.Trim().Split('\t');
+            if (columns.Length < 3) continue;
+            if (!double.TryParse(columns[0].Trim(), System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out double ra)) continue;
-            if (!double.TryParse(tab[1].Trim(), System.Globalization.NumberStyles.Float,
+            if (!double.TryParse(columns[1].Trim(), System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out double dec)) continue;
-            if (!double.TryParse(tab[2].Trim(), System.Globalization.NumberStyles.Float,
+            if (!double.TryParse(columns[2].Trim(), System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out double magnitude)) continue;
             stars.Add(new CatalogStar(ra, dec, magnitude));
         }
