@@ -67,23 +67,23 @@ sealed class ResidualScatterView : Control
             float x = e.X - plot.Left - plot.Width / 2f, y = e.Y - plot.Top - plot.Height / 2f;
             // Screen y grows downward while Dec grows upward, hence the subtraction for the
             // vertical data coordinate.
-            double data = centerX + x / unitsScale, py = centerY - y / unitsScale;            // fixed point = the data point under the cursor
+            double fixedX = centerX + x / unitsScale, fixedY = centerY - y / unitsScale;            // fixed point = the data point under the cursor
             // Markers are hit-tested last-first because later rows are painted on top, so the
             // topmost marker wins.
             ObservationRow? anchor = markers.LastOrDefault(marker => marker.Rect.Contains(e.Location)).Row;  // a marker under the cursor becomes the zoom focus
             if (anchor != null && (timeMode ? anchor.DeltaTimeRa : anchor.Ra) is { } anchorX && (timeMode ? anchor.DeltaTimeDec : anchor.Dec) is { } anchorY
                 && double.IsFinite(anchorX) && double.IsFinite(anchorY))
-            { data = anchorX; py = anchorY; }
-            double oldScale = zoom;
+            { fixedX = anchorX; fixedY = anchorY; }
+            double oldZoom = zoom;
             // One wheel notch (Delta 120) zooms by 1.25; two notches give 1.5625. The clamp keeps
             // zoom between 0.1 and 1e12, so a clamped notch changes the scale by less than 1.25.
             zoom = Math.Clamp(zoom * Math.Pow(1.25, e.Delta / 120.0), 0.1, 1e12);
             // unitsScale is rescaled by the actual zoom ratio, not the raw factor, so the clamp is
             // honoured until OnPaint recomputes it from fitScale.
-            unitsScale *= zoom / oldScale;
+            unitsScale *= zoom / oldZoom;
             // Solving for the centre keeps the anchor at the same pixel offset from the plot
             // centre after the scale change.
-            centerX = data - x / unitsScale; centerY = py + y / unitsScale;
+            centerX = fixedX - x / unitsScale; centerY = fixedY + y / unitsScale;
             Invalidate();
         };
 
