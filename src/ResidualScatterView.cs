@@ -224,7 +224,7 @@ sealed class ResidualScatterView : Control
         double fitScale = plot.Height / (2 * max);                                       // pixels per unit before zooming
         double scale = fitScale * zoom;
         unitsScale = scale;
-        float originX = (float)(plot.Left + plot.Width / 2f), originY = (float)(plot.Top + plot.Height / 2f);
+        float originX = plot.Left + plot.Width / 2f, originY = plot.Top + plot.Height / 2f;
         // The tick spacing aims at about nine grid lines across the longer side of the plot.
         double tick = NiceStep(Math.Max(plot.Width, plot.Height) / scale / 9);
 
