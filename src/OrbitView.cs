@@ -678,11 +678,11 @@ sealed class OrbitView : Control
         using var pen3Far = new Pen(Color.DarkRed, 1.1f);
         // The path is requested to cover the larger panel side in AU at the current scale, so a
         // deeper zoom asks for a shorter radius.
-        var fitted = scene.PathForRadius(Math.Max(width, height) / scale);
+        var objectPath = scene.PathForRadius(Math.Max(width, height) / scale);
         // Split each chord where it crosses the ecliptic; parts below it are drawn thinner.
-        for (int knot = 1; knot < fitted.Length; knot++)
+        for (int knot = 1; knot < objectPath.Length; knot++)
         {
-            var previous = fitted[knot - 1]; var current = fitted[knot];
+            var previous = objectPath[knot - 1]; var current = objectPath[knot];
             if (previous.Z < 0 != current.Z < 0)
             {
                 // Linear interpolation of Z to zero; the two signs differ here, so previous.Z −
