@@ -1156,10 +1156,10 @@ tips.SetToolTip(selectors[16], "Heliocentric ecliptic J2000 Cartesian trajectory
         Controls.Add(diagnosticTools);
         diagnosticBody.SelectedIndexChanged += (_, _) => { ChooseNearestResonance(); Invalidate(); };
         // k can range only from 0 to |p−q|. Example: p = 3, q = 2 allows k of 0 or 1.
-        foreach (var value in new[] { resonanceP, resonanceQ, resonanceK }) value.ValueChanged += (_, _) => { resonanceK.Maximum = Math.Abs(resonanceP.Value - resonanceQ.Value); Invalidate(); };
+        foreach (var coefficient in new[] { resonanceP, resonanceQ, resonanceK }) coefficient.ValueChanged += (_, _) => { resonanceK.Maximum = Math.Abs(resonanceP.Value - resonanceQ.Value); Invalidate(); };
         nearestResonance.Click += (_, _) => ChooseNearestResonance();
-        foreach (var value in new[] { resonanceP, resonanceQ })
-                    tips.SetToolTip(value, "Critical angle uses p·λ(object) − q·λ(planet) − (p−q−sign(p−q)k)·ϖ(object) − sign(p−q)k·ϖ(planet). Edit any positive integer p or q. Nearest p:q searches coefficients 1..8 and is only a candidate, never a resonance confirmation."); 
+        foreach (var coefficient in new[] { resonanceP, resonanceQ })
+                    tips.SetToolTip(coefficient, "Critical angle uses p·λ(object) − q·λ(planet) − (p−q−sign(p−q)k)·ϖ(object) − sign(p−q)k·ϖ(planet). Edit any positive integer p or q. Nearest p:q searches coefficients 1..8 and is only a candidate, never a resonance confirmation."); 
         tips.SetToolTip(resonanceK, "Perihelion-family index k, from 0 to |p−q|. λ=M+Ω+ω; ϖ=Ω+ω. These are eccentricity-type planar prograde angles. They do not classify retrograde/inclination resonances. Bounded motion over a short interval does not prove libration.");
         tips.SetToolTip(nearestResonance, "Choose the closest reduced p:q frequency ratio with both integers 1..8, at the middle computed epoch. You can enter other integers yourself. A period commensurability alone is not evidence of a mean-motion resonance; inspect critical-angle evolution over many cycles and sampling cadence.");
         tips.SetToolTip(diagnosticBody, "Planet for the critical-angle and B-plane diagrams. Planet resonances require Sun-centred element curves; lunar resonances require Earth-centred curves. B-plane coordinates use the body-centred incoming osculating hyperbola and a declared fixed ecliptic reference pole. Captured or radial states have no hyperbolic B-plane.");
