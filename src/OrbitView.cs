@@ -674,8 +674,8 @@ sealed class OrbitView : Control
             g.FillEllipse(brush, now.X - 3, now.Y - 3, 6, 6);
             if (planet is >= 2 and <= 5) g.DrawString(UiText.T(OrbitScene.PlanetNames[planet]), Font, brush, now.X + 5, now.Y + 2);
         }
-        using var pen3Near = new Pen(Color.DarkRed, 2.2f);
-        using var pen3Far = new Pen(Color.DarkRed, 1.1f);
+        using var nearPen = new Pen(Color.DarkRed, 2.2f);
+        using var farPen = new Pen(Color.DarkRed, 1.1f);
         // The path is requested to cover the larger panel side in AU at the current scale, so a
         // deeper zoom asks for a shorter radius.
         var objectPath = scene.PathForRadius(Math.Max(width, height) / scale);
@@ -690,16 +690,16 @@ sealed class OrbitView : Control
                 double fraction = previous.Z / (previous.Z - current.Z);
                 var intersection = new OrbitPoint(previous.X + fraction * (current.X - previous.X),
                     previous.Y + fraction * (current.Y - previous.Y), 0);
-                DrawProjectedCurve(previous, intersection, previous.Z < 0 ? pen3Far : pen3Near);
-                DrawProjectedCurve(intersection, current, current.Z < 0 ? pen3Far : pen3Near);
+                DrawProjectedCurve(previous, intersection, previous.Z < 0 ? farPen : nearPen);
+                DrawProjectedCurve(intersection, current, current.Z < 0 ? farPen : nearPen);
             }
-            else DrawProjectedCurve(previous, current, previous.Z < 0 ? pen3Far : pen3Near);
+            else DrawProjectedCurve(previous, current, previous.Z < 0 ? farPen : nearPen);
         }
-        if (scene.ObjectNow is { } now3)
+        if (scene.ObjectNow is { } objectNow)
         {
-            var point3 = ProjectPoint(now3);
-            g.FillEllipse(Brushes.DarkRed, point3.X - 5, point3.Y - 5, 10, 10);
-            g.DrawString(UiText.T(scene.ObjectName), Font, Brushes.DarkRed, point3.X + 7, point3.Y - 12);
+            var objectPoint = ProjectPoint(objectNow);
+            g.FillEllipse(Brushes.DarkRed, objectPoint.X - 5, objectPoint.Y - 5, 10, 10);
+            g.DrawString(UiText.T(scene.ObjectName), Font, Brushes.DarkRed, objectPoint.X + 7, objectPoint.Y - 12);
         }
         g.FillEllipse(Brushes.Gold, center.X - 6, center.Y - 6, 12, 12);
         g.DrawEllipse(Pens.Goldenrod, center.X - 6, center.Y - 6, 12, 12);
