@@ -203,8 +203,8 @@ sealed class OrbitView : Control
             s.TryGetValue(key, out var raw) && double.TryParse(raw, NumberStyles.Float,
                 CultureInfo.InvariantCulture, out double value) && double.IsFinite(value)
                 ? value : fallback;
-        if (settings.TryGetValue("orbit.elements", out var savedPlane) && bool.TryParse(savedPlane, out bool plane))
-            SyncElements = plane;
+        if (settings.TryGetValue("orbit.elements", out var savedElements) && bool.TryParse(savedElements, out bool useElements))
+            SyncElements = useElements;
         panX = Number(settings, "orbit.panX", 0);
         panY = Number(settings, "orbit.panY", 0);
         cameraX = Number(settings, "orbit.cameraX", 0);
