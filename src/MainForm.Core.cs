@@ -376,10 +376,10 @@ internal sealed partial class MainForm
         {
             // The field is copied into a local in each pass, so every menu item keeps its own sort
             // field.
-            int index = sortFields[position];
+            int field = sortFields[position];
             sortBy.DropDownItems.Add(sortNames[position], null, (_, _) =>
             {
-                sortField = index;
+                sortField = field;
                 // Choosing a field from the menu always starts with ascending order.
                 sortDescending = false;
                 RenderLines();

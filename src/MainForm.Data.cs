@@ -7,7 +7,7 @@ internal sealed partial class MainForm
 {
     private async Task CalculateAutomaticViews()
     {
-        var progressRoute = CalculationProgress.Begin(out var route);
+        var routeScope = CalculationProgress.Begin(out var route);
         try
         {
         var cancellation = new CancellationTokenSource();
@@ -307,11 +307,11 @@ internal sealed partial class MainForm
                 }
                 if (target == "Elements" && state.ElementAuto && File.Exists(state.SeriesPath))
                 {
-                    var rows = File.ReadLines(state.SeriesPath).Skip(1).Select(x => double.Parse(x.Split(',')[0], CultureInfo.InvariantCulture)).ToArray();
+                    var seriesEpochs = File.ReadLines(state.SeriesPath).Skip(1).Select(x => double.Parse(x.Split(',')[0], CultureInfo.InvariantCulture)).ToArray();
                     // With automatic range, a configured start or end still outside the computed
                     // rows triggers another pass, unless that side has already been stopped.
-                    if (rows.Length > 0 && ((state.ElementStart is not null && state.ElementStart < rows.Min() && !state.ElementAutoLeftStopped) ||
-                        (state.ElementEnd is not null && state.ElementEnd > rows.Max() && !state.ElementAutoRightStopped))) continue;
+                    if (seriesEpochs.Length > 0 && ((state.ElementStart is not null && state.ElementStart < seriesEpochs.Min() && !state.ElementAutoLeftStopped) ||
+                        (state.ElementEnd is not null && state.ElementEnd > seriesEpochs.Max() && !state.ElementAutoRightStopped))) continue;
                 }
                 if (target == requestedAutomaticView) break;
             }
@@ -381,7 +381,7 @@ internal sealed partial class MainForm
         }
         finally { cancellation.Dispose(); }
         }
-        finally { progressRoute.Dispose(); }
+        finally { routeScope.Dispose(); }
     }
 
     private async Task RecalculateAfterPrefetch(Task? previous, int steps, bool ephemeris, string action, long revision, long stopped)
@@ -457,12 +457,12 @@ internal sealed partial class MainForm
     /// series and auto-stop state are cleared and the new file hashes recorded.
     /// </summary>
     private void StoreFit(ObjectViewState state, CalculationResult result,
-        CalculationOptions options, string providers)
+        CalculationOptions options, string providerStamp)
     {
         state.Fit = result;
         state.FitOptions = options;
         state.FitModel = ViewWorkspace.Model(options);
-        state.ProviderStamp = providers;
+        state.ProviderStamp = providerStamp;
         state.FitHash = FitSolutionCache.Hash(Path.Combine(result.RunDirectory, "fit.bin"));
         state.AppliedInputHash = FitSolutionCache.Hash(Path.Combine(result.RunDirectory, "observations.obs"));
         state.ElementAutoLeftStopped = state.ElementAutoRightStopped = false;

@@ -218,8 +218,8 @@ internal sealed partial class MainForm : Form
             // A direction is only widened past the occupied epochs, by at most six months per
             // pass, when the uncertainty file shows it still below the limit; otherwise the
             // request is pulled back to what is already computed.
-            if(low < occupiedLow) low = LeftDirectionClosed(sigma,state.ElementSigmaLimitAu) ? Math.Max(low, ElementEpochPlan.Julian(ElementEpochPlan.Civil(occupiedLow).AddMonths(-6))) : occupiedLow;
-            if(high > occupiedHigh) high = RightDirectionClosed(sigma,state.ElementSigmaLimitAu) ? Math.Min(high, ElementEpochPlan.Julian(ElementEpochPlan.Civil(occupiedHigh).AddMonths(6))) : occupiedHigh;
+            if(low < occupiedLow) low = LeftDirectionOpen(sigma,state.ElementSigmaLimitAu) ? Math.Max(low, ElementEpochPlan.Julian(ElementEpochPlan.Civil(occupiedLow).AddMonths(-6))) : occupiedLow;
+            if(high > occupiedHigh) high = RightDirectionOpen(sigma,state.ElementSigmaLimitAu) ? Math.Min(high, ElementEpochPlan.Julian(ElementEpochPlan.Civil(occupiedHigh).AddMonths(6))) : occupiedHigh;
             // The result always covers every epoch already in the series, even if the request was
             // narrower.
             low = Math.Min(low, occupiedLow); high = Math.Max(high, occupiedHigh);}

@@ -375,12 +375,12 @@ internal sealed partial class MainForm
     /// The earliest uncertainty sample is finite and still below the limit, so the Elements
     /// interval may grow to the left. No samples or a non-finite sigma keep that side closed.
     /// </summary>
-    private static bool LeftDirectionClosed((double Epoch, double Sigma)[] sigma, double limitAu) =>
+    private static bool LeftDirectionOpen((double Epoch, double Sigma)[] sigma, double limitAu) =>
         sigma.Length > 0 && sigma.MinBy(sample => sample.Epoch).Sigma is var first && double.IsFinite(first) && first < limitAu;
 
     /// <summary>
-    /// The same rule as LeftDirectionClosed for the latest sample.
+    /// The same rule as LeftDirectionOpen for the latest sample.
     /// </summary>
-    private static bool RightDirectionClosed((double Epoch, double Sigma)[] sigma, double limitAu) =>
+    private static bool RightDirectionOpen((double Epoch, double Sigma)[] sigma, double limitAu) =>
         sigma.Length > 0 && sigma.MaxBy(sample => sample.Epoch).Sigma is var last && double.IsFinite(last) && last < limitAu;
 }

@@ -164,10 +164,10 @@ sealed partial class MainForm
         }
         // Ephemeris flags and perturbers live in collections rather than fields, so they are added
         // here with prefixed names that cannot collide with field names.
-        foreach (var (Key, Control) in ephemFlags)
-            yield return ("ephem-flag:" + Key, Control);
-        foreach (var (Name, Control) in perturbations)
-            yield return ("perturber:" + Name, Control);
+        foreach (var (flag, checkBox) in ephemFlags)
+            yield return ("ephem-flag:" + flag, checkBox);
+        foreach (var (name, checkBox) in perturbations)
+            yield return ("perturber:" + name, checkBox);
     }
 
     private void InitializeWorkspace()

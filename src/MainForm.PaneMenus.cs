@@ -103,9 +103,9 @@ internal sealed partial class MainForm
         // Provider index 1 needs the single SPK kernel, and any other index accepts any one of the
         // three listed files. When none of them exists, the asteroid perturbation is also
         // unchecked, so a run never requests it.
-        bool satellites = asteroidProvider.SelectedIndex == 1 ? File.Exists(CoreService.ResolveAstronomyData("sb441-n16.bsp")) : new[] { "bc405.dat", "asteroid_ephemeris.txt", "bc405sub.dat" }.Any(name => File.Exists(CoreService.ResolveAstronomyData(name)));
-        perturbations["Asteroids"].Enabled = satellites;
-        if (!satellites) perturbations["Asteroids"].Checked = false;
+        bool asteroidData = asteroidProvider.SelectedIndex == 1 ? File.Exists(CoreService.ResolveAstronomyData("sb441-n16.bsp")) : new[] { "bc405.dat", "asteroid_ephemeris.txt", "bc405sub.dat" }.Any(name => File.Exists(CoreService.ResolveAstronomyData(name)));
+        perturbations["Asteroids"].Enabled = asteroidData;
+        if (!asteroidData) perturbations["Asteroids"].Checked = false;
         string bias = CoreService.ResolveAstronomyData("bias.dat");
         debias.Enabled = File.Exists(bias);
         if (!debias.Enabled) debias.Checked = false;

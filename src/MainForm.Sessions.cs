@@ -232,13 +232,13 @@ namespace FindOrbGui
                 // The file is hashed by path first, then hashed again through a stream opened with
                 // FileShare.Read. While that stream is open, other processes cannot write to the
                 // file. Matching hashes mean it did not change between the two reads.
-                string guard = await Task.Run(() => SessionArchive.Sha256(dialog.FileName));
+                string pathHash = await Task.Run(() => SessionArchive.Sha256(dialog.FileName));
                 using FileStream verified = new(dialog.FileName, FileMode.Open, FileAccess.Read, FileShare.Read);
-                string copied = await Task.Run(() => { using SHA256 sha = SHA256.Create(); return Convert.ToHexString(sha.ComputeHash(verified)).ToLowerInvariant(); });
-                if (copied != guard) throw new InvalidDataException("Import file changed while it was being read.");
+                string streamHash = await Task.Run(() => { using SHA256 sha = SHA256.Create(); return Convert.ToHexString(sha.ComputeHash(verified)).ToLowerInvariant(); });
+                if (streamHash != pathHash) throw new InvalidDataException("Import file changed while it was being read.");
                 // The verified hash is written as a sidecar next to the copied archive. Delete
                 // removes both files together.
-                string destination = Path.Combine(SessionVault, Path.GetFileName(dialog.FileName)); File.Copy(dialog.FileName, destination, true); File.WriteAllText(destination + ".sha256", copied); refresh();
+                string destination = Path.Combine(SessionVault, Path.GetFileName(dialog.FileName)); File.Copy(dialog.FileName, destination, true); File.WriteAllText(destination + ".sha256", streamHash); refresh();
             });
             list.SelectedIndexChanged += (_, _) => details.Text = selectedPath();
             refresh();

@@ -351,12 +351,12 @@ internal sealed partial class MainForm : Form
         else foreach (var row in displayRows)
             maximum = Math.Max(maximum, TextRenderer.MeasureText(ResidualLineFormat.Observation(row, visibleFields, showObs80, unitMode), observations.Font, new Size(int.MaxValue, 24), flags).Width);
         var screen = Screen.FromControl(this).WorkingArea;
-        int window = Width - ClientSize.Width;
+        int frameWidth = Width - ClientSize.Width;
         int selectionWidth = (objectWindow is { IsDisposed:false, IsPinned:true } ? Dpi(180) : 0);
         // The width is the widest line plus the scrollbar, a 16-pixel margin, the settings column
         // (439 open, 32 closed), the window frame and a pinned object list. It is never below 1179
         // scaled pixels (or the screen width if smaller) and never above the screen width.
-        int desired = Math.Min(screen.Width, Math.Max(Math.Min(Dpi(1179), screen.Width), maximum + SystemInformation.VerticalScrollBarWidth + Dpi(16 + (settingsClosed ? 32 : 439)) + window + selectionWidth));
+        int desired = Math.Min(screen.Width, Math.Max(Math.Min(Dpi(1179), screen.Width), maximum + SystemInformation.VerticalScrollBarWidth + Dpi(16 + (settingsClosed ? 32 : 439)) + frameWidth + selectionWidth));
         var location = Location;
         // Keep the whole form visible. Insufficient space to the right reduces the width instead of
         // moving the window; it never pushes the close button off-screen.
@@ -390,8 +390,8 @@ internal sealed partial class MainForm : Form
         Color textColor = colorsEnabled && stationColors.TryGetValue(row.Station, out var color) ? color : SystemColors.ControlText;
         // The strikeout font is created only for excluded rows and disposed after drawing;
         // included rows use the list font.
-        using var staggerFont = row.Included ? null : new Font(observations.Font, FontStyle.Strikeout);
-        TextRenderer.DrawText(e.Graphics, ResidualLineFormat.Observation(row, visibleFields, showObs80, unitMode), staggerFont ?? observations.Font, e.Bounds, textColor, TextFormatFlags.Left | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+        using var strikeoutFont = row.Included ? null : new Font(observations.Font, FontStyle.Strikeout);
+        TextRenderer.DrawText(e.Graphics, ResidualLineFormat.Observation(row, visibleFields, showObs80, unitMode), strikeoutFont ?? observations.Font, e.Bounds, textColor, TextFormatFlags.Left | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
         e.DrawFocusRectangle();
     }
 
