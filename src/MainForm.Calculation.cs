@@ -73,7 +73,7 @@ sealed partial class MainForm:Form{
   var output=new System.Text.StringBuilder();output.Append("# ").Append(ephemeris.TryGetProperty("obscode",out var code)? code.GetString():"").Append(" · ").AppendLine(ephemeris.TryGetProperty("packed",out var packed)? packed.GetString():"");
   string Row(IEnumerable<string> cells)=>string.Join(' ',cells.Select((cell,index)=>cell+new string(' ',widths[index]-cell.Length)));
   output.AppendLine(Row(fields));output.AppendLine(Row(widths.Select(width=>new string('─',width))));
-  foreach(var item in entries){var entry=item;output.AppendLine(Row(fields.Select(name=>entry.TryGetProperty(name,out var value)?value.ToString():"")));}
+  foreach(var entry in entries){output.AppendLine(Row(fields.Select(name=>entry.TryGetProperty(name,out var value)?value.ToString():"")));}
   return output.ToString();
  }catch(Exception exception){AppLog.Error("EPHEMERIS-FORMAT",exception);return fallback;}}
  void DisplayResult(CalculationResult result,bool withEphemeris){

@@ -50,7 +50,7 @@ internal sealed partial class MainForm
         {
             if (ephemerides)
             {
-                ((TextBoxBase)ephemerisText).Clear();
+                ephemerisText.Clear();
                 skyTrack = [];
                 skyView.Clear();
                 horizonView.Clear();
@@ -157,8 +157,7 @@ internal sealed partial class MainForm
                     // for the clipboard, which keeps it: Mono's clipboard reads it only when asked.
                     WithViewImage(view, name, false, path =>
                     {
-                        var image = new Bitmap(path);
-                        Clipboard.SetImage(image);
+                        Clipboard.SetImage(new Bitmap(path));
                     });
                     e.SuppressKeyPress = true;
                 }

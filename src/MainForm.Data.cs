@@ -139,10 +139,9 @@ internal sealed partial class MainForm
                                 ["GUI_FIT_DISABLE"] = "1"
                             }
                         };
-                        var originalRaw = await WorkspaceCalculation(Path.Combine(state.Fit.RunDirectory, "observations.obs"), originalOptions, "Preparing original Windows residual report…");
+                        CalculationResult original = await WorkspaceCalculation(Path.Combine(state.Fit.RunDirectory, "observations.obs"), originalOptions, "Preparing original Windows residual report…");
                         if (revision != objectRevision || stopped != stopRevision) return;
-                        CalculationResult original = currentResult = originalRaw;
-                        state.Fit = original;
+                        state.Fit = currentResult = original;
                     }
                     if (showingOriginal) RefreshOriginalRows();
                     if (requestedAutomaticView != target) continue;
@@ -169,9 +168,8 @@ internal sealed partial class MainForm
                 {
                     var fitted = state.Fit;
                     options = UseAppliedFit(options, fitted);
-                    var ephemerisRaw = await WorkspaceCalculation(Path.Combine(fitted.RunDirectory, "observations.obs"), options, "Generating ephemerides from the fitted orbit…");
+                    var ephemeris = await WorkspaceCalculation(Path.Combine(fitted.RunDirectory, "observations.obs"), options, "Generating ephemerides from the fitted orbit…");
                     if (revision != objectRevision || stopped != stopRevision) return;
-                    var ephemeris = ephemerisRaw;
                     state.Ephemeris = ephemeris;
                     state.EphemerisOptions = options;
                     state.EphemerisKey = ephKey;
@@ -232,9 +230,8 @@ internal sealed partial class MainForm
                             }
                         };
                         var propagation = Stopwatch.StartNew();
-                        var seriesRaw = await WorkspaceCalculation(Path.Combine(state.Fit.RunDirectory, "observations.obs"),
+                        CalculationResult series = await WorkspaceCalculation(Path.Combine(state.Fit.RunDirectory, "observations.obs"),
                             elementOptions, $"Elements in background: propagating {missing.Length} new epochs and covariance…");
-                        CalculationResult series = seriesRaw;
                         AppLog.Write("PERF-STAGE",
                             $"elements_ms={propagation.Elapsed.TotalMilliseconds:F1}; epochs={plan.Epochs.Length}; object={state.Fit.ObjectName}; run={series.RunDirectory}");
                         if (revision != objectRevision || stopped != stopRevision) return;

@@ -42,7 +42,6 @@ internal sealed partial class MainForm : Form
                 pending.Text = FindOrbGui.UiText.T("Choose a surface observer to calculate solar events.");
             else
             {
-                var obsZone = zone;
                 using var tracker = status.Work("Computing solar events…");
                 AstronomicalDate date = new(current());
                 // Interpret the chosen UTC calendar day as the observer's local civil day.
@@ -50,7 +49,7 @@ internal sealed partial class MainForm : Form
                 double start = midnight.Julian, end = start + 1;
                 // Converting both ends separately keeps the window correct on days whose zone
                 // offset changes, such as a 23- or 25-hour day.
-                double startUtc = CivilZoneToUtc(start, obsZone), endUtc = CivilZoneToUtc(end, obsZone);
+                double startUtc = CivilZoneToUtc(start, zone), endUtc = CivilZoneToUtc(end, zone);
                 string provider = AstronomyProviderSelection.Choose(startUtc, endUtc);
                 var prepared = await PrepareCalculationDataAsync(new CalculationOptions(provider, new Dictionary<string, string>()), CancellationToken.None);
                 // The cached PVGIS elevation is reused only when it was fetched for exactly this

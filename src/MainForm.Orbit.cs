@@ -156,7 +156,7 @@ sealed partial class MainForm
             // Only editable input types are persisted; any other field type, and any field left
             // null, is skipped.
             if (value is not (TextBox or CheckBox or ComboBox or DateTimePicker or AstronomicalDatePicker)) continue;
-            var control = (Control)member.GetValue(this)!;
+            var control = (Control)value;
             // Read-only text boxes show derived output, and restoring them would overwrite
             // computed text with stale text.
             if (control is TextBox textBox && textBox.ReadOnly) continue;
