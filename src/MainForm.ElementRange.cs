@@ -165,8 +165,8 @@ internal sealed partial class MainForm : Form
         var left=ElementEpochPlan.Civil(epochs.Min()); var right=ElementEpochPlan.Civil(epochs.Max());
         // Six months inside each supported calendar boundary, that side is marked stopped so the
         // next six-month step cannot cross it.
-        if (left.Julian < new AstronomicalDate(-3_100_015.5).AddMonths(6).Julian) { state.ElementAutoLeftStopped=true; state.ElementAutoStop="Automatic extension stopped: the supported calendar boundary has been reached. Completed epochs are retained."; }
-        if (right.Julian > new AstronomicalDate(8_000_016.5).AddMonths(-6).Julian) { state.ElementAutoRightStopped=true; state.ElementAutoStop="Automatic extension stopped: the supported calendar boundary has been reached. Completed epochs are retained."; }
+        if (left.Julian < new AstronomicalDate(AstronomicalDate.MinimumJulian).AddMonths(6).Julian) { state.ElementAutoLeftStopped=true; state.ElementAutoStop="Automatic extension stopped: the supported calendar boundary has been reached. Completed epochs are retained."; }
+        if (right.Julian > new AstronomicalDate(AstronomicalDate.MaximumJulian).AddMonths(-6).Julian) { state.ElementAutoRightStopped=true; state.ElementAutoStop="Automatic extension stopped: the supported calendar boundary has been reached. Completed epochs are retained."; }
         // With both sides stopped there is nothing left to extend, so until-limit mode is turned
         // off.
         if (state.ElementAutoLeftStopped && state.ElementAutoRightStopped){ state.ElementUntilLimit=false; return false; }

@@ -357,7 +357,7 @@ sealed partial class MainForm
                 // Julian values outside this range are rejected and fall through to the
                 // date-format arm below.
                 case AstronomicalDatePicker picker when double.TryParse(saved.Value, System.Globalization.NumberStyles.Float,
-                    System.Globalization.CultureInfo.InvariantCulture, out double julian) && julian is >= -3.1000155e+06 and <= 8.0000165e+06:
+                    System.Globalization.CultureInfo.InvariantCulture, out double julian) && julian is >= AstronomicalDate.MinimumJulian and <= AstronomicalDate.MaximumJulian:
                     picker.JulianValue = julian; break;
                 // Accepts the older date-string form for pickers saved before Julian values were
                 // stored.

@@ -203,10 +203,10 @@ internal static class SimbadService
     {
         double centuries = (julianUtc + TerrestrialOffset - 2451545.0) / 36525;
         double[] x = planet.Elements.Select((value, i) => value + planet.Rates[i] * centuries).ToArray();
-        double a = x[0], e = x[1], radians = Math.PI / 180;
-        double inclination = x[2] * radians, node = x[5] * radians, perihelion = (x[4] - x[5]) * radians;
+        double a = x[0], e = x[1];
+        double inclination = x[2] * OrbitalDiagnostics.Radians, node = x[5] * OrbitalDiagnostics.Radians, perihelion = (x[4] - x[5]) * OrbitalDiagnostics.Radians;
         double anomaly = ((x[3] - x[4]) % 360 + 540) % 360 - 180;
-        double m = anomaly * radians, eccentric = m + e * Math.Sin(m);
+        double m = anomaly * OrbitalDiagnostics.Radians, eccentric = m + e * Math.Sin(m);
         // Newton iteration on Kepler's equation E − e sin E = M.
         for (int i = 0; i < 10; i++)
             eccentric -= (eccentric - e * Math.Sin(eccentric) - m) / (1 - e * Math.Cos(eccentric));
