@@ -206,7 +206,7 @@ internal sealed partial class MainForm
                     // The key combines centre, observer, fit hash, a digest of the exact epoch
                     // list in round-trip format and the time scale, so any change to these gives a
                     // different series identity.
-                    var seriesKey = "elements-v8/" + options.Environment.GetValueOrDefault("GUI_ELEMENT_CENTER", "0") +
+                    var seriesKey = ElementPropagationCache.SeriesVersion + options.Environment.GetValueOrDefault("GUI_ELEMENT_CENTER", "0") +
                         "/" + observer + "/" + state.FitHash + "/" +
                         ViewWorkspace.Digest(string.Join('\n', plan.Epochs.Select(x => x.ToString("R", CultureInfo.InvariantCulture)))) + "/" + plan.Scale;
                     if (previousSeries is null || missing.Length != 0)

@@ -246,7 +246,7 @@ sealed partial class MainForm
                 var active = ActiveObject!;
                 // The prefetch is skipped when a current elements series already exists on disk
                 // for these exact options and this fit.
-                if (active.SeriesKey.StartsWith("elements-v8/", StringComparison.Ordinal) && File.Exists(active.SeriesPath) &&
+                if (active.SeriesKey.StartsWith(ElementPropagationCache.SeriesVersion, StringComparison.Ordinal) && File.Exists(active.SeriesPath) &&
                     active.SeriesRequestKey == ViewWorkspace.ElementRequest(Options(), active.FitHash)) return;
                 AppLog.Write("ELEMENTS-PREFETCH", "Preparing active object's Elements in background; view=" + SelectedView);
                 prefetchingElements = true;

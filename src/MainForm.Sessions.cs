@@ -499,7 +499,7 @@ namespace FindOrbGui
         {
             // Only series whose key starts with "elements-v8/" and whose file exists are replayed.
             // Anything else returns false so the caller can fall back.
-            if (!orbitView.SyncElements || state.Fit == null || !state.SeriesKey.StartsWith("elements-v8/", StringComparison.Ordinal) || !File.Exists(state.SeriesPath)) return false;
+            if (!orbitView.SyncElements || state.Fit == null || !state.SeriesKey.StartsWith(ElementPropagationCache.SeriesVersion, StringComparison.Ordinal) || !File.Exists(state.SeriesPath)) return false;
             string directory = Path.GetDirectoryName(state.SeriesPath)!;
             if (!File.Exists(Path.Combine(directory, "orbit-states.csv"))) return false;
             double[] epochs = File.ReadLines(Path.Combine(directory, "orbit-states.csv")).Skip(1)

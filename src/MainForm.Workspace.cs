@@ -115,7 +115,7 @@ internal sealed partial class MainForm : Form
             encountersView.Load(state.EncountersPath);
         // Only element series with the "elements-v8/" key prefix are loaded; other keys are left
         // out even when the file exists.
-        if (state.SeriesKey.StartsWith("elements-v8/", StringComparison.Ordinal) && File.Exists(state.SeriesPath))
+        if (state.SeriesKey.StartsWith(ElementPropagationCache.SeriesVersion, StringComparison.Ordinal) && File.Exists(state.SeriesPath))
             LoadElementDiagnostics(state);
         if (preserveView)
         {
