@@ -143,7 +143,7 @@ internal sealed partial class MainForm
         foreach (string mode in new[] { "Mono", "LR", "RL", "Red/Green" })
         {
             var item = new ToolStripMenuItem(mode) { CheckOnClick = false };
-            item.Click += async (_, _) => { selectedStereoMode = mode; StereoModes.Save(mode); Notice($"Stereo mode set to {mode}.", MessageBoxIcon.Information); await PresentSky(ComputeOrbitArcs(currentResult, currentFile), currentObject); };
+            item.Click += async (_, _) => { selectedStereoMode = mode; StereoModes.Save(mode); Notice($"Stereo mode set to {mode}.", MessageBoxIcon.Information); await ApplyStereoMode(ComputeOrbitArcs(currentResult, currentFile), currentObject); };
             orbitMenu.Items.Add(item);
             // One Opening handler is added per mode, so each item re-checks itself whenever the
             // menu opens.
@@ -340,8 +340,8 @@ internal sealed partial class MainForm
     }
     private void ShowDataInstaller()
     {
-        using var data = new AstronomyDataDialog(RefreshFileDependentOptions, false);
-        UiText.ShowDialog(data, this);
+        using var dialog = new AstronomyDataDialog(RefreshFileDependentOptions, false);
+        UiText.ShowDialog(dialog, this);
     }
     private async Task DownloadMpcObservations()
     {

@@ -134,7 +134,7 @@ sealed partial class MainForm
     /// <summary>The orbit view draws the arcs from its own scene, so the result passes through.</summary>
     private static CalculationResult? ComputeOrbitArcs(CalculationResult? result, string? observationFile) => result;
 
-    private Task PresentSky(CalculationResult? arcs, object? currentObject)
+    private Task ApplyStereoMode(CalculationResult? arcs, object? currentObject)
     {
         SelectStereoMode(selectedStereoMode);
         QueueSessionSave();
