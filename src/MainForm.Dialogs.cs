@@ -38,7 +38,7 @@ internal sealed partial class MainForm
         dialog.Controls.Add(actions);
         dialog.Controls.Add(recovery);
         FailureRecoveryCountdown countdown = new();
-        void Refresh()
+        void RefreshIncidents()
         {
             // The timer can still tick while the dialog is being torn down, so refreshing stops
             // here.
@@ -49,7 +49,7 @@ internal sealed partial class MainForm
             {
                 if (dialog.IsHandleCreated)
                 {
-                    try { dialog.BeginInvoke(new Action(Refresh)); }
+                    try { dialog.BeginInvoke(new Action(RefreshIncidents)); }
                     catch (InvalidOperationException) { }
                 }
                 return;
@@ -82,10 +82,10 @@ internal sealed partial class MainForm
             }
         }
         System.Windows.Forms.Timer timer = new() { Interval = 1000 };
-        timer.Tick += (_, _) => Refresh();
+        timer.Tick += (_, _) => RefreshIncidents();
         // The timer starts only once the dialog is shown, so the first refresh runs with the
         // controls laid out and a handle available.
-        dialog.Shown += (_, _) => { Refresh(); timer.Start(); };
+        dialog.Shown += (_, _) => { RefreshIncidents(); timer.Start(); };
         UiText.ShowDialog(dialog, this);
     }
 

@@ -85,9 +85,9 @@ internal sealed partial class MainForm : Form
             var retainedExclusions = excluded.ToArray();
             var retainedSigma = new Dictionary<string, double>(sigmaOverrides);
             // Captures the current workspace before the document is replaced, while ActiveObject
-            // still points at the old session.
+            // still points at the old object state.
             CaptureWorkspace();
-            var previousSession = ActiveObject;
+            var previousState = ActiveObject;
             // With no document loaded the pasted snapshot becomes the whole source; otherwise it
             // is merged with the current source.
             var combined = objectDocument is null
@@ -114,27 +114,27 @@ internal sealed partial class MainForm : Form
             foreach (var item in retainedSigma) sigmaOverrides[item.Key] = item.Value;
             // Paste never changes the selected epoch. Retain the exact prior
             // result.
-            if (previousSession?.Fit is not null)
+            if (previousState?.Fit is not null)
             {
-                // Read again because ActiveObject now refers to the session for the merged
-                // document, not previousSession.
-                var activeSession = ActiveObject;
-                if (activeSession is not null)
+                // Read again because ActiveObject now refers to the state for the merged
+                // document, not previousState.
+                var activeState = ActiveObject;
+                if (activeState is not null)
                 {
-                    activeSession.Fit = previousSession.Fit;
-                    activeSession.FitOptions = previousSession.FitOptions;
-                    activeSession.FitHash = previousSession.FitHash;
-                    activeSession.AppliedInputHash = previousSession.AppliedInputHash;
-                    activeSession.ProviderStamp = previousSession.ProviderStamp;
+                    activeState.Fit = previousState.Fit;
+                    activeState.FitOptions = previousState.FitOptions;
+                    activeState.FitHash = previousState.FitHash;
+                    activeState.AppliedInputHash = previousState.AppliedInputHash;
+                    activeState.ProviderStamp = previousState.ProviderStamp;
                     // Marks the copied result as belonging to the earlier observation set, so it
                     // is not shown as a fit of the merged source.
-                    activeSession.FitModel = "<observations changed>";
-                    currentResult = activeSession.Fit;
-                    elements.Text = activeSession.Fit.ClassicElements;
+                    activeState.FitModel = "<observations changed>";
+                    currentResult = activeState.Fit;
+                    elements.Text = activeState.Fit.ClassicElements;
                 }
             }
             ShowObservationView();
-            FillPendingObservations(previousSession?.Fit?.Rows);
+            FillPendingObservations(previousState?.Fit?.Rows);
             RecordActiveObject();
             QueueSessionSave();
             status.Text = "Pasted observations added · residuals marked — are not calculated. Full step applies the complete source.";
