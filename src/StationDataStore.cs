@@ -28,97 +28,107 @@ internal static class StarCatalogDownload
         // and keeps the final move on the same volume.
         string staging = target + ".installing-" + Guid.NewGuid().ToString("N");
         Directory.CreateDirectory(staging);
-        string archive = Path.Combine(staging, "ucac4.zip"); using var client = new HttpClient(ServiceEndpoints.Handler()) { Timeout = TimeSpan.FromHours(6) };
-        var watch = System.Diagnostics.Stopwatch.StartNew(); long received = 0;
-        using (var response = await client.GetAsync(UcacUrl, HttpCompletionOption.ResponseHeadersRead, token))
+        try
         {
-            UserFailures.EnsureSuccess(response, "UCAC4 catalogue", UcacUrl);
-            long? length = response.Content.Headers.ContentLength;
-            // A login or firewall page should not enter the archive or its
-            // checksum record as if it were a genuine UCAC4 payload.
-            if (response.Content.Headers.ContentType?.MediaType == "text/html")
-                throw new InvalidDataException("The catalogue server returned a web page instead of a ZIP archive.");
-            using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-            using (var input = await response.Content.ReadAsStreamAsync(token))
-            using (var output = new FileStream(archive, FileMode.CreateNew, FileAccess.Write, FileShare.None, 131072, true))
+            string archive = Path.Combine(staging, "ucac4.zip"); using var client = new HttpClient(ServiceEndpoints.Handler()) { Timeout = TimeSpan.FromHours(6) };
+            var watch = System.Diagnostics.Stopwatch.StartNew(); long received = 0;
+            using (var response = await client.GetAsync(UcacUrl, HttpCompletionOption.ResponseHeadersRead, token))
             {
-                var buffer = new byte[131072]; var notified = TimeSpan.Zero;
-                int count; while ((count = await input.ReadAsync(buffer, token)) > 0)
+                UserFailures.EnsureSuccess(response, "UCAC4 catalogue", UcacUrl);
+                long? length = response.Content.Headers.ContentLength;
+                // A login or firewall page should not enter the archive or its
+                // checksum record as if it were a genuine UCAC4 payload.
+                if (response.Content.Headers.ContentType?.MediaType == "text/html")
+                    throw new InvalidDataException("The catalogue server returned a web page instead of a ZIP archive.");
+                using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+                using (var input = await response.Content.ReadAsStreamAsync(token))
+                using (var output = new FileStream(archive, FileMode.CreateNew, FileAccess.Write, FileShare.None, 131072, true))
                 {
-                    sha.AppendData(buffer, 0, count);
-                    await output.WriteAsync(buffer.AsMemory(0, count), token); received += count;
-                    if (watch.Elapsed - notified > TimeSpan.FromMilliseconds(250))
+                    var buffer = new byte[131072]; var notified = TimeSpan.Zero;
+                    int count; while ((count = await input.ReadAsync(buffer, token)) > 0)
                     {
-                        notified = watch.Elapsed;
-                        // Without a positive Content-Length the fraction stays null and the
-                        // percentage, ETA and end time all show "estimating".
-                        double? fraction = length is > 0 ? (double)received / length.Value : null;
-                        // Remaining time scales elapsed time by the unread share; at 25% after 60
-                        // s this gives 60 × 0.75 / 0.25 = 180 s.
-                        double estimated = fraction is > 0 && double.IsFinite(fraction.Value)
-                            ? watch.Elapsed.TotalSeconds * (1 - fraction.Value) / fraction.Value : double.NaN;
-                        progress.Report($"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] Download UCAC4 · {CacheCatalog.Size(received)} · {(fraction is double f && double.IsFinite(f) ? $"{100*f:0.0}%" : "% estimating")} · ETA {(double.IsFinite(estimated)?$"{estimated:0}s":"estimating")} · end {(double.IsFinite(estimated)?DateTime.Now.AddSeconds(estimated).ToString("HH:mm:ss"):"estimating")}");
-                    }
-                }
-                // Flush(true) pushes the archive to disk before the length check and before the
-                // zip is reopened for reading.
-                await output.FlushAsync(token); output.Flush(true);
-                // A stream that ends early without an error is caught here when the server
-                // announced a length.
-                if (length is long expected && received != expected) throw new InvalidDataException("Incomplete UCAC4 download.");
-            }
-            string archiveHash = Convert.ToHexString(sha.GetHashAndReset());
-            // Install and verify zones one at a time. The extracted bytes stay
-            // on disk, while peak managed memory remains below a normal zone
-            // buffer rather than keeping nine payloads resident together.
-            var zones = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            var checksums = new List<object>();
-            using (var source = ZipFile.OpenRead(archive))
-                foreach (var entry in source.Entries)
-                {
-                    token.ThrowIfCancellationRequested();
-                    string normalized = entry.FullName.Replace('\\', '/');
-                    // Accept either a repacked zonefile archive (`u4b/zNNN`) or
-                    // the official Tycho catalogue archive's top-level folder.
-                    if (!Regex.IsMatch(normalized, "^(?:catalog_ucac4/)?u4b/z[0-9]{3}$")) continue;
-                    string name = Path.GetFileName(normalized);
-                    // Each zone holds whole 78-byte records, so a length that is not a multiple of
-                    // 78 means a truncated or foreign entry; a repeated zone name fails rather
-                    // than overwriting.
-                    if (!zones.Add(name) || entry.Length % 78 != 0) throw new InvalidDataException("Duplicate or malformed UCAC4 zone: " + normalized);
-                    string destination = Path.Combine(staging, "u4b", name); Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
-                    progress.Report($"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] Extracting / verifying UCAC4 · {name} · {zones.Count/9.0:0.0}% · ETA estimating · end estimating");
-                    using (var input = entry.Open()) using (var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
-                    {
-                        using (var output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                        sha.AppendData(buffer, 0, count);
+                        await output.WriteAsync(buffer.AsMemory(0, count), token); received += count;
+                        if (watch.Elapsed - notified > TimeSpan.FromMilliseconds(250))
                         {
-                            // The buffer is a whole number of 78-byte records; Read may still
-                            // return partial counts, which the hash and write handle as given.
-                            var buffer = new byte[78 * 2048]; int count; while ((count = input.Read(buffer)) > 0)
-                            {
-                                token.ThrowIfCancellationRequested(); hash.AppendData(buffer, 0, count); output.Write(buffer, 0, count);
-                            }
-                            output.Flush(true);
+                            notified = watch.Elapsed;
+                            // Without a positive Content-Length the fraction stays null and the
+                            // percentage, ETA and end time all show "estimating".
+                            double? fraction = length is > 0 ? (double)received / length.Value : null;
+                            // Remaining time scales elapsed time by the unread share; at 25% after 60
+                            // s this gives 60 × 0.75 / 0.25 = 180 s.
+                            double estimated = fraction is > 0 && double.IsFinite(fraction.Value)
+                                ? watch.Elapsed.TotalSeconds * (1 - fraction.Value) / fraction.Value : double.NaN;
+                            progress.Report($"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] Download UCAC4 · {CacheCatalog.Size(received)} · {(fraction is double f && double.IsFinite(f) ? $"{100*f:0.0}%" : "% estimating")} · ETA {(double.IsFinite(estimated)?$"{estimated:0}s":"estimating")} · end {(double.IsFinite(estimated)?DateTime.Now.AddSeconds(estimated).ToString("HH:mm:ss"):"estimating")}");
                         }
-                        string sum = Convert.ToHexString(hash.GetHashAndReset());
-                        // The file is re-read from disk and hashed again so the stored checksum
-                        // describes the bytes actually written, not just the bytes streamed
-                        // through.
-                        using (var check = File.OpenRead(destination))
-                            if (Convert.ToHexString(SHA256.HashData(check)) != sum) throw new IOException("Installed UCAC4 checksum mismatch: " + name);
-                        // Zone files keep the timestamp from the archive entry rather than the
-                        // install time.
-                        File.SetLastWriteTimeUtc(destination, entry.LastWriteTime.UtcDateTime);
-                        checksums.Add(new { file = "u4b/" + name, sha256 = sum, bytes = entry.Length });
                     }
+                    // Flush(true) pushes the archive to disk before the length check and before the
+                    // zip is reopened for reading.
+                    await output.FlushAsync(token); output.Flush(true);
+                    // A stream that ends early without an error is caught here when the server
+                    // announced a length.
+                    if (length is long expected && received != expected) throw new InvalidDataException("Incomplete UCAC4 download.");
                 }
-            // Exactly zones z001 through z900 must be present; a count of 900 alone would not rule
-            // out unexpected names.
-            if (zones.Count != 900 || Enumerable.Range(1, 900).Any(z => !zones.Contains("z" + z.ToString("D3")))) throw new InvalidDataException("The UCAC4 archive does not contain all 900 zones.");
-            AtomicSessionFile.Write(Path.Combine(staging, "source-checksums.json"), JsonSerializer.Serialize(new { source = UcacUrl, retrievedUtc = DateTimeOffset.UtcNow, archiveSha256 = archiveHash, archiveBytes = received, zones = checksums }, DesktopSessionStore.Json));
-            // The staging folder becomes the target in one move only after every zone and the
-            // checksum record are in place, so the target never holds a partial install.
-            Directory.Move(staging, target);
+                string archiveHash = Convert.ToHexString(sha.GetHashAndReset());
+                // Install and verify zones one at a time. The extracted bytes stay
+                // on disk, while peak managed memory remains below a normal zone
+                // buffer rather than keeping nine payloads resident together.
+                var zones = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                var checksums = new List<object>();
+                using (var source = ZipFile.OpenRead(archive))
+                    foreach (var entry in source.Entries)
+                    {
+                        token.ThrowIfCancellationRequested();
+                        string normalized = entry.FullName.Replace('\\', '/');
+                        // Accept either a repacked zonefile archive (`u4b/zNNN`) or
+                        // the official Tycho catalogue archive's top-level folder.
+                        if (!Regex.IsMatch(normalized, "^(?:catalog_ucac4/)?u4b/z[0-9]{3}$")) continue;
+                        string name = Path.GetFileName(normalized);
+                        // Each zone holds whole 78-byte records, so a length that is not a multiple of
+                        // 78 means a truncated or foreign entry; a repeated zone name fails rather
+                        // than overwriting.
+                        if (!zones.Add(name) || entry.Length % 78 != 0) throw new InvalidDataException("Duplicate or malformed UCAC4 zone: " + normalized);
+                        string destination = Path.Combine(staging, "u4b", name); Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
+                        progress.Report($"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] Extracting / verifying UCAC4 · {name} · {zones.Count/9.0:0.0}% · ETA estimating · end estimating");
+                        using (var input = entry.Open()) using (var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
+                        {
+                            using (var output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                            {
+                                // The buffer is a whole number of 78-byte records; Read may still
+                                // return partial counts, which the hash and write handle as given.
+                                var buffer = new byte[78 * 2048]; int count; while ((count = input.Read(buffer)) > 0)
+                                {
+                                    token.ThrowIfCancellationRequested(); hash.AppendData(buffer, 0, count); output.Write(buffer, 0, count);
+                                }
+                                output.Flush(true);
+                            }
+                            string sum = Convert.ToHexString(hash.GetHashAndReset());
+                            // The file is re-read from disk and hashed again so the stored checksum
+                            // describes the bytes actually written, not just the bytes streamed
+                            // through.
+                            using (var check = File.OpenRead(destination))
+                                if (Convert.ToHexString(SHA256.HashData(check)) != sum) throw new IOException("Installed UCAC4 checksum mismatch: " + name);
+                            // Zone files keep the timestamp from the archive entry rather than the
+                            // install time.
+                            File.SetLastWriteTimeUtc(destination, entry.LastWriteTime.UtcDateTime);
+                            checksums.Add(new { file = "u4b/" + name, sha256 = sum, bytes = entry.Length });
+                        }
+                    }
+                // Exactly zones z001 through z900 must be present; a count of 900 alone would not rule
+                // out unexpected names.
+                if (zones.Count != 900 || Enumerable.Range(1, 900).Any(z => !zones.Contains("z" + z.ToString("D3")))) throw new InvalidDataException("The UCAC4 archive does not contain all 900 zones.");
+                AtomicSessionFile.Write(Path.Combine(staging, "source-checksums.json"), JsonSerializer.Serialize(new { source = UcacUrl, retrievedUtc = DateTimeOffset.UtcNow, archiveSha256 = archiveHash, archiveBytes = received, zones = checksums }, DesktopSessionStore.Json));
+                // The staging folder becomes the target in one move only after every zone and the
+                // checksum record are in place, so the target never holds a partial install.
+                Directory.Move(staging, target);
+            }
+        }
+        catch
+        {
+            // A cancelled or failed install takes its staging folder, with the partial archive and
+            // zones, along; the target is left as it was.
+            if (Directory.Exists(staging)) Directory.Delete(staging, true);
+            throw;
         }
     }
 }

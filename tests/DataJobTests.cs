@@ -51,6 +51,12 @@ public class DataJobTests
         Assert.Equal("UCAC4 · local", field!.Source);
         var star = Assert.Single(field.Stars);
         Assert.Equal((10.0, -89.95, 12.5), (star.Ra, Math.Round(star.Dec, 6), star.Magnitude));
+        // "Download UCAC4…" cancelled at once leaves no staging folder beside the destination.
+        string target = Path.Combine(AppPaths.Home, "catalogues", "OrbitWorkbench-UCAC4");
+        var download = StarCatalogDownload.InstallUcac4(target, new Progress<string>(), new CancellationToken(true));
+        Assert.True(Ui.Pump(() => download.IsCompleted));
+        Assert.True(download.IsCanceled);
+        Assert.Empty(Directory.GetFileSystemEntries(Path.GetDirectoryName(target)!, "OrbitWorkbench-UCAC4*"));
     });
 
     [Fact]
