@@ -78,9 +78,9 @@ namespace FindOrbGui
             dialog.Controls.Add(recovery);
             using var timer = new System.Windows.Forms.Timer { Interval = 15000 };
             FailureRecoveryCountdown countdown = new(null);
-            void resetCountdown()
+            void resetCountdown(string fingerprint)
             {
-                countdown = new FailureRecoveryCountdown(null);
+                countdown = new FailureRecoveryCountdown(null) { Revision = sessionSaveRevision, Fingerprint = fingerprint };
                 if (!dialog.IsDisposed) UpdateRecoveryCountdown();
             }
             void verifyRecovery()
@@ -89,11 +89,11 @@ namespace FindOrbGui
                 // UI context, so the countdown and dialog are only touched there.
                 Task.Run(() => SavedSessionFingerprint()).ContinueWith(task =>
                 {
-                    // The countdown resets only if no save happened since it was created (same
-                    // revision) and the saved session still has the fingerprint it recorded. A
+                    // The countdown resets only if a save happened since it was created (another
+                    // revision) or the saved session no longer has the fingerprint it recorded. A
                     // faulted or cancelled fingerprint task never resets it.
-                    if (!IsDisposed && sessionSaveRevision == countdown.Revision && task.IsCompletedSuccessfully &&
-                        task.Result == countdown.Fingerprint) resetCountdown();
+                    if (!IsDisposed && task.IsCompletedSuccessfully && (sessionSaveRevision != countdown.Revision ||
+                        task.Result != countdown.Fingerprint)) resetCountdown(task.Result);
                 }, TaskScheduler.FromCurrentSynchronizationContext());
             }
             // Any failure change re-checks recovery and restarts the countdown, so a new failure
@@ -101,7 +101,7 @@ namespace FindOrbGui
             void update()
             {
                 verifyRecovery();
-                resetCountdown();
+                resetCountdown(countdown.Fingerprint);
             }
             UserFailures.Changed += update;
             timer.Tick += (_, _) =>
